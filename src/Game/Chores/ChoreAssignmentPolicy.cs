@@ -1,0 +1,11 @@
+namespace ButlersMansion.Game.Chores;
+
+public enum ChoreAssignmentPolicy : byte
+{
+    // Reserved for later live-chore suggestions; only Exclusive is authored by Chunk 10.
+    Shared,
+    /// <summary>
+    /// Shared is declared but not yet authored; keep the byte order stable.
+    /// </summary>
+    Exclusive
+}

@@ -1,0 +1,11 @@
+namespace ButlersMansion.Game.World.Bodies;
+
+/// <summary>
+/// Collision shape types used for ragdoll parts.
+/// </summary>
+public enum RagdollShapeKind
+{
+    Capsule,
+    Box,
+    Sphere,
+}

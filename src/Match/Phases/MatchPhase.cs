@@ -1,0 +1,12 @@
+namespace ButlersMansion.Match.Phases;
+
+public enum MatchPhase : byte
+{
+    /// <summary>
+    /// Explicit values travel on the wire; the gap after 2 is intentional, so do not renumber.
+    /// </summary>
+    Prepare       = 0,
+    RoleReveal    = 1,
+    Action        = 2,
+    Result        = 5,
+}

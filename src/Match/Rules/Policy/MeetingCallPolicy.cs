@@ -1,0 +1,34 @@
+using ButlersMansion.Match.Phases;
+using ButlersMansion.Match.Rules.State;
+
+namespace ButlersMansion.Match.Rules.Policy;
+
+/// <summary>Meeting call validation and state machine</summary>
+public static class MeetingCallPolicy
+{
+    /// <summary>
+    /// Pure predicate.
+    /// </summary>
+    public static bool CanCall(bool roundStarted, MatchPhase phase, MeetingState currentMeetingState, bool callerAlive)
+    {
+        // A meeting can only start from no meeting, during the action phase, by a living caller.
+        return roundStarted
+            && phase == MatchPhase.Action
+            && currentMeetingState == MeetingState.None
+            && callerAlive;
+    }
+
+    /// <summary>
+    /// Gathering leads to Discussion, Discussion ends the meeting, and any other state also maps to
+    /// None.
+    /// </summary>
+    public static MeetingState NextTimedState(MeetingState current)
+    {
+        return current switch
+        {
+            MeetingState.Gathering => MeetingState.Discussion,
+            MeetingState.Discussion => MeetingState.None,
+            _ => MeetingState.None
+        };
+    }
+}

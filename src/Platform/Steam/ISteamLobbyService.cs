@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace ButlersMansion.Platform.Steam;
+
+public interface ISteamLobbyService
+{
+    bool IsAvailable { get; }
+    bool IsOverlayEnabled { get; }
+    /// <summary>
+    /// Null when not in a lobby.
+    /// </summary>
+    SteamLobbySession? CurrentLobby { get; }
+    IReadOnlyList<SteamLobbyMember> CurrentMembers { get; }
+    /// <summary>
+    /// Raised with a lobby id when the user accepts a join request from Steam.
+    /// </summary>
+    event Action<ulong>? LobbyJoinRequested;
+    event Action? LobbyChanged;
+    Task<SteamLobbyResult> CreateLobbyAsync(SteamLobbyCreateRequest request);
+    Task<SteamLobbyResult> JoinLobbyAsync(ulong lobbyId);
+    Task<IReadOnlyList<SteamFriendLobbySession>> ListFriendLobbiesAsync();
+    /// <summary>
+    /// Null when no avatar is available.
+    /// </summary>
+    Task<SteamLobbyAvatarImage?> LoadAvatarAsync(ulong steamId);
+    void LeaveLobby();
+    bool OpenInviteOverlay();
+}
