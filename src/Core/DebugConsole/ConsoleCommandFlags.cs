@@ -12,5 +12,6 @@ public enum ConsoleCommandFlags
     LocalOnly = 1 << 0,
     ServerOnly = 1 << 1,
     ClientOnly = 1 << 2,
-    Hidden = 1 << 3
+    Hidden = 1 << 3,
+    AdminOnly = 1 << 4
 }

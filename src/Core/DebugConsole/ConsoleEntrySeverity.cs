@@ -12,5 +12,6 @@ public enum ConsoleEntrySeverity : byte
     Warning = 1,
     Error = 2,
     Command = 3,
-    Chat = 4
+    Chat = 4,
+    System = 5
 }

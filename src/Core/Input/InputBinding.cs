@@ -137,7 +137,9 @@ public readonly record struct InputBinding(
     private static bool TryParseKey(string raw, out InputBinding binding)
     {
         binding = None;
-        if (Enum.TryParse(raw, true, out Key key) && key != Key.None)
+        // Single characters are left to the checks below, since Enum.TryParse would read "1" as
+        // the number (Key)1 rather than Key1.
+        if (raw.Length > 1 && Enum.TryParse(raw, true, out Key key) && key != Key.None)
         {
             binding = FromKey(key);
             return true;

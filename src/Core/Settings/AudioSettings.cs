@@ -3,16 +3,20 @@ using System;
 namespace ButlersMansion.Core.Settings;
 
 /// <summary>
-/// 마스터, 음악, 효과음 볼륨 설정.
+/// 마스터, 음악, 효과음 볼륨과 출력 장치 설정.
 /// </summary>
-public readonly record struct AudioSettings(
+public record struct AudioSettings(
     float MasterVolume,
     float MusicVolume,
-    float SfxVolume)
+    float SfxVolume,
+    string OutputDeviceName = AudioSettings.DefaultOutputDeviceName)
 {
     public const float DefaultMasterVolume = 1.0f;
     public const float DefaultMusicVolume = 1.0f;
     public const float DefaultSfxVolume = 1.0f;
+
+    /// <summary>Output device name meaning the system's default device.</summary>
+    public const string DefaultOutputDeviceName = "Default";
 
     public static AudioSettings Default => new(
         DefaultMasterVolume,
@@ -24,8 +28,13 @@ public readonly record struct AudioSettings(
         return new AudioSettings(
             ClampVolume(MasterVolume),
             ClampVolume(MusicVolume),
-            ClampVolume(SfxVolume));
+            ClampVolume(SfxVolume),
+            NormalizeOutputDeviceName(OutputDeviceName));
     }
+
+    /// <summary>Normalizes empty names to the default device and trims surrounding whitespace.</summary>
+    public static string NormalizeOutputDeviceName(string? value)
+        => string.IsNullOrWhiteSpace(value) ? DefaultOutputDeviceName : value.Trim();
 
     public static float ClampVolume(float value)
     {

@@ -2,7 +2,7 @@ namespace ButlersMansion.Core.Settings;
 
 /// <summary>
 /// Screen corner for the in-game diagnostics widget (FPS / network status). Pure data: persists in
-/// <see cref="GameplaySettings"/> and is applied by the HUD layer, so it must not reference Godot.
+/// <see cref="HudSettings"/> and is applied by the HUD layer, so it must not reference Godot.
 /// </summary>
 public enum GameInfoCorner
 {

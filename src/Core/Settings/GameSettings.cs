@@ -1,25 +1,32 @@
 namespace ButlersMansion.Core.Settings;
 
 /// <summary>
-/// 오디오, 조작, 그래픽, HUD 설정 묶음.
+/// 오디오, 조작, 그래픽, HUD, 인터페이스, 음성, 키 설정 묶음.
 /// </summary>
-public readonly record struct GameSettings(
+public record struct GameSettings(
     AudioSettings Audio,
     GameplaySettings Gameplay,
     GraphicsSettings Graphics,
-    HudSettings Hud)
+    HudSettings Hud,
+    InterfaceSettings Interface,
+    VoiceSettings Voice,
+    InputBindingsSettings InputBindings)
 {
     public static GameSettings Default => new(
         AudioSettings.Default,
         GameplaySettings.Default,
         GraphicsSettings.Default,
-        HudSettings.Default);
+        HudSettings.Default,
+        InterfaceSettings.Default,
+        VoiceSettings.Default,
+        InputBindingsSettings.Default);
 
     /// <summary>
-    /// Graphics and HUD take their defaults when only audio and gameplay are given.
+    /// Graphics, HUD, interface, voice and bindings take their defaults when only audio and
+    /// gameplay are given.
     /// </summary>
     public GameSettings(AudioSettings audio, GameplaySettings gameplay)
-        : this(audio, gameplay, GraphicsSettings.Default, HudSettings.Default)
+        : this(audio, gameplay, GraphicsSettings.Default)
     {
     }
 
@@ -27,12 +34,20 @@ public readonly record struct GameSettings(
         AudioSettings audio,
         GameplaySettings gameplay,
         GraphicsSettings graphics)
-        : this(audio, gameplay, graphics, HudSettings.Default)
+        : this(
+            audio,
+            gameplay,
+            graphics,
+            HudSettings.Default,
+            InterfaceSettings.Default,
+            VoiceSettings.Default,
+            InputBindingsSettings.Default)
     {
     }
 
     /// <summary>
-    /// Every group is normalized, so one call brings all four groups back within their limits.
+    /// Every group is normalized, so one call brings all seven groups back within their limits.
+    /// Missing bindings (as in a default value) become the default bindings.
     /// </summary>
     public GameSettings Normalized()
     {
@@ -40,6 +55,9 @@ public readonly record struct GameSettings(
             Audio.Normalized(),
             Gameplay.Normalized(),
             Graphics.Normalized(),
-            Hud.Normalized());
+            Hud.Normalized(),
+            Interface.Normalized(),
+            Voice.Normalized(),
+            (InputBindings ?? InputBindingsSettings.Default).Normalized());
     }
 }

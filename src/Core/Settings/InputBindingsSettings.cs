@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ButlersMansion.Core.Input;
+using ButlersMansion.Game.Controls;
 
 namespace ButlersMansion.Core.Settings;
 

@@ -6,7 +6,7 @@ namespace ButlersMansion.Core.Settings;
 /// and <see cref="ReducedMotion"/>; default 1.0 / false. Values outside the
 /// range are clamped; NaN or infinity normalize to the default scale.
 /// </summary>
-public readonly record struct InterfaceSettings(float UiScale, bool ReducedMotion)
+public record struct InterfaceSettings(float UiScale, bool ReducedMotion)
 {
     /// <summary>Default UI scale multiplier. 1.0 == 100% (default).</summary>
     public const float DefaultUiScale = 1.0f;

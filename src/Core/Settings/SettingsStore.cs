@@ -1,4 +1,6 @@
 using System.Globalization;
+using ButlersMansion.Core.Input;
+using ButlersMansion.Game.Controls;
 using Godot;
 using Error = Godot.Error;
 
@@ -10,9 +12,14 @@ public static class SettingsStore
     private const string MasterVolumeKey = "master_volume";
     private const string MusicVolumeKey = "music_volume";
     private const string SfxVolumeKey = "sfx_volume";
+    private const string OutputDeviceKey = "output_device";
 
     private const string GameplaySection = "gameplay";
     private const string MouseSensitivityKey = "mouse_sensitivity";
+    private const string FieldOfViewKey = "field_of_view";
+    private const string InvertMouseYKey = "invert_mouse_y";
+    private const string RunInputModeKey = "run_input_mode";
+    private const string CrouchInputModeKey = "crouch_input_mode";
 
     private const string GraphicsSection = "graphics";
     private const string WindowModeKey = "window_mode";
@@ -20,12 +27,44 @@ public static class SettingsStore
     private const string FrameRateLimitKey = "frame_rate_limit";
     private const string ResolutionWidthKey = "resolution_width";
     private const string ResolutionHeightKey = "resolution_height";
+    private const string QualityPresetKey = "quality_preset";
+    private const string RenderScaleModeKey = "render_scale_mode";
+    private const string RenderScaleKey = "render_scale";
+    private const string FsrSharpnessKey = "fsr_sharpness";
+    private const string Msaa3DKey = "msaa_3d";
+    private const string ScreenSpaceAAKey = "screen_space_aa";
+    private const string TemporalAntiAliasingKey = "temporal_aa";
+    private const string AnisotropicFilteringKey = "anisotropic_filtering";
+    private const string ShadowQualityKey = "shadow_quality";
+    private const string GeometryDetailKey = "geometry_detail";
+    private const string DebandingKey = "debanding";
+    private const string BrightnessKey = "brightness";
+    private const string ContrastKey = "contrast";
+    private const string SaturationKey = "saturation";
 
     private const string HudSection = "hud";
     private const string ShowGameInfoKey = "show_game_info";
     private const string GameInfoCornerKey = "game_info_corner";
     private const string LegacyShowFpsCounterKey = "show_fps_counter";
     private const string LegacyFpsCounterCornerKey = "fps_counter_corner";
+    private const string EdgeMarginXKey = "edge_margin_x";
+    private const string EdgeMarginYKey = "edge_margin_y";
+
+    private const string InterfaceSection = "interface";
+    private const string UiScaleKey = "ui_scale";
+    private const string ReducedMotionKey = "reduced_motion";
+
+    private const string VoiceSection = "voice";
+    private const string InputDeviceKey = "input_device";
+    private const string TransmissionModeKey = "transmission_mode";
+
+    /// <summary>
+    /// One key per slot of each rebindable action, e.g. "player_interact_primary = key:E", written
+    /// with InputBinding.ToConfigString. Fixed actions are not written and keep their defaults.
+    /// </summary>
+    private const string InputSection = "input";
+    private const string PrimaryBindingSuffix = "_primary";
+    private const string SecondaryBindingSuffix = "_secondary";
 
     /// <summary>
     /// Settings start as GameSettings.Default and stay that way when the file fails to load; the
@@ -59,7 +98,15 @@ public static class SettingsStore
     {
         // Per-field clamps run while reading, and Normalized runs again on the assembled object so
         // rules spanning several fields also apply.
-        return new GameSettings(ReadAudio(config), ReadGameplay(config), ReadGraphics(config), ReadHud(config)).Normalized();
+        return new GameSettings(
+            ReadAudio(config),
+            ReadGameplay(config),
+            ReadGraphics(config),
+            ReadHud(config),
+            ReadInterface(config),
+            ReadVoice(config),
+            ReadInputBindings(config)
+        ).Normalized();
     }
 
     internal static void WriteSettings(ISettingsConfig config, GameSettings settings)
@@ -71,6 +118,9 @@ public static class SettingsStore
         WriteGameplay(config, normalized.Gameplay);
         WriteGraphics(config, normalized.Graphics);
         WriteHud(config, normalized.Hud);
+        WriteInterface(config, normalized.Interface);
+        WriteVoice(config, normalized.Voice);
+        WriteInputBindings(config, normalized.InputBindings);
     }
 
     private static AudioSettings ReadAudio(ISettingsConfig config)
@@ -78,7 +128,14 @@ public static class SettingsStore
         return new AudioSettings(
             ReadFloat(config, AudioSection, MasterVolumeKey, 1f, AudioSettings.ClampVolume),
             ReadFloat(config, AudioSection, MusicVolumeKey, 1f, AudioSettings.ClampVolume),
-            ReadFloat(config, AudioSection, SfxVolumeKey, 1f, AudioSettings.ClampVolume)
+            ReadFloat(config, AudioSection, SfxVolumeKey, 1f, AudioSettings.ClampVolume),
+            ReadString(
+                config,
+                AudioSection,
+                OutputDeviceKey,
+                AudioSettings.DefaultOutputDeviceName,
+                AudioSettings.NormalizeOutputDeviceName
+            )
         );
     }
 
@@ -91,12 +148,23 @@ public static class SettingsStore
                 MouseSensitivityKey,
                 0.002f,
                 GameplaySettings.ClampMouseSensitivity
-            )
+            ),
+            ReadFloat(
+                config,
+                GameplaySection,
+                FieldOfViewKey,
+                GameplaySettings.DefaultFieldOfViewDegrees,
+                GameplaySettings.ClampFieldOfViewDegrees
+            ),
+            ReadBool(config, GameplaySection, InvertMouseYKey, GameplaySettings.Default.InvertMouseY),
+            ReadEnum(config, GameplaySection, RunInputModeKey, GameplaySettings.Default.RunInputMode),
+            ReadEnum(config, GameplaySection, CrouchInputModeKey, GameplaySettings.Default.CrouchInputMode)
         );
     }
 
     private static GraphicsSettings ReadGraphics(ISettingsConfig config)
     {
+        var defaults = GraphicsSettings.Default;
         return new GraphicsSettings(
             ReadWindowMode(config),
             ReadVSyncMode(config),
@@ -121,7 +189,37 @@ public static class SettingsStore
                 720,
                 GraphicsSettings.ClampResolutionHeight
             )
-        );
+        )
+        {
+            QualityPreset = ReadEnum(config, GraphicsSection, QualityPresetKey, defaults.QualityPreset),
+            RenderScaleMode = ReadEnum(config, GraphicsSection, RenderScaleModeKey, defaults.RenderScaleMode),
+            RenderScale = ReadFloat(
+                config,
+                GraphicsSection,
+                RenderScaleKey,
+                defaults.RenderScale,
+                GraphicsSettings.ClampRenderScale
+            ),
+            FsrSharpness = ReadFloat(
+                config,
+                GraphicsSection,
+                FsrSharpnessKey,
+                defaults.FsrSharpness,
+                GraphicsSettings.ClampFsrSharpness
+            ),
+            Msaa3D = ReadEnum(config, GraphicsSection, Msaa3DKey, defaults.Msaa3D),
+            ScreenSpaceAA = ReadEnum(config, GraphicsSection, ScreenSpaceAAKey, defaults.ScreenSpaceAA),
+            TemporalAntiAliasing = ReadBool(config, GraphicsSection, TemporalAntiAliasingKey, defaults.TemporalAntiAliasing),
+            AnisotropicFiltering = ReadEnum(config, GraphicsSection, AnisotropicFilteringKey, defaults.AnisotropicFiltering),
+            ShadowQuality = ReadEnum(config, GraphicsSection, ShadowQualityKey, defaults.ShadowQuality),
+            GeometryDetail = ReadEnum(config, GraphicsSection, GeometryDetailKey, defaults.GeometryDetail),
+            Debanding = ReadBool(config, GraphicsSection, DebandingKey, defaults.Debanding),
+            // The colour multipliers are clamped by GraphicsSettings.Normalized, which ReadSettings
+            // runs on the assembled settings.
+            Brightness = ReadFloat(config, GraphicsSection, BrightnessKey, defaults.Brightness, static value => value),
+            Contrast = ReadFloat(config, GraphicsSection, ContrastKey, defaults.Contrast, static value => value),
+            Saturation = ReadFloat(config, GraphicsSection, SaturationKey, defaults.Saturation, static value => value),
+        };
     }
 
     private static HudSettings ReadHud(ISettingsConfig config)
@@ -129,7 +227,90 @@ public static class SettingsStore
         return new HudSettings(
             ReadBoolCompat(config, HudSection, ShowGameInfoKey, LegacyShowFpsCounterKey, HudSettings.Default.ShowGameInfo),
             ReadGameInfoCorner(config)
+        )
+        {
+            EdgeMarginX = ReadFloat(
+                config,
+                HudSection,
+                EdgeMarginXKey,
+                HudSettings.DefaultEdgeMargin,
+                HudSettings.ClampEdgeMarginX
+            ),
+            EdgeMarginY = ReadFloat(
+                config,
+                HudSection,
+                EdgeMarginYKey,
+                HudSettings.DefaultEdgeMargin,
+                HudSettings.ClampEdgeMarginY
+            ),
+        };
+    }
+
+    private static InterfaceSettings ReadInterface(ISettingsConfig config)
+    {
+        return new InterfaceSettings(
+            ReadFloat(
+                config,
+                InterfaceSection,
+                UiScaleKey,
+                InterfaceSettings.DefaultUiScale,
+                InterfaceSettings.ClampUiScale
+            ),
+            ReadBool(config, InterfaceSection, ReducedMotionKey, InterfaceSettings.DefaultReducedMotion)
         );
+    }
+
+    private static VoiceSettings ReadVoice(ISettingsConfig config)
+    {
+        return new VoiceSettings(
+            ReadString(
+                config,
+                VoiceSection,
+                InputDeviceKey,
+                VoiceSettings.DefaultInputDeviceName,
+                VoiceSettings.NormalizeInputDeviceName
+            ),
+            ReadEnum(config, VoiceSection, TransmissionModeKey, VoiceSettings.DefaultTransmissionMode)
+        );
+    }
+
+    /// <summary>
+    /// A slot that is absent or does not parse keeps its default binding; "none" parses as an
+    /// explicit unbinding and is kept.
+    /// </summary>
+    private static InputBindingsSettings ReadInputBindings(ISettingsConfig config)
+    {
+        var bindings = new List<KeyValuePair<string, InputActionBindings>>();
+        foreach (var definition in GameInputActions.All)
+        {
+            if (!definition.Rebindable)
+            {
+                continue;
+            }
+
+            var defaults = definition.DefaultBindings;
+            bindings.Add(new KeyValuePair<string, InputActionBindings>(
+                definition.ActionName,
+                new InputActionBindings(
+                    ReadBinding(config, definition.ActionName + PrimaryBindingSuffix, defaults.Primary),
+                    ReadBinding(config, definition.ActionName + SecondaryBindingSuffix, defaults.Secondary)
+                )
+            ));
+        }
+
+        return new InputBindingsSettings(bindings);
+    }
+
+    private static InputBinding ReadBinding(ISettingsConfig config, string key, InputBinding defaultValue)
+    {
+        if (!config.HasSectionKey(InputSection, key))
+        {
+            return defaultValue;
+        }
+
+        return InputBinding.TryParse(config.GetString(InputSection, key, defaultValue.ToConfigString()), out var binding)
+            ? binding
+            : defaultValue;
     }
 
     private static void WriteAudio(ISettingsConfig config, AudioSettings audio)
@@ -137,11 +318,16 @@ public static class SettingsStore
         config.SetValue(AudioSection, MasterVolumeKey, audio.MasterVolume);
         config.SetValue(AudioSection, MusicVolumeKey, audio.MusicVolume);
         config.SetValue(AudioSection, SfxVolumeKey, audio.SfxVolume);
+        config.SetValue(AudioSection, OutputDeviceKey, audio.OutputDeviceName);
     }
 
     private static void WriteGameplay(ISettingsConfig config, GameplaySettings gameplay)
     {
         config.SetValue(GameplaySection, MouseSensitivityKey, gameplay.MouseSensitivity);
+        config.SetValue(GameplaySection, FieldOfViewKey, gameplay.FieldOfViewDegrees);
+        config.SetValue(GameplaySection, InvertMouseYKey, gameplay.InvertMouseY);
+        config.SetValue(GameplaySection, RunInputModeKey, (int)gameplay.RunInputMode);
+        config.SetValue(GameplaySection, CrouchInputModeKey, (int)gameplay.CrouchInputMode);
     }
 
     private static void WriteGraphics(ISettingsConfig config, GraphicsSettings graphics)
@@ -151,12 +337,56 @@ public static class SettingsStore
         config.SetValue(GraphicsSection, FrameRateLimitKey, graphics.FrameRateLimit);
         config.SetValue(GraphicsSection, ResolutionWidthKey, graphics.ResolutionWidth);
         config.SetValue(GraphicsSection, ResolutionHeightKey, graphics.ResolutionHeight);
+        // Enum options are saved as their int values, which their enums keep fixed.
+        config.SetValue(GraphicsSection, QualityPresetKey, (int)graphics.QualityPreset);
+        config.SetValue(GraphicsSection, RenderScaleModeKey, (int)graphics.RenderScaleMode);
+        config.SetValue(GraphicsSection, RenderScaleKey, graphics.RenderScale);
+        config.SetValue(GraphicsSection, FsrSharpnessKey, graphics.FsrSharpness);
+        config.SetValue(GraphicsSection, Msaa3DKey, (int)graphics.Msaa3D);
+        config.SetValue(GraphicsSection, ScreenSpaceAAKey, (int)graphics.ScreenSpaceAA);
+        config.SetValue(GraphicsSection, TemporalAntiAliasingKey, graphics.TemporalAntiAliasing);
+        config.SetValue(GraphicsSection, AnisotropicFilteringKey, (int)graphics.AnisotropicFiltering);
+        config.SetValue(GraphicsSection, ShadowQualityKey, (int)graphics.ShadowQuality);
+        config.SetValue(GraphicsSection, GeometryDetailKey, (int)graphics.GeometryDetail);
+        config.SetValue(GraphicsSection, DebandingKey, graphics.Debanding);
+        config.SetValue(GraphicsSection, BrightnessKey, graphics.Brightness);
+        config.SetValue(GraphicsSection, ContrastKey, graphics.Contrast);
+        config.SetValue(GraphicsSection, SaturationKey, graphics.Saturation);
     }
 
     private static void WriteHud(ISettingsConfig config, HudSettings hud)
     {
         config.SetValue(HudSection, ShowGameInfoKey, hud.ShowGameInfo);
         config.SetValue(HudSection, GameInfoCornerKey, FormatGameInfoCorner(hud.GameInfoCorner));
+        config.SetValue(HudSection, EdgeMarginXKey, hud.EdgeMarginX);
+        config.SetValue(HudSection, EdgeMarginYKey, hud.EdgeMarginY);
+    }
+
+    private static void WriteInterface(ISettingsConfig config, InterfaceSettings ui)
+    {
+        config.SetValue(InterfaceSection, UiScaleKey, ui.UiScale);
+        config.SetValue(InterfaceSection, ReducedMotionKey, ui.ReducedMotion);
+    }
+
+    private static void WriteVoice(ISettingsConfig config, VoiceSettings voice)
+    {
+        config.SetValue(VoiceSection, InputDeviceKey, voice.InputDeviceName);
+        config.SetValue(VoiceSection, TransmissionModeKey, (int)voice.TransmissionMode);
+    }
+
+    private static void WriteInputBindings(ISettingsConfig config, InputBindingsSettings inputBindings)
+    {
+        foreach (var definition in GameInputActions.All)
+        {
+            if (!definition.Rebindable)
+            {
+                continue;
+            }
+
+            var bindings = inputBindings.GetBindings(definition.ActionName);
+            config.SetValue(InputSection, definition.ActionName + PrimaryBindingSuffix, bindings.Primary.ToConfigString());
+            config.SetValue(InputSection, definition.ActionName + SecondaryBindingSuffix, bindings.Secondary.ToConfigString());
+        }
     }
 
     /// <summary>
@@ -317,6 +547,37 @@ public static class SettingsStore
             return defaultValue;
         }
         return normalize(value);
+    }
+
+    /// <summary>
+    /// Reads an enum saved as its int value; text that is not a whole number, or a number that
+    /// names no member, gives the default.
+    /// </summary>
+    private static TEnum ReadEnum<TEnum>(ISettingsConfig config, string section, string key, TEnum defaultValue)
+        where TEnum : struct, System.Enum
+    {
+        if (!int.TryParse(
+            config.GetString(section, key, System.Convert.ToInt32(defaultValue, CultureInfo.InvariantCulture)),
+            NumberStyles.Integer,
+            CultureInfo.InvariantCulture,
+            out var value
+        ))
+        {
+            return defaultValue;
+        }
+        var parsed = (TEnum)System.Enum.ToObject(typeof(TEnum), value);
+        return System.Enum.IsDefined(parsed) ? parsed : defaultValue;
+    }
+
+    private static string ReadString(
+        ISettingsConfig config,
+        string section,
+        string key,
+        string defaultValue,
+        System.Func<string, string> normalize
+    )
+    {
+        return normalize(config.GetString(section, key, defaultValue));
     }
 
     /// <summary>

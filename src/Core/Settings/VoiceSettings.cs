@@ -4,7 +4,7 @@ namespace ButlersMansion.Core.Settings;
 /// User-facing microphone preferences: the captured input device and
 /// transmission mode.
 /// </summary>
-public readonly record struct VoiceSettings(
+public record struct VoiceSettings(
     string InputDeviceName,
     VoiceTransmissionMode TransmissionMode = VoiceTransmissionMode.PushToTalk)
 {
@@ -27,7 +27,7 @@ public readonly record struct VoiceSettings(
 
     /// <summary>Defined modes pass through; undefined enum values return push-to-talk.</summary>
     public static VoiceTransmissionMode NormalizeTransmissionMode(VoiceTransmissionMode mode)
-        => mode is VoiceTransmissionMode.PushToTalk or VoiceTransmissionMode.OpenMicrophone
+        => mode is VoiceTransmissionMode.PushToTalk or VoiceTransmissionMode.AlwaysOn
             ? mode
             : DefaultTransmissionMode;
 }

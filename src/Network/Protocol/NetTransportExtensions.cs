@@ -1,4 +1,3 @@
-using ButlersMansion.Core.Godot;
 using ButlersMansion.Network.Transport;
 using Log = ButlersMansion.Core.Logging.Log;
 

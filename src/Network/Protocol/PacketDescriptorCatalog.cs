@@ -60,6 +60,16 @@ public static class PacketDescriptorCatalog
             PacketFlag.Reliable,
             PacketDirection.ServerToClient,
             1024 * 64),
+        PacketDescriptor.Create<SelectMapRequestPacket>(
+            PacketId.SelectMapRequest,
+            PacketFlag.Reliable,
+            PacketDirection.ClientToServer,
+            1024 * 64),
+        PacketDescriptor.Create<MapSelectionStatePacket>(
+            PacketId.MapSelectionState,
+            PacketFlag.Reliable,
+            PacketDirection.ServerToClient,
+            1024 * 64),
         PacketDescriptor.Create<AdvancePhaseRequestPacket>(
             PacketId.AdvancePhaseRequest,
             PacketFlag.Reliable,
@@ -141,6 +151,11 @@ public static class PacketDescriptorCatalog
             PacketFlag.Reliable,
             PacketDirection.ServerToClient,
             1024 * 64),
+        PacketDescriptor.Create<InteractRejectedPacket>(
+            PacketId.InteractRejected,
+            PacketFlag.Reliable,
+            PacketDirection.ServerToClient,
+            1024 * 64),
         PacketDescriptor.Create<LightSwitchKnobStatePacket>(
             PacketId.LightSwitchKnobState,
             PacketFlag.Reliable,
@@ -153,6 +168,11 @@ public static class PacketDescriptorCatalog
             1024 * 64),
         PacketDescriptor.Create<WorldSnapshotPacket>(
             PacketId.WorldSnapshot,
+            PacketFlag.Reliable,
+            PacketDirection.ServerToClient,
+            1024 * 64),
+        PacketDescriptor.Create<SnapshotChunkPacket>(
+            PacketId.SnapshotChunk,
             PacketFlag.Reliable,
             PacketDirection.ServerToClient,
             1024 * 64),
@@ -176,6 +196,11 @@ public static class PacketDescriptorCatalog
             PacketFlag.Reliable,
             PacketDirection.ClientToServer,
             1024 * 64),
+        PacketDescriptor.Create<GameplayActionResultPacket>(
+            PacketId.GameplayActionResult,
+            PacketFlag.Reliable,
+            PacketDirection.ServerToClient,
+            1024 * 64),
         PacketDescriptor.Create<BellMeetingRequestPacket>(
             PacketId.BellMeetingRequest,
             PacketFlag.Reliable,
@@ -188,6 +213,16 @@ public static class PacketDescriptorCatalog
             1024 * 64),
         PacketDescriptor.Create<KillCooldownPacket>(
             PacketId.KillCooldown,
+            PacketFlag.Reliable,
+            PacketDirection.ServerToClient,
+            1024 * 64),
+        PacketDescriptor.Create<BodyInspectionRequestPacket>(
+            PacketId.BodyInspectionRequest,
+            PacketFlag.Reliable,
+            PacketDirection.ClientToServer,
+            1024 * 64),
+        PacketDescriptor.Create<BodyInspectionResultPacket>(
+            PacketId.BodyInspectionResult,
             PacketFlag.Reliable,
             PacketDirection.ServerToClient,
             1024 * 64),
@@ -214,6 +249,16 @@ public static class PacketDescriptorCatalog
             1024 * 64),
         PacketDescriptor.Create<ServerConsoleMessagePacket>(
             PacketId.ServerConsoleMessage,
+            PacketFlag.Reliable,
+            PacketDirection.ServerToClient,
+            1024 * 64),
+        PacketDescriptor.Create<ChatSendRequestPacket>(
+            PacketId.ChatSendRequest,
+            PacketFlag.Reliable,
+            PacketDirection.ClientToServer,
+            1024 * 64),
+        PacketDescriptor.Create<ChatMessagePacket>(
+            PacketId.ChatMessage,
             PacketFlag.Reliable,
             PacketDirection.ServerToClient,
             1024 * 64),
@@ -246,6 +291,26 @@ public static class PacketDescriptorCatalog
             PacketId.InventoryUseRequest,
             PacketFlag.Reliable,
             PacketDirection.ClientToServer,
+            1024 * 64),
+        PacketDescriptor.Create<WardrobeStatePacket>(
+            PacketId.WardrobeState,
+            PacketFlag.Reliable,
+            PacketDirection.ServerToClient,
+            1024 * 64),
+        PacketDescriptor.Create<WardrobeSelectGarmentRequestPacket>(
+            PacketId.WardrobeSelectGarmentRequest,
+            PacketFlag.Reliable,
+            PacketDirection.ClientToServer,
+            1024 * 64),
+        PacketDescriptor.Create<WardrobeExitRequestPacket>(
+            PacketId.WardrobeExitRequest,
+            PacketFlag.Reliable,
+            PacketDirection.ClientToServer,
+            1024 * 64),
+        PacketDescriptor.Create<GramophoneStatePacket>(
+            PacketId.GramophoneState,
+            PacketFlag.Reliable,
+            PacketDirection.ServerToClient,
             1024 * 64)
     ];
 

@@ -1,5 +1,3 @@
-using ButlersMansion.Core.Godot;
-using ButlersMansion.Core.Godot.Nodes;
 using ButlersMansion.Match.Players;
 using ButlersMansion.Network.Protocol;
 using ButlersMansion.Network.Protocol.Packets;

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using ButlersMansion.Network.Debugging;
 
 namespace ButlersMansion.Network.Transport;
 

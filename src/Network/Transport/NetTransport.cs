@@ -724,13 +724,13 @@ public partial class NetTransport : Node, INetTransport
         if (err != Error.Ok)
         {
             return RawSendResult.Failure(RawSendFailureReason.TransportError, err, $"ENet send failed: {err}",
-                attemptedCount: 1, successCount: 0);
+                attemptedPeers: 1, successfulPeers: 0);
         }
 
         // Only bytes ENet accepted are counted as outgoing.
         _outgoingBytesTotal += data.Length;
 
-        return RawSendResult.Success(attemptedCount: 1, successCount: 1);
+        return RawSendResult.Success(attemptedPeers: 1, successfulPeers: 1);
     }
 
     private static int ToEnetFlags(TransportDeliveryMode deliveryMode)

@@ -246,12 +246,18 @@ public sealed class SteamNetTransport : INetTransport, IManualNetTransport, ISte
 
 	public NetworkDiagnosticsSnapshot GetDiagnosticsSnapshot()
 	{
+		// This transport tracks no ping, loss or throttle figures, so those are reported as unknown.
 		return new NetworkDiagnosticsSnapshot(
 			IsActive,
 			IsServer,
 			IsServer ? _clientPeers.Count : _clientConnected ? 1 : 0,
 			_incomingBytesTotal,
-			_outgoingBytesTotal);
+			_outgoingBytesTotal,
+			null,
+			null,
+			null,
+			null,
+			null);
 	}
 
 	private RawSendResult TrySendToConnection(Connection connection, byte[] data, TransportDeliveryMode deliveryMode)

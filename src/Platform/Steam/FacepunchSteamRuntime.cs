@@ -69,7 +69,7 @@ public sealed class FacepunchSteamRuntime : ISteamRuntime
             }
             if (_initialized)
             {
-                Log.Info("Steam", $"Steam client initialized as {_localPersonaName} ({LocalSteamId}); loggedOn={global::Steamworks.SteamClient.IsLoggedOn}; relayStatus={global::Steamworks.SteamNetworkingUtils.Status}");
+                Log.Info("Steam", $"Steam client initialized as {_localPersonaName} ({LocalSteamId}); loggedOn={(global::Steamworks.SteamClient.IsLoggedOn)}; relayStatus={(global::Steamworks.SteamNetworkingUtils.Status)}");
             }
             else
             {

@@ -160,8 +160,8 @@ internal sealed class GraphicsSettingsSection : SettingsSection
 
         _renderScaleModeOption.Clear();
         _renderScaleModeOption.AddItem("Bilinear", (int)RenderScalingMode.Bilinear);
-        _renderScaleModeOption.AddItem("FSR 1.0", (int)RenderScalingMode.FSR1);
-        _renderScaleModeOption.AddItem("FSR 2.2", (int)RenderScalingMode.FSR2_2);
+        _renderScaleModeOption.AddItem("FSR 1.0", (int)RenderScalingMode.Fsr1);
+        _renderScaleModeOption.AddItem("FSR 2.2", (int)RenderScalingMode.Fsr2);
 
         _msaa3DOption.Clear();
         _msaa3DOption.AddItem("Disabled", (int)MsaaQuality.Disabled);
@@ -171,8 +171,8 @@ internal sealed class GraphicsSettingsSection : SettingsSection
 
         _screenSpaceAAOption.Clear();
         _screenSpaceAAOption.AddItem("Disabled", (int)ScreenSpaceAntiAliasing.Disabled);
-        _screenSpaceAAOption.AddItem("FXAA", (int)ScreenSpaceAntiAliasing.FXAA);
-        _screenSpaceAAOption.AddItem("SMAA", (int)ScreenSpaceAntiAliasing.SMAA);
+        _screenSpaceAAOption.AddItem("FXAA", (int)ScreenSpaceAntiAliasing.Fxaa);
+        _screenSpaceAAOption.AddItem("SMAA", (int)ScreenSpaceAntiAliasing.Smaa);
 
         _anisotropicFilteringOption.Clear();
         _anisotropicFilteringOption.AddItem("Disabled", (int)AnisotropicFilteringQuality.Disabled);

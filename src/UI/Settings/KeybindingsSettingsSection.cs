@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using ButlersMansion.Core.Input;
 using ButlersMansion.Core.Settings;
+using ButlersMansion.Game.Controls;
 using ButlersMansion.UI.Forms;
 using Godot;
 

@@ -19,6 +19,11 @@ public class InteractBeginPacket : IPacket
     [Key(1)] public byte Kind { get; set; }
 
     [Key(2)] public string ActionId { get; set; } = string.Empty;
+
+    /// <summary>
+    /// The player's pose sample for the action; null when none was sent.
+    /// </summary>
+    [Key(3)] public PlayerActionTransform? Movement { get; set; }
 }
 
 [MessagePackObject]

@@ -35,6 +35,7 @@ public class InventoryItemEntry
     [Key(17)] public float AngularVelocityY { get; set; }
     [Key(18)] public float AngularVelocityZ { get; set; }
     [Key(19)] public bool IsSimulating { get; set; }
+    [Key(20)] public string WorldScenePath { get; set; } = string.Empty;
 }
 
 [MessagePackObject]
@@ -47,4 +48,65 @@ public class PlayerInventoryEntry
     /// </summary>
     [Key(1)] public string[] Slots { get; set; } = Array.Empty<string>();
     [Key(2)] public int EquippedSlot { get; set; } = -1;  // hand-held slot index (-1 = holding nothing)
+}
+
+[MessagePackObject]
+public class InventoryStatePacket : IPacket
+{
+    [IgnoreMember]
+    PacketId IPacket.Id => PacketId.InventoryState;
+
+    [IgnoreMember]
+    PacketFlag IPacket.Flag => PacketFlag.Reliable;
+
+    /// <summary>
+    /// The full state; the receiver replaces all its inventories and items with these.
+    /// </summary>
+    [Key(0)]
+    public PlayerInventoryEntry[] Inventories { get; set; } = Array.Empty<PlayerInventoryEntry>();
+
+    [Key(1)]
+    public InventoryItemEntry[] Items { get; set; } = Array.Empty<InventoryItemEntry>();
+}
+
+[MessagePackObject]
+public class InventoryEquipRequestPacket : IPacket
+{
+    [IgnoreMember]
+    PacketId IPacket.Id => PacketId.InventoryEquipRequest;
+
+    [IgnoreMember]
+    PacketFlag IPacket.Flag => PacketFlag.Reliable;
+
+    /// <summary>
+    /// Checked against the slot count on the server before use.
+    /// </summary>
+    [Key(0)]
+    public int SlotIndex { get; set; }
+}
+
+/// <summary>
+/// Carries no fields; the id alone asks to drop the equipped item.
+/// </summary>
+[MessagePackObject]
+public class InventoryDropRequestPacket : IPacket
+{
+    [IgnoreMember]
+    PacketId IPacket.Id => PacketId.InventoryDropRequest;
+
+    [IgnoreMember]
+    PacketFlag IPacket.Flag => PacketFlag.Reliable;
+}
+
+/// <summary>
+/// Carries no fields; the id alone asks to use the equipped item.
+/// </summary>
+[MessagePackObject]
+public class InventoryUseRequestPacket : IPacket
+{
+    [IgnoreMember]
+    PacketId IPacket.Id => PacketId.InventoryUseRequest;
+
+    [IgnoreMember]
+    PacketFlag IPacket.Flag => PacketFlag.Reliable;
 }

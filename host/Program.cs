@@ -1,0 +1,3 @@
+using ButlersMansion.Host;
+
+return GameHost.Start(args).Run();

@@ -1,0 +1,9 @@
+// Stand-in for the Facepunch.Steamworks API: no Steam client runs on this machine, so every member
+// behaves as Steam does when it is not initialised. Only the members the game calls are here.
+
+namespace Steamworks;
+
+public static class SteamUtils
+{
+    public static bool IsOverlayEnabled => false;
+}
