@@ -14,7 +14,7 @@ public class HostStartTests {
 			var bootstrap = root.GetNode<AppBootstrap>("AppBootstrap");
 			Assert.Equal(AppMode.Server, bootstrap.Mode);
 			Assert.Same(bootstrap, root.GetChild(0));
-			host.Tree.Step(3);
+			host.Tree.StepFrames(3);
 			Assert.False(host.Tree.QuitRequested);
 		} finally {
 			host.Shutdown();

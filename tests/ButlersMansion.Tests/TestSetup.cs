@@ -20,7 +20,7 @@ internal static class TestSetup {
 		return new SceneTree();
 	}
 
-	public static void Step(this SceneTree tree, int frames) {
+	public static void StepFrames(this SceneTree tree, int frames) {
 		for (int i = 0; i < frames; i++) tree.Step(GameHost.FrameSeconds);
 	}
 
@@ -28,5 +28,22 @@ internal static class TestSetup {
 		for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
 			if (File.Exists(Path.Combine(dir.FullName, "project.godot"))) return dir.FullName;
 		throw new FileNotFoundException("project.godot not found");
+	}
+}
+
+internal static class Waiting {
+	/// <summary>Steps frames (with a short sleep for real sockets) until the condition holds; fails after the timeout.</summary>
+	public static void StepUntil(this SceneTree tree, Func<bool> condition, double timeoutSeconds = 10) {
+		var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+		while (!condition()) {
+			Assert.True(DateTime.UtcNow < deadline, "timed out waiting");
+			tree.Step(ButlersMansion.Host.GameHost.FrameSeconds);
+			System.Threading.Thread.Sleep(2);
+		}
+	}
+
+	public static int FreeUdpPort() {
+		using var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+		return ((System.Net.IPEndPoint)probe.Client.LocalEndPoint!).Port;
 	}
 }
