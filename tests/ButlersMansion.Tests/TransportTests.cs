@@ -12,6 +12,7 @@ public class TransportTests {
 		public readonly List<(int Peer, string Text)> ServerReceived = new();
 		public readonly List<string> ClientReceived = new();
 		public bool ClientConnected;
+		public bool ClientDisconnected;
 
 		public void Watch(INetTransport transport) {
 			transport.PeerConnected += Connected.Add;
@@ -19,6 +20,7 @@ public class TransportTests {
 			transport.ServerPacketReceived += (peer, data) => ServerReceived.Add((peer, System.Text.Encoding.UTF8.GetString(data)));
 			transport.ClientPacketReceived += data => ClientReceived.Add(System.Text.Encoding.UTF8.GetString(data));
 			transport.ConnectedToServer += () => ClientConnected = true;
+			transport.DisconnectedFromServer += () => ClientDisconnected = true;
 		}
 	}
 
@@ -61,12 +63,15 @@ public class TransportTests {
 		var extraLog = new Recorder();
 		extraLog.Watch(extra);
 		extra.StartClient(new IpConnectionTarget("127.0.0.1", port));
+		tree.StepUntil(() => extraLog.ClientDisconnected);
+		Assert.Equal(2, serverLog.Connected.Count);
+
 		clients[0].Disconnect();
 		tree.StepUntil(() => serverLog.Disconnected.Contains(1));
 		extra.Disconnect();
 		extra.StartClient(new IpConnectionTarget("127.0.0.1", port));
-		tree.StepUntil(() => extraLog.ClientConnected);
-		Assert.Equal(1, serverLog.Connected[^1]);
+		tree.StepUntil(() => serverLog.Connected.Count == 3);
+		Assert.Equal(1, serverLog.Connected[2]);
 
 		foreach (var node in tree.Root.GetChildren()) node.Free();
 	}
