@@ -13,7 +13,6 @@ public partial class PacketPeer : RefCounted {
 	private protected readonly Queue<byte[]> Packets = new();
 
 	public byte[] GetPacket() => Packets.Count > 0 ? Packets.Dequeue() : System.Array.Empty<byte>();
-	public int GetAvailablePacketCount() => Packets.Count;
 }
 
 /// <summary>One UDP host (server or client) with its peers.</summary>
@@ -162,11 +161,6 @@ public partial class ENetConnection : RefCounted {
 		_events.Clear();
 	}
 
-	public Collections.Array<ENetPacketPeer> GetPeers() =>
-		new(_peers.Values.Where(p => p.GetState() != ENetPacketPeer.PeerState.Disconnected));
-
-	public int GetLocalPort() => _manager?.LocalPort ?? 0;
-
 	private int LivePeerCount() => _peers.Values.Count(p => p.GetState() != ENetPacketPeer.PeerState.Disconnected);
 
 	private ENetPacketPeer PeerFor(NetPeer netPeer) {
@@ -224,7 +218,6 @@ public partial class ENetConnection : RefCounted {
 public partial class ENetPacketPeer : PacketPeer {
 	public const long FlagReliable = 1;
 	public const long FlagUnsequenced = 2;
-	public const long FlagUnreliableFragment = 8;
 
 	public enum PeerState : long {
 		Disconnected = 0, Connecting = 1, AcknowledgingConnect = 2, ConnectionPending = 3, ConnectionSucceeded = 4,
@@ -336,8 +329,6 @@ public partial class ENetPacketPeer : PacketPeer {
 		return PeerState.Zombie;
 	}
 
-	public bool IsActive() => !_disconnected;
-
 	/// <summary>Round trips in ms, packet loss scaled by 65536, throttle scaled by 32 (always full).</summary>
 	public double GetStatistic(PeerStatistic statistic) {
 		switch (statistic) {
@@ -371,18 +362,4 @@ public partial class ENetPacketPeer : PacketPeer {
 		_lossIntervalStart = now;
 	}
 
-	public string GetRemoteAddress() => NetPeer.Address.ToString();
-	public int GetRemotePort() => NetPeer.Port;
-
-	/// <summary>LiteNetLib keeps one timeout for the whole host: the longest limit is used.</summary>
-	public void SetTimeout(int timeout, int timeoutMin, int timeoutMax) {
-		var manager = _host.Manager;
-		if (manager != null && timeoutMax > 0) manager.DisconnectTimeout = timeoutMax;
-	}
-
-	/// <summary>LiteNetLib keeps one ping interval for the whole host.</summary>
-	public void PingInterval(int pingInterval) {
-		var manager = _host.Manager;
-		if (manager != null && pingInterval > 0) manager.PingInterval = pingInterval;
-	}
 }
