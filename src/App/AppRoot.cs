@@ -281,8 +281,8 @@ public partial class AppRoot : Node, ISessionAppCallbacks, ISessionRegistry, IMa
             new SteamLobbyCreateRequest(
                 _bootstrap.MaxPlayers,
                 CreateSteamLobbyMetadata(),
-                FriendOnly: true,
-                LobbyPassword: normalizedPassword));
+                FriendsOnly: true,
+                Password: normalizedPassword));
 
         // A cancel, leave, timeout or newer join ran while the lobby was being created. The lobby
         // just made is left, and Ok is returned so the stale call reports no error.
@@ -430,6 +430,11 @@ public partial class AppRoot : Node, ISessionAppCallbacks, ISessionRegistry, IMa
     public Task<IReadOnlyList<SteamFriendLobbySession>> ListSteamFriendLobbiesAsync()
     {
         return _steamLobbyService.ListFriendLobbiesAsync();
+    }
+
+    public Task<IReadOnlyList<SteamFriendPresence>> ListSteamFriendsAsync()
+    {
+        return _steamLobbyService.ListFriendsAsync();
     }
 
     private async Task<Error> BeginSteamLobbyJoinAsync(ulong lobbyId, string displayName, string lobbyPassword = "")

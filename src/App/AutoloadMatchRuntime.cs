@@ -5,6 +5,8 @@ using ButlersMansion.Core.DebugConsole;
 using ButlersMansion.Core.Settings;
 using ButlersMansion.Match;
 using ButlersMansion.Platform.Steam;
+using ButlersMansion.UI.Chat;
+using ButlersMansion.UI.Scaling;
 
 namespace ButlersMansion.App;
 
@@ -34,6 +36,18 @@ internal sealed class AutoloadMatchRuntime : IMatchClientRuntime, IMatchUiRuntim
     /// </summary>
     public bool IsConsoleOverlayOpen =>
         _console?.IsOverlayOpen == true;
+
+    /// <summary>
+    /// True while the match chat's input line is open; no chat reads as not typing.
+    /// </summary>
+    public bool IsChatTyping =>
+        ChatService.Instance?.IsTyping == true;
+
+    /// <summary>
+    /// The player's voice settings; the defaults when no settings service is present.
+    /// </summary>
+    public VoiceSettings Voice =>
+        _settings?.Voice ?? VoiceSettings.Default;
 
     public string ConnectedAddress => _app.ConnectedAddress;
 
@@ -68,6 +82,11 @@ internal sealed class AutoloadMatchRuntime : IMatchClientRuntime, IMatchUiRuntim
 
     public bool OpenSteamInviteOverlay() =>
         _app.OpenSteamInviteOverlay();
+
+    /// <summary>
+    /// The autoloaded scale service, as the chat gets it; null when it is not loaded.
+    /// </summary>
+    public IUiScaleService? UiScale => UiScaleService.Instance;
 
     /// <summary>
     /// Leaving is delegated to AppRoot, which owns session teardown.

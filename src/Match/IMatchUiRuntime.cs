@@ -1,4 +1,5 @@
 using ButlersMansion.Platform.Steam;
+using ButlersMansion.UI.Scaling;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -23,6 +24,10 @@ public interface IMatchUiRuntime
     Task<SteamLobbyAvatarImage> LoadSteamLobbyAvatarAsync(ulong steamId);
     bool OpenSteamInviteOverlay();
     void RequestLeaveSession();
+    /// <summary>
+    /// The UI scale service the match's HUD roots register with; null when none runs.
+    /// </summary>
+    IUiScaleService? UiScale { get; }
     /// <summary>
     /// Raised whenever the lobby or its member list changes; UI should re-read both.
     /// </summary>

@@ -1,15 +1,25 @@
+using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using ButlersMansion.Game.Audio;
+using ButlersMansion.Game.World.Interactions;
+using ButlersMansion.Match.Actions;
 using ButlersMansion.Match.Modes;
 using ButlersMansion.Match.Items;
+using ButlersMansion.Match.Loot;
+using ButlersMansion.Match.Maps;
 using ButlersMansion.Match.Phases;
 using ButlersMansion.Match.Players;
 using ButlersMansion.Match.ServerInfo;
 using ButlersMansion.Match.Audio;
+using ButlersMansion.Match.Bodies;
+using ButlersMansion.Match.Chat;
 using ButlersMansion.Match.Chores;
+using ButlersMansion.Match.Evidence;
 using ButlersMansion.Match.Replication;
 using ButlersMansion.Match.Rules;
 using ButlersMansion.Match.Scenes;
+using ButlersMansion.Match.Wardrobe;
 using ButlersMansion.Match.World;
 using ButlersMansion.Match.Ui;
 using ButlersMansion.Core.Logging;
@@ -20,7 +30,7 @@ namespace ButlersMansion.Match;
 /// The central game state container. Per-match. Owns the Players manager and the
 /// per-match systems.
 /// </summary>
-public partial class Match : Node
+public partial class Match : Node, IAudioRuntimeProvider, IClientInteractionRuntimeProvider, ButlersMansion.Game.World.IClientWorldRuntimeProvider
 {
     [Export] public PackedScene? WorldSceneOverride { get; set; }
 
@@ -29,20 +39,61 @@ public partial class Match : Node
     /// </summary>
     public IGameMode Mode { get; set; } = ModeRegistry.Default;
 
-    public MatchPlayers Players { get; private set; } = null!;
-    public ServerInfoSystem ServerInfo { get; private set; } = null!;
-    public TransformReplication Transforms { get; private set; } = null!;
-    public FootstepReplication Footsteps { get; private set; } = null!;
-    public VoiceReplication Voice { get; private set; } = null!;
-    public InventorySystem Inventory { get; private set; } = null!;
-    public WorldObjects WorldObjects { get; private set; } = null!;
-    public ChoreSystem Chores { get; private set; } = null!;
-    public MurderRoundRules Rules { get; private set; } = null!;
-    public RoundAnnouncementAudio Announcements { get; private set; } = null!;
-    public MatchSceneDirector SceneDirector { get; private set; } = null!;
-    public MatchPhaseMachine PhaseMachine { get; private set; } = null!;
-    public MatchUiRoot Ui { get; private set; } = null!;
+    // The system properties are set by MatchComposition.Install, in install order.
+    public MatchPlayers Players { get; internal set; } = null!;
+    public MatchChat Chat { get; internal set; } = null!;
+    public ServerInfoSystem ServerInfo { get; internal set; } = null!;
+    public GameplayActionFeedback ActionFeedback { get; internal set; } = null!;
+    public TransformReplication Transforms { get; internal set; } = null!;
+    public EvidenceLedger Evidence { get; internal set; } = null!;
+    public FootstepReplication Footsteps { get; internal set; } = null!;
+    public MatchAudioPropagation AudioPropagation { get; internal set; } = null!;
+    public VoiceReplication Voice { get; internal set; } = null!;
+    public InventorySystem Inventory { get; internal set; } = null!;
+    public WardrobeSystem Wardrobe { get; internal set; } = null!;
+    public WorldObjects WorldObjects { get; internal set; } = null!;
+    public ChoreSystem Chores { get; internal set; } = null!;
+    public LootSpawnSystem LootSpawns { get; internal set; } = null!;
+    public MurderRoundRules Rules { get; internal set; } = null!;
+    public RoundAnnouncementAudio Announcements { get; internal set; } = null!;
+    public MapSelectionSystem MapSelection { get; internal set; } = null!;
+    public MatchSceneDirector SceneDirector { get; internal set; } = null!;
+    public BodyPresentationSystem BodyPresentation { get; internal set; } = null!;
+    public MatchPhaseMachine PhaseMachine { get; internal set; } = null!;
+    public MatchUiRoot Ui { get; internal set; } = null!;
     public Node? World { get; private set; }
+
+    private readonly List<Node> _systems = new();
+    private MatchAudioRuntime? _audioRuntime;
+    private MatchClientInteractionRuntime? _clientInteractionRuntime;
+
+    /// <summary>
+    /// The declared-system registry: every installed system, in install order.
+    /// </summary>
+    public IReadOnlyList<Node> Systems => _systems;
+
+    /// <summary>
+    /// Server-side publish queue that groups state broadcasts made inside one rule transaction.
+    /// </summary>
+    internal ServerStatePublishQueue ServerStatePublisher { get; } = new();
+
+    /// <summary>
+    /// Audio lookups from nodes under the match (the level's emitters, voice) resolve here.
+    /// </summary>
+    public IAudioRuntime? AudioRuntime => _audioRuntime ??= new MatchAudioRuntime(this);
+
+    /// <summary>
+    /// Client interaction lookups from nodes under the match (bell, map slots, ready button,
+    /// wardrobe) resolve here.
+    /// </summary>
+    public IClientInteractionRuntime ClientInteractionRuntime =>
+        _clientInteractionRuntime ??= new MatchClientInteractionRuntime(this);
+
+    /// <summary>
+    /// World-state lookups from the level's objects (doors, lamps, spots, gramophones) resolve to
+    /// the world-object hub.
+    /// </summary>
+    public ButlersMansion.Game.World.IClientWorldRuntime ClientWorldRuntime => WorldObjects;
 
     public MatchServices Services { get; init; } = null!;
 
@@ -82,34 +133,17 @@ public partial class Match : Node
         Log.Info("Match", $"Match node entered tree (mode={Mode.Id})");
         // Each system is added as a named child so GetChildren finds it for the prepare reset and
         // its node path is the same on every peer.
-        Players = new MatchPlayers { Name = nameof(Players) };
-        AddChild(Players);
-        ServerInfo = new ServerInfoSystem { Name = nameof(ServerInfo) };
-        AddChild(ServerInfo);
-        Transforms = new TransformReplication { Name = nameof(Match.Transforms) };
-        AddChild(Transforms);
-        // These three take the type name rather than the property name, so their node names are
-        // FootstepReplication and VoiceReplication, not Footsteps and Voice.
-        Footsteps = new FootstepReplication { Name = nameof(FootstepReplication) };
-        AddChild(Footsteps);
-        Voice = new VoiceReplication { Name = nameof(VoiceReplication) };
-        AddChild(Voice);
-        Inventory = new InventorySystem { Name = nameof(Match.Inventory) };
-        AddChild(Inventory);
-        WorldObjects = new WorldObjects { Name = nameof(Match.WorldObjects) };
-        AddChild(WorldObjects);
-        Chores = new ChoreSystem { Name = nameof(Chores) };
-        AddChild(Chores);
-        Rules = new MurderRoundRules { Name = nameof(Rules) };
-        AddChild(Rules);
-        Announcements = new RoundAnnouncementAudio { Name = nameof(Match.Announcements) };
-        AddChild(Announcements);
-        SceneDirector = new MatchSceneDirector { Name = nameof(Match.SceneDirector) };
-        AddChild(SceneDirector);
-        PhaseMachine = new MatchPhaseMachine { Name = nameof(Match.PhaseMachine) };
-        AddChild(PhaseMachine);
-        Ui = new MatchUiRoot { Name = nameof(Match.Ui) };
-        AddChild(Ui);
+        MatchComposition.Default.Install(this);
+    }
+
+    /// <summary>
+    /// Registers a system and adds it as a named child. Called by <see cref="MatchComposition"/>;
+    /// the system's _Ready runs here when the match is already in the tree.
+    /// </summary>
+    internal void InstallSystem(Node system)
+    {
+        _systems.Add(system);
+        AddChild(system);
     }
 
     internal void SetActiveWorld(Node world)

@@ -10,7 +10,6 @@ using ButlersMansion.Match.Loot;
 using ButlersMansion.Match.Maps;
 using ButlersMansion.Match.Phases;
 using ButlersMansion.Match.Players;
-using ButlersMansion.Match.Query;
 using ButlersMansion.Match.Replication;
 using ButlersMansion.Match.Rules;
 using ButlersMansion.Match.Scenes;
@@ -60,17 +59,14 @@ internal sealed class MatchComposition
         InstallAssigned(match, new LootSpawnSystem { Name = "LootSpawns" }, assign: system => match.LootSpawns = system);
         InstallAssigned(match, new MurderRoundRules { Name = "Rules" }, assign: system => match.Rules = system);
         InstallAssigned(match, new RoundAnnouncementAudio { Name = "Announcements" }, assign: system => match.Announcements = system);
-        // Registry-only, like ServerQuery, but installed at this point so it keeps its place in
-        // the install order.
+        // Registry-only (no typed property), installed at this point so it keeps its place in the
+        // install order.
         InstallUnassigned(match, new RoundOutcomeAudio { Name = "OutcomeAudio" });
         InstallAssigned(match, new MapSelectionSystem { Name = "MapSelection" }, assign: system => match.MapSelection = system);
         InstallAssigned(match, new MatchSceneDirector { Name = "SceneDirector" }, assign: system => match.SceneDirector = system);
         InstallAssigned(match, new BodyPresentationSystem { Name = "BodyPresentation" }, assign: system => match.BodyPresentation = system);
         InstallAssigned(match, new MatchPhaseMachine { Name = "PhaseMachine" }, assign: system => match.PhaseMachine = system);
         InstallAssigned(match, new MatchUiRoot { Name = "Ui" }, assign: system => match.Ui = system);
-
-        // Unassigned declared systems: registry-only install.
-        InstallUnassigned(match, new ServerQueryService { Name = "ServerQuery" });
     }
 
     private static void InstallAssigned<T>(global::ButlersMansion.Match.Match match, T system, Action<T> assign)

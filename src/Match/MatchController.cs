@@ -277,11 +277,15 @@ public partial class MatchController : Node3D
         _match.Ui.SetTrackedPawn(FindLocalPawn(localPeerId));
     }
 
+    /// <summary>
+    /// A pawn queued for freeing (e.g. despawned on death in the same sync) is skipped, so the HUD
+    /// never tracks a dying pawn.
+    /// </summary>
     private PlayerPawn? FindLocalPawn(int peerId)
     {
         foreach (var child in _pawnRoot.GetChildren())
         {
-            if (child is PlayerPawn pawn && pawn.OwnerPeerId == peerId)
+            if (child is PlayerPawn pawn && pawn.OwnerPeerId == peerId && !pawn.IsQueuedForDeletion())
             {
                 return pawn;
             }

@@ -36,6 +36,12 @@ public struct Friend
 
     public bool IsOnline => false;
 
+    public bool IsAway => false;
+
+    public bool IsBusy => false;
+
+    public bool IsSnoozing => false;
+
     public bool IsPlayingThisGame => false;
 
     public FriendGameInfo? GameInfo => null;

@@ -160,8 +160,10 @@ namespace ButlersMansion.Game.Audio
                 }
 
                 // Without this exclusion the next query would return the same collider and the
-                // loop would count it again.
+                // loop would count it again. The engine copies the list when Exclude is set, so it
+                // is set again after each add.
                 excluded.Add(hit["rid"].AsRid());
+                queryParams.Exclude = excluded;
             }
 
             return new AudioOcclusionRayResult(

@@ -342,6 +342,14 @@ public partial class InteractionController : Node
             return;
         }
 
+        // A target with a tap request of its own (a corpse's inspection) sends that instead of a
+        // begin. No movement sample is attached, so the server judges it from the latest transform.
+        if (descriptor.Kind == InteractionKind.Tap && HoveredTarget is IClientTapInteractionPacketSource tapSource)
+        {
+            _transport!.SendPacketToServer(tapSource.BuildClientTapInteractionPacket(new PlayerActionTransform(), string.Empty));
+            return;
+        }
+
         // The begin packet is sent for every descriptor kind. Only Hold kinds enter Holding
         // locally, so other kinds need no release.
         _transport!.SendPacketToServer(new InteractBeginPacket
@@ -503,9 +511,9 @@ public partial class InteractionController : Node
         }
 
         InteractionMenuEntry entry = menu.Entries[index];
-        // Only OneShot entries can be fired from the menu, and other kinds are ignored without
+        // Only Tap entries can be fired from the menu, and other kinds are ignored without
         // closing it.
-        if (entry.Descriptor.Kind != InteractionKind.OneShot)
+        if (entry.Descriptor.Kind != InteractionKind.Tap)
         {
             return;
         }

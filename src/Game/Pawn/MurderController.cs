@@ -3,6 +3,7 @@ using ButlersMansion.Game.Controls;
 using ButlersMansion.Match;
 using ButlersMansion.Match.Players;
 using ButlersMansion.Match.Rules;
+using ButlersMansion.Match.Rules.Policy;
 using ButlersMansion.Network.Protocol;
 using ButlersMansion.Network.Protocol.Packets;
 using ButlersMansion.Network.Transport;
@@ -111,7 +112,7 @@ public partial class MurderController : Node
         FocusedTargetName = string.Empty;
         if (!_pawn!.CanInteract()) return;
 
-        if (_rules!.EvaluateLocalKillAmbient() != LocalKillState.Allowed) return;
+        if (_rules!.EvaluateLocalKillAmbient() != KillBlockReason.None) return;
 
         PlayerPawn? targetPawn = GetFocusedPawn();
         // Hitting another pawn owned by the same peer is treated as no target, so a player can
@@ -150,7 +151,7 @@ public partial class MurderController : Node
         if (FocusedTargetPeerId <= 0) return;
 
         // Never send a kill while killing is not allowed locally.
-        if (_rules!.EvaluateLocalKillAmbient() != LocalKillState.Allowed) return;
+        if (_rules!.EvaluateLocalKillAmbient() != KillBlockReason.None) return;
 
         var request = new KillRequestPacket
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Godot;
 using ButlersMansion.Game.Items;
 using ButlersMansion.Game.World.Occupancy;
@@ -17,6 +18,23 @@ public partial class PlayerPawn : CharacterBody3D
 
     [Export]
     private MeshInstance3D? _mannequin;
+
+    /// <summary>
+    /// Mesh slots the wardrobe dresses, one per garment slot; an empty or unresolved path leaves
+    /// that slot undressable.
+    /// </summary>
+    [Export] public NodePath ShirtSlotPath { get; set; } = new NodePath();
+    [Export] public NodePath PantsSlotPath { get; set; } = new NodePath();
+
+    private readonly Dictionary<string, MeshInstance3D> _garmentSlots = new();
+
+    private Camera3D? _externalCamera;
+    private Transform3D _externalCameraRest;
+    private Transform3D _externalCameraBlendFrom;
+    private float _externalCameraExitDuration;
+    private float _externalCameraElapsed;
+    private float _externalCameraDuration;
+    private bool _externalCameraLeaving;
 
     private Match.Match? _match;
 
@@ -104,6 +122,8 @@ public partial class PlayerPawn : CharacterBody3D
         // The body mesh is hidden on the local player's pawn and shown on remote pawns.
         // ClearPlacementLock restores the same rule.
         _mannequin!.Visible = !IsLocalAuthority;
+        RegisterGarmentSlot("shirt", ShirtSlotPath);
+        RegisterGarmentSlot("pants", PantsSlotPath);
 
         Movement.Initialize(this, _clientRuntime);
         Look.Initialize(this, _clientRuntime);
@@ -121,6 +141,12 @@ public partial class PlayerPawn : CharacterBody3D
 
     public override void _ExitTree()
     {
+        // A camera still blending is left at its authored pose.
+        if (_externalCamera is not null && GodotObject.IsInstanceValid(_externalCamera))
+        {
+            _externalCamera.GlobalTransform = _externalCameraRest;
+        }
+
         Look.Shutdown();
         Inventory.Shutdown();
         NetworkTransform.Shutdown();
@@ -184,6 +210,7 @@ public partial class PlayerPawn : CharacterBody3D
 
         Animation.ProcessAnimation(delta);
         Voice.ProcessVoice(delta);
+        UpdateExternalCameraBlend(delta);
     }
 
     public bool CanInteract()
@@ -269,6 +296,49 @@ public partial class PlayerPawn : CharacterBody3D
         }
     }
 
+    /// <summary>
+    /// Hands the view to an external camera (a keyhole, the wardrobe mirror) until the placement
+    /// lock clears. The external camera flies from this pawn's view to its own pose over
+    /// <paramref name="enterDurationSec"/>, and back over <paramref name="exitDurationSec"/> when
+    /// released; zero or less switches at once. The pawn's own camera is never moved, so the view
+    /// ray sent to the server stays the body's.
+    /// </summary>
+    public void PinToExternalCamera(Camera3D camera, float enterDurationSec, float exitDurationSec)
+    {
+        // Pinning again first puts the previous camera back at its pose.
+        if (_externalCamera is not null && GodotObject.IsInstanceValid(_externalCamera))
+        {
+            _externalCamera.GlobalTransform = _externalCameraRest;
+        }
+
+        _externalCamera = camera;
+        _externalCameraRest = camera.GlobalTransform;
+        _externalCameraBlendFrom = Camera.GlobalTransform;
+        _externalCameraExitDuration = Mathf.Max(0.0f, exitDurationSec);
+        _externalCameraLeaving = false;
+        _externalCameraElapsed = 0.0f;
+        _externalCameraDuration = Mathf.Max(0.0f, enterDurationSec);
+        camera.Current = true;
+        if (_externalCameraDuration > 0.0f)
+        {
+            camera.GlobalTransform = _externalCameraBlendFrom;
+        }
+    }
+
+    /// <summary>
+    /// Puts a garment on one slot as the corpse does: an unknown slot is ignored, and an unchanged
+    /// mesh or skin is not reassigned.
+    /// </summary>
+    public void SetSlotGarment(string slot, Mesh? mesh, Skin? skin)
+    {
+        if (!_garmentSlots.TryGetValue(slot, out var node) || !GodotObject.IsInstanceValid(node))
+            return;
+        if (!ReferenceEquals(node.Mesh, mesh))
+            node.Mesh = mesh;
+        if (!ReferenceEquals(node.Skin, skin))
+            node.Skin = skin;
+    }
+
     public void SetBodyVisible(bool visible)
     {
         if (_mannequin != null)
@@ -310,6 +380,7 @@ public partial class PlayerPawn : CharacterBody3D
         }
 
         Movement.SetMovementLocked(false);
+        ReleaseExternalCamera();
         Animation.ClearOccupied();
         SetPlacementCameraOffset(Vector3.Zero, 0.0f);
         SetPlacementViewObscured(false);
@@ -333,6 +404,83 @@ public partial class PlayerPawn : CharacterBody3D
         {
             _placementCameraOffsetDuration = 0.0f;
         }
+    }
+
+    private void RegisterGarmentSlot(string slot, NodePath path)
+    {
+        if (string.IsNullOrWhiteSpace(path.ToString()))
+            return;
+        var node = GetNodeOrNull<MeshInstance3D>(path);
+        if (node is not null)
+            _garmentSlots[slot] = node;
+    }
+
+    /// <summary>
+    /// Starts the flight back from the external camera to this pawn's view; with no exit time the
+    /// pawn's camera takes over at once.
+    /// </summary>
+    private void ReleaseExternalCamera()
+    {
+        if (_externalCamera is null || _externalCameraLeaving)
+        {
+            return;
+        }
+
+        if (!GodotObject.IsInstanceValid(_externalCamera) || _externalCameraExitDuration <= 0.0f)
+        {
+            FinishExternalCamera();
+            return;
+        }
+
+        _externalCameraLeaving = true;
+        _externalCameraBlendFrom = _externalCamera.GlobalTransform;
+        _externalCameraElapsed = 0.0f;
+        _externalCameraDuration = _externalCameraExitDuration;
+    }
+
+    private void UpdateExternalCameraBlend(double delta)
+    {
+        if (_externalCamera is null || _externalCameraDuration <= 0.0f)
+        {
+            return;
+        }
+
+        // A camera freed with its level ends the pin.
+        if (!GodotObject.IsInstanceValid(_externalCamera))
+        {
+            FinishExternalCamera();
+            return;
+        }
+
+        _externalCameraElapsed = Mathf.Min(_externalCameraElapsed + (float)delta, _externalCameraDuration);
+        float progress = _externalCameraElapsed / _externalCameraDuration;
+        // Entering flies toward the camera's own pose; leaving flies toward where this pawn looks
+        // now, so a pawn moved by the exit pose is met where it stands.
+        Transform3D target = _externalCameraLeaving ? Camera.GlobalTransform : _externalCameraRest;
+        _externalCamera.GlobalTransform = _externalCameraBlendFrom.InterpolateWith(target, progress);
+        if (_externalCameraElapsed < _externalCameraDuration)
+        {
+            return;
+        }
+
+        _externalCameraDuration = 0.0f;
+        if (_externalCameraLeaving)
+        {
+            FinishExternalCamera();
+        }
+    }
+
+    private void FinishExternalCamera()
+    {
+        if (_externalCamera is not null && GodotObject.IsInstanceValid(_externalCamera))
+        {
+            _externalCamera.GlobalTransform = _externalCameraRest;
+        }
+
+        _externalCamera = null;
+        _externalCameraLeaving = false;
+        _externalCameraDuration = 0.0f;
+        Camera.Current = true;
     }
 
     private void ApplyCurrentOccupancy()

@@ -17,6 +17,9 @@ public partial class VoiceChatController : AudioStreamPlayer3D
 {
     [Export] public string PushToTalkAction { get; set; } = "player_push_to_talk";
 
+    /// <summary>Held to whisper; whispering captures whether or not push-to-talk is held.</summary>
+    [Export] public string WhisperAction { get; set; } = "player_whisper";
+
     /// <summary>Playback buffer in seconds. A large buffer mostly means extra voice latency.</summary>
     [Export] public float PlaybackBufferSeconds { get; set; } = 0.5f;
     [Export] public string VoiceBusName { get; set; } = "Master";
@@ -35,6 +38,13 @@ public partial class VoiceChatController : AudioStreamPlayer3D
     private IVoiceCapture _capture;
     private AudioStreamGeneratorPlayback _playback;
     private bool _captureUnavailable;
+    private VoiceSpeechMode _speechMode = VoiceSpeechMode.Normal;
+
+    /// <summary>
+    /// True while the local player's capture intent is a whisper (alive, not typing in the
+    /// console, whisper held). Always false on remote pawns.
+    /// </summary>
+    public bool WhisperIntentActive { get; private set; }
 
     /// <summary>Wires this node to its pawn and shared services. Call once after it enters the scene tree.</summary>
     public void Initialize(
@@ -143,7 +153,16 @@ public partial class VoiceChatController : AudioStreamPlayer3D
         // peer.
         bool alive = player?.IsAlive != false;
         bool blocked = _clientRuntime.IsConsoleOverlayOpen;
-        bool pressed = alive && !blocked && Input.IsActionPressed(PushToTalkAction);
+        VoiceCaptureIntent intent = VoiceTransmissionPolicy.ResolveIntent(
+            alive,
+            blocked,
+            Input.IsActionPressed(PushToTalkAction),
+            Input.IsActionPressed(WhisperAction),
+            _clientRuntime.Voice.TransmissionMode);
+        bool pressed = intent.ShouldCapture;
+        WhisperIntentActive = pressed && intent.SpeechMode == VoiceSpeechMode.Whisper;
+        if (pressed)
+            _speechMode = intent.SpeechMode;
 
         // Start only when a press is needed. Any backend must never run continuously while idle — keeping the
         // microphone open costs power and, on desktop audio stacks, counts as an observable microphone session.
@@ -176,6 +195,7 @@ public partial class VoiceChatController : AudioStreamPlayer3D
             return;
 
         int sent = 0;
+        float loudestSentFrame = 0f;
         // At 20 ms per frame the default cap of 5 sends at most 100 ms of audio per tick; leftover
         // frames wait for the next call.
         while (sent < MaxOutgoingFramesPerProcess &&
@@ -184,17 +204,19 @@ public partial class VoiceChatController : AudioStreamPlayer3D
             var result = _transport.TrySendPacketToServer(new VoiceFrameRequestPacket
             {
                 Sequence = _voiceReplication?.AllocateLocalOutgoingSequence() ?? frame.Sequence,
-                Payload = frame.Payload
+                Payload = frame.Payload,
+                TransmitLevel = VoiceLevelCodec.ToByte(frame.Level01)
             });
             // A failed send stops the burst and loses that frame; the rest stay queued.
             if (!result.Succeeded)
                 break;
 
+            loudestSentFrame = Mathf.Max(loudestSentFrame, frame.Level01);
             sent++;
         }
 
         if (sent > 0)
-            _voiceReplication?.MarkLocalSpeaking();
+            _voiceReplication?.MarkLocalSpeaking(loudestSentFrame, _speechMode);
     }
 
     private void ProcessRemotePlayback()

@@ -5,12 +5,11 @@ using Concentus.Enums;
 using Concentus.Structs;
 using Godot;
 using NAudio.Wave;
-using Steamworks;
-using Steamworks.Data;
 
 namespace ButlersMansion.Game.Voice;
 
 /// <summary>
-/// Record equality compares Payload by array reference, not byte contents.
+/// Record equality compares Payload by array reference, not byte contents. Level01 is the frame's
+/// loudness from 0 (silence) to 1 (full scale), measured before encoding.
 /// </summary>
-public readonly record struct EncodedVoiceFrame(uint Sequence, byte[] Payload);
+public readonly record struct EncodedVoiceFrame(uint Sequence, byte[] Payload, float Level01 = 0f);

@@ -1,26 +1,27 @@
 using System;
+using ButlersMansion.Game.Audio;
 
 namespace ButlersMansion.Game.Voice;
 
 public static class VoiceObstructionMixer
 {
-	public static VoiceObstructionResult Combine(ReadOnlySpan<VoiceObstructionRayResult> rays, float partialOcclusionBlend)
+	public static AudioOcclusionResult Combine(ReadOnlySpan<AudioOcclusionRayResult> rays, float partialOcclusionBlend)
 	{
 		if (rays.Length == 0)
 		{
-			return VoiceObstructionResult.Clear(0);
+			return AudioOcclusionResult.Clear(0);
 		}
 
 		// A non-finite blend falls back to 0, which keeps only the best ray's loss.
 		float blend = float.IsFinite(partialOcclusionBlend) ? Math.Clamp(partialOcclusionBlend, 0.0f, 1.0f) : 0.0f;
-		VoiceObstructionRayResult best = Sanitize(rays[0]);
+		AudioOcclusionRayResult best = Sanitize(rays[0]);
 		float sum = 0.0f;
 		int totalHitCount = 0;
 		int unobstructedCount = 0;
 
 		for (int index = 0; index < rays.Length; index++)
 		{
-			VoiceObstructionRayResult current = Sanitize(rays[index]);
+			AudioOcclusionRayResult current = Sanitize(rays[index]);
 			sum += current.DbAttenuation;
 			totalHitCount += current.HitCount;
 			if (current.HitCount == 0)
@@ -38,7 +39,7 @@ public static class VoiceObstructionMixer
 		// Starts from the least obstructed ray and moves toward the mean by the blend fraction.
 		// Example: best 2 dB, average 8 dB, blend 0.5 gives 5 dB.
 		float attenuation = best.DbAttenuation + ((average - best.DbAttenuation) * blend);
-		return new VoiceObstructionResult(
+		return new AudioOcclusionResult(
 			attenuation,
 			best.LowPassCutoffHz,
 			best.HighPassCutoffHz,
@@ -47,7 +48,7 @@ public static class VoiceObstructionMixer
 			unobstructedCount);
 	}
 
-	private static bool IsLessObstructed(VoiceObstructionRayResult candidate, VoiceObstructionRayResult currentBest)
+	private static bool IsLessObstructed(AudioOcclusionRayResult candidate, AudioOcclusionRayResult currentBest)
 	{
 		// Attenuations within 0.001 dB count as equal, so the hit count and cutoffs decide.
 		if (candidate.DbAttenuation < currentBest.DbAttenuation - 0.001f)
@@ -75,9 +76,9 @@ public static class VoiceObstructionMixer
 		return candidate.HighPassCutoffHz < currentBest.HighPassCutoffHz;
 	}
 
-	private static VoiceObstructionRayResult Sanitize(VoiceObstructionRayResult ray)
+	private static AudioOcclusionRayResult Sanitize(AudioOcclusionRayResult ray)
 	{
-		return new VoiceObstructionRayResult(
+		return new AudioOcclusionRayResult(
 			float.IsFinite(ray.DbAttenuation) ? MathF.Max(0.0f, ray.DbAttenuation) : 0.0f,
 			ray.LowPassCutoffHz,
 			ray.HighPassCutoffHz,

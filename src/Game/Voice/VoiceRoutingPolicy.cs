@@ -1,3 +1,5 @@
+using ButlersMansion.Game.Audio;
+
 namespace ButlersMansion.Game.Voice;
 
 /// <summary>
@@ -8,8 +10,8 @@ public static class VoiceRoutingPolicy
 {
     public static VoiceRouteDecision Evaluate(
         float distance,
-        VoiceObstructionResult obstruction,
-        VoiceRouteProfile profile)
+        AudioOcclusionResult obstruction,
+        AudioRouteProfile profile)
     {
         if (!float.IsFinite(distance) || distance < 0f)
         {

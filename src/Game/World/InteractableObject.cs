@@ -19,6 +19,11 @@ public abstract partial class InteractableObject : StaticBody3D, IWorldObjectSou
     [Export] public string ObjectId { get; set; } = string.Empty;
     [Export] public string InteractionLabel { get; set; } = "Interact";
 
+    /// <summary>
+    /// Name of the object shown as the prompt's target, e.g. "Wardrobe"; empty shows no target.
+    /// </summary>
+    [Export] public string DisplayName { get; set; } = string.Empty;
+
     private string _effectiveObjectId;
 
     private WorldObjectEventRelay _eventRelay;
@@ -29,6 +34,12 @@ public abstract partial class InteractableObject : StaticBody3D, IWorldObjectSou
     /// </summary>
     public string EffectiveObjectId => _effectiveObjectId ??=
         SceneIdentity.Resolve(this, ObjectId, "world_object");
+
+    /// <summary>
+    /// The client world of the owning match, found through the node's ancestors; null outside a
+    /// match (e.g. in the editor).
+    /// </summary>
+    protected IClientWorldRuntime? ClientWorldRuntime => ClientWorldRuntimeLookup.Find(this);
 
     string IWorldObjectSource.ObjectId => EffectiveObjectId;
     string IWorldObjectEventEmitter.ObjectId => EffectiveObjectId;

@@ -98,7 +98,7 @@ public partial class MatchChat : MatchSystem
 		if (sender.IsAlive)
 		{
 			Services.Transport.BroadcastChatPlayer(
-				sender: peerId,
+				senderPeerId: peerId,
 				senderName: sender.DisplayName,
 				body: body,
 				channel: ChatChannel.Main);
@@ -109,8 +109,8 @@ public partial class MatchChat : MatchSystem
 			foreach (MatchPlayer recipient in Match.Players.DeadPlayers)
 			{
 				Services.Transport.SendChatPlayer(
-					peerId: recipient.PeerId,
-					sender: peerId,
+					recipientPeerId: recipient.PeerId,
+					senderPeerId: peerId,
 					senderName: sender.DisplayName,
 					body: body,
 					channel: ChatChannel.Dead);

@@ -3,6 +3,7 @@ namespace ButlersMansion.Match.Chores;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Actions;
 using Core.Logging;
 using Game.Chores;
 using MessagePack;
@@ -17,6 +18,11 @@ using Sessions;
 /// </summary>
 public partial class ChoreSystem : MatchSystem, ISnapshotContributor, IServerPrepareResettable {
     private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options;
+
+    /// <summary>
+    /// One peer's chore ids (assigned or completed), as the client assignment mirror reads them.
+    /// </summary>
+    public readonly record struct PeerChoreEntry(int PeerId, IReadOnlyList<string>? Chores);
 
     private bool _isServer;
     private readonly Dictionary<string, IServerChore> _serverChores = new();
@@ -101,10 +107,27 @@ public partial class ChoreSystem : MatchSystem, ISnapshotContributor, IServerPre
             chore.ServerCanPerformAction(new ChoreActionContext(choreId, partKey, actionKey, peerId));
     }
 
+    /// <summary>
+    /// Hands a peer's action to its chore and reports the outcome to that peer under the chore's
+    /// action id.
+    /// </summary>
     public bool ServerTryPerformAction(ChoreActionContext action, World.WorldObjects worldObjects) {
-        if (!ServerCanPeerProgressChore(action.ChoreId, action.PeerId)) return false;
-        return _serverChores.TryGetValue(action.ChoreId, out var chore) &&
+        GameplayActionId actionId = ChoreActionIds.From(action);
+        if (!ServerCanPeerProgressChore(action.ChoreId, action.PeerId)) {
+            GameplayActionBlockReason reason = _assignmentLedger.IsAssigned(action.PeerId, action.ChoreId)
+                ? GameplayActionBlockReason.AlreadyComplete
+                : GameplayActionBlockReason.NotAssigned;
+            Match.ActionFeedback.ServerReport(action.PeerId, GameplayActionResult.Blocked(actionId, reason));
+            return false;
+        }
+        bool performed = _serverChores.TryGetValue(action.ChoreId, out var chore) &&
             chore.ServerTryPerformAction(action, worldObjects);
+        Match.ActionFeedback.ServerReport(action.PeerId, performed
+            ? GameplayActionResult.Success(actionId, GameplayActionEffects.Chore)
+            : GameplayActionResult.Blocked(actionId, chore?.IsComplete == true
+                ? GameplayActionBlockReason.AlreadyComplete
+                : GameplayActionBlockReason.InvalidAction));
+        return performed;
     }
 
     public bool ServerNotifyChoreCompleted(string choreId, int peerId) {

@@ -79,6 +79,11 @@ public partial class EvidenceLedger : MatchSystem, IServerPrepareResettable
 		);
 	}
 
+	/// <summary>
+	/// Milliseconds since <see cref="ServerBeginRound"/> at the given tick time; 0 outside a round.
+	/// </summary>
+	internal uint ServerRoundElapsedMs(ulong nowMs) => _state.RoundElapsedMs(nowMs);
+
 	internal bool ServerRecordDeath(in DeathEvidenceRecord record)
 	{
 		if (!Services.Transport.IsServer) return false;

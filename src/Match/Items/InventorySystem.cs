@@ -30,6 +30,13 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
 
     private static readonly MessagePackSerializerOptions MsgPackOpts = MessagePack.Resolvers.StandardResolver.Options;
 
+    /// <summary>
+    /// The item catalog resource: every item the match can spawn at runtime, with its world scene.
+    /// </summary>
+    public const string CatalogPath = "res://src/Game/Items/item_catalog.tres";
+
+    private readonly ItemCatalogStore _catalog = new();
+
     private readonly Dictionary<string, ItemDefinition> _definitions = new();
     private readonly Dictionary<string, ItemWorldObject> _worldNodes = new();
     private readonly Dictionary<string, InventoryItemEntry> _items = new();
@@ -51,12 +58,24 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
     public event System.Action? Changed;
 
     /// <summary>
+    /// Raised when a peer takes an item out of the world: on the server at the pickup, on clients
+    /// when a state update shows it.
+    /// </summary>
+    public event System.Action<InventoryPickupEvent>? WorldItemPickedUp;
+
+    /// <summary>
+    /// The loaded item catalog, or null when its resource is missing.
+    /// </summary>
+    public ItemCatalog? Catalog => _catalog.Catalog;
+
+    /// <summary>
     /// Client state updates are routed on every peer. Disconnect and alive events are subscribed
     /// only on the server, and _ExitTree undoes them under the same flag.
     /// </summary>
     public override void _Ready()
     {
         _isServer = Services.Transport.IsServer;
+        _catalog.Load(CatalogPath);
         Services.PacketRouter.OnClient<InventoryStatePacket>(this, ApplyState);
         Services.PacketRouter.OnServer<InventoryEquipRequestPacket>(this, HandleEquipRequest);
         Services.PacketRouter.OnServer<InventoryDropRequestPacket>(this, HandleDropRequest);
@@ -291,6 +310,7 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
 
         Log.Info("Inventory", $"Peer {peerId} picked up '{item.InstanceId}' into slot {freeSlot}");
         BroadcastState();
+        WorldItemPickedUp?.Invoke(new InventoryPickupEvent(peerId, item.InstanceId));
         return true;
     }
 
@@ -414,6 +434,61 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
     public void ServerResetForPrepare()
     {
         ServerResetWorldItems();
+    }
+
+    /// <summary>
+    /// Spawns a catalog item into the world under <paramref name="parent"/> at the given pose, as
+    /// loot does at round start. The instance id is also the item's world object id, and the pose
+    /// becomes its home. Returns that id, or an empty string when nothing was spawned.
+    /// </summary>
+    public string ServerSpawnRuntimeItem(ItemCatalogEntry entry, string instanceId, Node parent,
+        Vector3 position, Vector3 rotation)
+    {
+        if (!_isServer)
+            return string.Empty;
+
+        if (_items.ContainsKey(instanceId))
+        {
+            Log.Warn("Inventory", $"Runtime item '{instanceId}' already exists");
+            return string.Empty;
+        }
+
+        var worldNode = InstantiateWorldItem(entry.WorldScene, instanceId, entry.Definition, parent);
+
+        if (worldNode == null)
+            return string.Empty;
+
+        var definition = worldNode.Definition!;
+        var itemId = definition.EffectiveItemId;
+        worldNode.GlobalPosition = position;
+        worldNode.GlobalRotation = rotation;
+
+        _definitions[itemId] = definition;
+        _worldNodes[instanceId] = worldNode;
+        _homePositions[instanceId] = position;
+        _homeRotations[instanceId] = rotation;
+        _items[instanceId] = new InventoryItemEntry
+        {
+            InstanceId = instanceId,
+            DefinitionId = itemId,
+            WorldObjectId = instanceId,
+            OwnerPeerId = -1,
+            SlotIndex = -1,
+            IsInWorld = true,
+            IsSimulating = false,
+            X = position.X,
+            Y = position.Y,
+            Z = position.Z,
+            RotationX = rotation.X,
+            RotationY = rotation.Y,
+            RotationZ = rotation.Z,
+            // Clients instantiate the item from this scene when it first reaches them.
+            WorldScenePath = entry.WorldScene.ResourcePath,
+        };
+
+        Log.Info("Inventory", $"Spawned runtime item '{instanceId}' ({itemId})");
+        BroadcastState();
+        return instanceId;
     }
 
     public override void _PhysicsProcess(double delta)
@@ -564,6 +639,18 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
     /// </summary>
     private void ApplyState(InventoryStatePacket packet)
     {
+        // Items that lay in the world before this update and are held after it were picked up.
+        var pickups = new List<InventoryPickupEvent>();
+
+        foreach (var item in packet.Items)
+        {
+            if (!item.IsInWorld && item.OwnerPeerId >= 0
+                && _items.TryGetValue(item.InstanceId, out var previous) && previous.IsInWorld)
+            {
+                pickups.Add(new InventoryPickupEvent(item.OwnerPeerId, item.InstanceId));
+            }
+        }
+
         _inventories.Clear();
 
         foreach (var inventory in packet.Inventories)
@@ -580,14 +667,21 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
 
         ApplyWorldItemStates();
         Changed?.Invoke();
+
+        foreach (var pickup in pickups)
+            WorldItemPickedUp?.Invoke(pickup);
     }
 
     private void ApplyWorldItemStates()
     {
         foreach (var item in _items.Values)
         {
-            if (!_worldNodes.TryGetValue(item.WorldObjectId, out var worldNode))
+            // Items spawned at runtime have no scene node on a client until their first update.
+            if (!_worldNodes.TryGetValue(item.WorldObjectId, out var worldNode)
+                && !TrySpawnClientRuntimeNode(item, out worldNode))
+            {
                 continue;
+            }
 
             if (!_definitions.TryGetValue(item.DefinitionId, out var definition))
                 continue;
@@ -656,8 +750,8 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
     }
 
     /// <summary>
-    /// Inventory actions are allowed in the Action phase, or in the Idle phase only while the lobby
-    /// scene is loaded.
+    /// Inventory actions are allowed in the Action phase, or in the Prepare phase only while the
+    /// lobby scene is loaded.
     /// </summary>
     private static bool CanUseInventoryInCurrentScene(Match match)
     {
@@ -666,7 +760,7 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
         if (phase == MatchPhase.Action)
             return true;
 
-        return phase == MatchPhase.Idle && match.SceneDirector.CurrentSceneId == MatchSceneId.Lobby;
+        return phase == MatchPhase.Prepare && match.SceneDirector.CurrentSceneId == MatchSceneId.Lobby;
     }
 
     private void DropItemFromSlot(int peerId, PlayerInventoryEntry inventory, int slot,
@@ -818,6 +912,59 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
         return (position, rotation);
     }
 
+    /// <summary>
+    /// The client's copy of an item the server spawned at runtime, placed under the active world.
+    /// </summary>
+    private bool TrySpawnClientRuntimeNode(InventoryItemEntry item, out ItemWorldObject worldNode)
+    {
+        worldNode = null!;
+
+        if (string.IsNullOrEmpty(item.WorldScenePath) || Match.World is not { } world)
+            return false;
+
+        _definitions.TryGetValue(item.DefinitionId, out var definition);
+        var node = InstantiateWorldItem(GD.Load<PackedScene>(item.WorldScenePath), item.WorldObjectId, definition, world);
+
+        if (node == null)
+            return false;
+
+        // A definition the catalog does not list comes from the item's own scene.
+        _definitions.TryAdd(item.DefinitionId, node.Definition!);
+        _worldNodes[item.WorldObjectId] = node;
+        worldNode = node;
+        return true;
+    }
+
+    /// <summary>
+    /// Makes an item's world scene with the given object id and, when given, definition, and adds
+    /// it under the parent. Scenes whose root is no item, or items with no definition, are freed.
+    /// </summary>
+    private static ItemWorldObject? InstantiateWorldItem(PackedScene? scene, string objectId,
+        ItemDefinition? definition, Node parent)
+    {
+        var instance = scene?.Instantiate();
+
+        if (instance is not ItemWorldObject node)
+        {
+            Log.Warn("Inventory", $"Item scene '{scene?.ResourcePath}' for '{objectId}' has no item root");
+            instance?.Free();
+            return null;
+        }
+
+        node.ObjectId = objectId;
+        node.Definition = definition ?? node.Definition;
+
+        if (node.Definition == null)
+        {
+            Log.Warn("Inventory", $"Item scene '{scene!.ResourcePath}' for '{objectId}' has no definition");
+            node.Free();
+            return null;
+        }
+
+        parent.AddChild(node);
+        return node;
+    }
+
     private static bool ItemCapabilityMatches(ItemDefinition definition, string? requiredCapability)
         => definition.HasCapability(requiredCapability);
 
@@ -916,6 +1063,7 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
             AngularVelocityY = item.AngularVelocityY,
             AngularVelocityZ = item.AngularVelocityZ,
             IsSimulating = item.IsSimulating,
+            WorldScenePath = item.WorldScenePath,
         };
     }
 
@@ -945,6 +1093,8 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
         _items.Clear();
         _inventories.Clear();
         _nextMovingBroadcastAtMs = 0;
+        // Catalog definitions outlive scenes, so items spawned at runtime resolve on every peer.
+        _catalog.SeedInto(_definitions);
     }
 
     /// <summary>

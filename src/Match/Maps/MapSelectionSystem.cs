@@ -84,7 +84,7 @@ public partial class MapSelectionSystem : MatchSystem, ISnapshotContributor
         }
 
         var phase = Match.PhaseMachine.Current.Id;
-        if (phase != MatchPhaseId.Prepare)
+        if (phase != MatchPhase.Prepare)
         {
             Log.Warn("MapSelection", $"Leader {peerId} tried to change map outside Prepare phase");
             return false;

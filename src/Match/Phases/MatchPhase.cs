@@ -9,4 +9,9 @@ public enum MatchPhase : byte
     RoleReveal    = 1,
     Action        = 2,
     Result        = 5,
+    /// <summary>
+    /// Placeholder for views that have no phase yet (the HUD's empty states). No phase object
+    /// has this id, so the machine never enters it and it is never sent.
+    /// </summary>
+    Unknown       = 255,
 }

@@ -34,6 +34,7 @@ public class RoleRevealPhase : IMatchPhase
         // Chores are dealt after roles so that the innocents are already known.
         match.Chores.ServerAssignChoresToInnocents(ChoresPerInnocent, match.RoundRandom);
         match.Rules.ServerBeginRound();
+        match.LootSpawns.ServerSpawnForRound();
     }
 
     public void Exit(Match match) { }

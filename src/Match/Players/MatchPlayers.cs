@@ -435,7 +435,7 @@ public partial class MatchPlayers : MatchSystem, ISnapshotContributor
 				"Lobby",
 				$"{displayName} joined the lobby.",
 				LobbyToastDurationSeconds,
-				icon: LobbyToastIconPath);
+				iconPath: LobbyToastIconPath);
 		}
 	}
 
@@ -448,7 +448,7 @@ public partial class MatchPlayers : MatchSystem, ISnapshotContributor
 				"Lobby",
 				$"{displayName} left the lobby.",
 				LobbyToastDurationSeconds,
-				icon: LobbyToastIconPath);
+				iconPath: LobbyToastIconPath);
 		}
 	}
 

@@ -34,7 +34,7 @@ public static class PlayerTransformValidator
 
         if (metadataReason != PlayerTransformRejectionReason.None)
         {
-            return PlayerTransformValidationResult.Reject(metadataReason);
+            return PlayerTransformValidationResult.Reject(metadataReason, false);
         }
 
         Vector3 position = new Vector3(packet.X, packet.Y, packet.Z);

@@ -1,6 +1,7 @@
 namespace ButlersMansion.Match.Replication;
 
 using System;
+using ButlersMansion.Network.Tick;
 
 /// <summary>
 /// Approximates linear server-tick time on the receiving client from independently delayed packets.
@@ -9,7 +10,7 @@ public sealed class RemoteServerTickClock
 {
     public const double OffsetSmoothing = 0.1;
 
-    public static readonly double TickDurationMs = 1000.0 / 60;
+    public static readonly double TickDurationMs = 1000.0 / NetworkTickService.TickRate;
 
     private bool _hasOffset;
     private double _serverToClientOffsetMs;

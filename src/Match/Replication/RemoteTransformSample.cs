@@ -7,7 +7,7 @@ namespace ButlersMansion.Match.Replication;
 /// Record equality compares every field, TimeMs included, so samples taken at different times never
 /// match.
 /// </summary>
-public readonly record struct RemoteTransformSample(
+public record struct RemoteTransformSample(
     Vector3 Position,
     float Yaw,
     float Pitch,

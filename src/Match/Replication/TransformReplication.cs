@@ -14,11 +14,6 @@ namespace ButlersMansion.Match.Replication;
 public partial class TransformReplication : MatchSystem, ISnapshotContributor
 {
     private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options;
-    /// <summary>
-    /// TimeMs is this machine's Time.GetTicksMsec at arrival, comparable only with local render
-    /// times.
-    /// </summary>
-    private readonly record struct Sample(Vector3 Position, float Yaw, float Pitch, bool IsCrouching, PawnMovementMode MovementMode, bool IsMovingOnFloor, Vector2 LocomotionBlend, Vector3 ViewOrigin, Vector3 ViewForward, ulong TimeMs);
     public string SnapshotKey => "transforms";
     public int SnapshotOrder => 20;
 
@@ -27,10 +22,19 @@ public partial class TransformReplication : MatchSystem, ISnapshotContributor
 
     private readonly Dictionary<int, TransformEntry>        _serverLatest = new();
     /// <summary>
-    /// Client side: per peer, the two most recent samples used for interpolation.
+    /// Server side: per peer, the recently accepted transforms by sequence, so an action can be
+    /// checked against the pose its client sampled it at.
     /// </summary>
-    private readonly Dictionary<int, (Sample prev, Sample next)>    _clientSamples = new();
+    private readonly Dictionary<int, AcceptedTransformHistory> _history = new();
+    /// <summary>
+    /// Client side: per peer, the buffered samples used for interpolation. Sample times are this
+    /// machine's Time.GetTicksMsec clock (server ticks mapped by _tickClock, or arrival time for
+    /// snaps), comparable only with local render times.
+    /// </summary>
+    private readonly Dictionary<int, RemoteTransformBuffer>  _clientSamples = new();
+    private readonly RemoteServerTickClock _tickClock = new();
     private readonly Dictionary<int, PlayerTransformValidationState> _validation = new();
+    private readonly TransformReplicationDiagnostics _diagnostics = new();
 
     // ── Snapshot contributor ──────────────────────────────────────
     public byte[] WriteSnapshot() =>
@@ -96,7 +100,7 @@ public partial class TransformReplication : MatchSystem, ISnapshotContributor
             if (metadataResult != PlayerTransformRejectionReason.None)
             {
                 // Metadata rejections never trigger a correction packet.
-                RejectTransform(peerId, p.Sequence, state, metadataResult, false);
+                RejectTransform(peerId, p.Sequence, state, metadataResult, false, new Vector3(p.X, p.Y, p.Z));
                 return;
             }
 
@@ -109,7 +113,7 @@ public partial class TransformReplication : MatchSystem, ISnapshotContributor
         // A missing entry counts as a rejection even when Accepted is set.
         if (!result.Accepted || result.Entry is null)
         {
-            RejectTransform(peerId, p.Sequence, state, result.RejectionReason, result.ShouldCorrect);
+            RejectTransform(peerId, p.Sequence, state, result.RejectionReason, result.ShouldCorrect, new Vector3(p.X, p.Y, p.Z));
             return;
         }
 
@@ -142,6 +146,7 @@ public partial class TransformReplication : MatchSystem, ISnapshotContributor
     {
         // Client samples for the peer are kept; only host-side state is dropped.
         _serverLatest.Remove(peerId);
+        _history.Remove(peerId);
         _validation.Remove(peerId);
     }
 
@@ -153,16 +158,174 @@ public partial class TransformReplication : MatchSystem, ISnapshotContributor
         if (wt.ServerTick <= _latestServerTick && _latestServerTick != 0) return;
         _latestServerTick = wt.ServerTick;
 
-        ulong arrivalMs = Time.GetTicksMsec();
+        // Samples are timed by the server tick they were taken at, mapped onto this clock, so
+        // packets delayed unevenly still sit at even spacing.
+        ulong sampleMs = _tickClock.MapToClientTime(wt.ServerTick, Time.GetTicksMsec());
         foreach (var entry in wt.Entries)
-            StoreClientSample(entry, arrivalMs, preservePrevious: true);
+            StoreClientSample(entry, sampleMs, preservePrevious: true);
     }
 
     private void OnTransformCorrection(PlayerTransformCorrectionPacket packet)
     {
+        // The correction distance is measured from the newest sample held for the peer, or 0 with
+        // none.
+        float correctionMeters = _clientSamples.TryGetValue(packet.Transform.PeerId, out var buffer)
+            && buffer.TryGetLatest(out var latest)
+                ? latest.Position.DistanceTo(PositionOf(packet.Transform))
+                : 0f;
+        _diagnostics.RecordClientCorrection(correctionMeters);
         // Snaps rather than interpolates, so the corrected transform shows at once.
         StoreClientSample(packet.Transform, Time.GetTicksMsec(), preservePrevious: false);
         ClientCorrectionReceived?.Invoke(packet);
+    }
+
+    /// <summary>The position a transform entry holds.</summary>
+    public static Vector3 PositionOf(TransformEntry entry) => new Vector3(entry.X, entry.Y, entry.Z);
+
+    /// <summary>
+    /// The view ray a transform entry holds. A stored forward that can't be normalized is replaced
+    /// by the direction from yaw and pitch.
+    /// </summary>
+    public static void GetViewRay(TransformEntry entry, out Vector3 origin, out Vector3 forward)
+    {
+        origin  = new Vector3(entry.ViewOriginX, entry.ViewOriginY, entry.ViewOriginZ);
+        forward = PlayerTransformValidator.NormalizeOrFallback(
+            new Vector3(entry.ViewForwardX, entry.ViewForwardY, entry.ViewForwardZ),
+            PlayerTransformValidator.ForwardFromYawPitch(entry.Yaw, entry.Pitch));
+    }
+
+    /// <summary>
+    /// Server side: the transform an action is judged from, as <see cref="TryResolveActionTransform(int, PlayerActionTransform?, out TransformEntry, out PlayerTransformRejectionReason, out ActionTransformResolutionPath)"/>
+    /// resolves it, without the path taken.
+    /// </summary>
+    public bool TryResolveActionTransform(
+        int peerId,
+        PlayerActionTransform? movement,
+        out TransformEntry actionTransform,
+        out PlayerTransformRejectionReason rejectionReason)
+        => TryResolveActionTransform(peerId, movement, out actionTransform, out rejectionReason, out _);
+
+    /// <summary>
+    /// Server side: the transform an action is judged from. Without a sample the peer's latest
+    /// accepted transform stands in; a sample already accepted under its sequence comes from the
+    /// history; any other sample is validated like a transform packet, against the current state
+    /// when it is newer than the last accepted one and against the last accepted pose when older.
+    /// Resolving never changes the peer's stored transform. Every call is counted in the
+    /// diagnostics.
+    /// </summary>
+    public bool TryResolveActionTransform(
+        int peerId,
+        PlayerActionTransform? movement,
+        out TransformEntry actionTransform,
+        out PlayerTransformRejectionReason rejectionReason,
+        out ActionTransformResolutionPath resolutionPath)
+    {
+        rejectionReason = PlayerTransformRejectionReason.None;
+        if (movement?.Sample is not TransformEntry sample)
+        {
+            if (_serverLatest.TryGetValue(peerId, out TransformEntry? latest))
+            {
+                actionTransform = PlayerTransformValidator.CloneEntry(latest);
+                return ResolvedAction(ActionTransformResolutionPath.LatestFallback, out resolutionPath);
+            }
+
+            // No sample and nothing accepted yet: the server has no pose to judge the action by.
+            actionTransform = new TransformEntry();
+            return RejectedAction(PlayerTransformRejectionReason.UnknownPeer, ref rejectionReason, out resolutionPath);
+        }
+
+        if (_history.TryGetValue(peerId, out AcceptedTransformHistory? history) &&
+            history.TryGet(movement.Sequence, out actionTransform))
+        {
+            return ResolvedAction(ActionTransformResolutionPath.History, out resolutionPath);
+        }
+
+        PlayerTransformValidationState state = ValidationStateFor(peerId);
+        PlayerTransformValidationContext context = ValidationContextFor(peerId);
+        PlayerTransformPacket packet = ToPacket(movement.Sequence, sample);
+        bool stale = state.HasAcceptedSequence &&
+            PlayerTransformValidator.ValidateMetadata(movement.Sequence, state, context) == PlayerTransformRejectionReason.StaleSequence;
+        PlayerTransformValidationState checkState = state;
+        if (stale)
+        {
+            // An older sample is checked without its sequence, against the last accepted pose.
+            checkState = new PlayerTransformValidationState();
+            checkState.MarkServerForced(state.LastAcceptedServerTick, state.LastAcceptedEntry);
+        }
+
+        PlayerTransformValidationResult result = PlayerTransformValidator.Validate(peerId, packet, checkState, context);
+        if (!result.Accepted || result.Entry is null)
+        {
+            actionTransform = new TransformEntry();
+            return RejectedAction(result.RejectionReason, ref rejectionReason, out resolutionPath);
+        }
+
+        actionTransform = result.Entry;
+        return ResolvedAction(
+            stale ? ActionTransformResolutionPath.StaleAccepted : ActionTransformResolutionPath.FreshAccepted,
+            out resolutionPath);
+    }
+
+    /// <summary>Counters of this side of the match, with the sizes of its buffers.</summary>
+    public TransformReplicationDiagnosticsSnapshot GetDiagnosticsSnapshot()
+    {
+        int historySamples = 0;
+        foreach (AcceptedTransformHistory history in _history.Values)
+            historySamples += history.Count;
+        int bufferedSamples = 0;
+        foreach (RemoteTransformBuffer buffer in _clientSamples.Values)
+            bufferedSamples += buffer.Count;
+        bool isServer = Services.Transport.IsServer;
+        return _diagnostics.CreateSnapshot(
+            hasServer: isServer,
+            hasClient: !isServer,
+            serverTrackedPeers: _serverLatest.Count,
+            serverHistorySamples: historySamples,
+            clientBufferedPeers: _clientSamples.Count,
+            clientBufferedSamples: bufferedSamples);
+    }
+
+    private bool ResolvedAction(ActionTransformResolutionPath path, out ActionTransformResolutionPath resolutionPath)
+    {
+        resolutionPath = path;
+        _diagnostics.RecordActionResolution(path);
+        return true;
+    }
+
+    private bool RejectedAction(
+        PlayerTransformRejectionReason reason,
+        ref PlayerTransformRejectionReason rejectionReason,
+        out ActionTransformResolutionPath resolutionPath)
+    {
+        rejectionReason = reason;
+        resolutionPath = ActionTransformResolutionPath.Rejected;
+        _diagnostics.RecordActionResolution(ActionTransformResolutionPath.Rejected, reason);
+        return false;
+    }
+
+    /// <summary>A sampled entry as the transform packet that would have carried it.</summary>
+    private static PlayerTransformPacket ToPacket(uint sequence, TransformEntry entry)
+    {
+        return new PlayerTransformPacket
+        {
+            X = entry.X,
+            Y = entry.Y,
+            Z = entry.Z,
+            Yaw = entry.Yaw,
+            Pitch = entry.Pitch,
+            IsCrouching = entry.IsCrouching,
+            MovementMode = entry.MovementMode,
+            IsMovingOnFloor = entry.IsMovingOnFloor,
+            LocomotionBlendX = entry.LocomotionBlendX,
+            LocomotionBlendY = entry.LocomotionBlendY,
+            ViewOriginX = entry.ViewOriginX,
+            ViewOriginY = entry.ViewOriginY,
+            ViewOriginZ = entry.ViewOriginZ,
+            ViewForwardX = entry.ViewForwardX,
+            ViewForwardY = entry.ViewForwardY,
+            ViewForwardZ = entry.ViewForwardZ,
+            Sequence = sequence,
+        };
     }
 
     public bool TryGetServerLatest(int peerId, out Vector3 position)
@@ -192,14 +355,9 @@ public partial class TransformReplication : MatchSystem, ISnapshotContributor
 
     public bool TryGetServerViewRay(int peerId, out Vector3 origin, out Vector3 forward)
     {
-        if (_serverLatest.TryGetValue(peerId, out TransformEntry entry))
+        if (_serverLatest.TryGetValue(peerId, out TransformEntry? entry))
         {
-            origin  = new Vector3(entry.ViewOriginX, entry.ViewOriginY, entry.ViewOriginZ);
-            // A stored forward that can't be normalized is replaced by the direction from yaw and
-            // pitch.
-            forward = PlayerTransformValidator.NormalizeOrFallback(
-                new Vector3(entry.ViewForwardX, entry.ViewForwardY, entry.ViewForwardZ),
-                PlayerTransformValidator.ForwardFromYawPitch(entry.Yaw, entry.Pitch));
+            GetViewRay(entry, out origin, out forward);
             return true;
         }
 
@@ -221,6 +379,7 @@ public partial class TransformReplication : MatchSystem, ISnapshotContributor
     public void ClearSceneTransforms()
     {
         _serverLatest.Clear();
+        _history.Clear();
         _clientSamples.Clear();
         _validation.Clear();
     }
@@ -237,11 +396,11 @@ public partial class TransformReplication : MatchSystem, ISnapshotContributor
     /// <summary>Returns the latest remote position + rotation recorded on this client.</summary>
     public bool TryGetClientLatest(int peerId, out Vector3 position, out float yaw, out float pitch)
     {
-        if (_clientSamples.TryGetValue(peerId, out var pair))
+        if (_clientSamples.TryGetValue(peerId, out var buffer) && buffer.TryGetLatest(out var latest))
         {
-            position = pair.next.Position;
-            yaw      = pair.next.Yaw;
-            pitch    = pair.next.Pitch;
+            position = latest.Position;
+            yaw      = latest.Yaw;
+            pitch    = latest.Pitch;
             return true;
         }
         position = Vector3.Zero; yaw = 0f; pitch = 0f;
@@ -270,51 +429,20 @@ public partial class TransformReplication : MatchSystem, ISnapshotContributor
         isMovingOnFloor = false;
         locomotionBlend = Vector2.Zero;
 
-        if (!_clientSamples.TryGetValue(peerId, out var pair)) return false;
-        Sample prev = pair.prev;
-        Sample next = pair.next;
+        // Between samples the pose is blended (angles the short way round, discrete states from
+        // the newer sample); past the newest it is predicted for at most
+        // RemoteTransformBuffer.DefaultMaxExtrapolationMs, and before the oldest the oldest holds.
+        if (!_clientSamples.TryGetValue(peerId, out var buffer) ||
+            !buffer.TrySample(renderTimeMs, RemoteTransformBuffer.DefaultMaxExtrapolationMs, out var sample))
+            return false;
 
-        // Equal times would divide by zero below. Past the newest sample, hold it rather than
-        // extrapolate.
-        if (next.TimeMs == prev.TimeMs || renderTimeMs >= next.TimeMs)
-        {
-            position    = next.Position;
-            yaw         = next.Yaw;
-            pitch       = next.Pitch;
-            isCrouching = next.IsCrouching;
-            movementMode = next.MovementMode;
-            isMovingOnFloor = next.IsMovingOnFloor;
-            locomotionBlend = next.LocomotionBlend;
-            return true;
-        }
-
-        // Before the older sample, hold it. Reaching the blend therefore guarantees prev < render
-        // < next, so t lies strictly between 0 and 1.
-        if (renderTimeMs <= prev.TimeMs)
-        {
-            position    = prev.Position;
-            yaw         = prev.Yaw;
-            pitch       = prev.Pitch;
-            isCrouching = prev.IsCrouching;
-            movementMode = prev.MovementMode;
-            isMovingOnFloor = prev.IsMovingOnFloor;
-            locomotionBlend = prev.LocomotionBlend;
-            return true;
-        }
-
-        // Example: prev at 1000 ms, next at 1100 ms, render at 1040 ms gives t = 40 / 100 = 0.4.
-        float t = (float)(renderTimeMs - prev.TimeMs) / (float)(next.TimeMs - prev.TimeMs);
-        position    = prev.Position.Lerp(next.Position, t);
-        // LerpAngle takes the shorter way around the wrap, so yaw crossing ±π doesn't spin the
-        // long way.
-        yaw         = Mathf.LerpAngle(prev.Yaw, next.Yaw, t);
-        pitch       = Mathf.LerpAngle(prev.Pitch, next.Pitch, t);
-        // Discrete states are not blended; they switch to the newer sample as soon as blending
-        // starts.
-        isCrouching = next.IsCrouching;
-        movementMode = next.MovementMode;
-        isMovingOnFloor = next.IsMovingOnFloor;
-        locomotionBlend = prev.LocomotionBlend.Lerp(next.LocomotionBlend, t);
+        position        = sample.Position;
+        yaw             = sample.Yaw;
+        pitch           = sample.Pitch;
+        isCrouching     = sample.IsCrouching;
+        movementMode    = sample.MovementMode;
+        isMovingOnFloor = sample.IsMovingOnFloor;
+        locomotionBlend = sample.LocomotionBlend;
         return true;
     }
 
@@ -322,12 +450,21 @@ public partial class TransformReplication : MatchSystem, ISnapshotContributor
     {
         _serverLatest[peerId] = entry;
         ValidationStateFor(peerId).MarkAccepted(sequence, Services.NetworkTick.CurrentTick, entry);
+        if (!_history.TryGetValue(peerId, out AcceptedTransformHistory? history))
+        {
+            history = new AcceptedTransformHistory();
+            _history[peerId] = history;
+        }
+
+        history.Add(sequence, entry);
+        _diagnostics.RecordAcceptedTransform();
         ServerTransformUpdated?.Invoke(entry);
     }
 
-    private void RejectTransform(int peerId, uint sequence, PlayerTransformValidationState state, PlayerTransformRejectionReason reason, bool shouldCorrect)
+    private void RejectTransform(int peerId, uint sequence, PlayerTransformValidationState state, PlayerTransformRejectionReason reason, bool shouldCorrect, Vector3 reportedPosition)
     {
         ulong tick = Services.NetworkTick.CurrentTick;
+        _diagnostics.RecordRejectedTransform(reason);
         // Logging is throttled per peer, so a flood of bad packets doesn't flood the log.
         if (state.ShouldLogReject(tick))
             Log.Warn("Transforms", $"Rejected transform from peer {peerId}: {reason} (seq={sequence}, rejects={state.RejectedPacketCount})");
@@ -342,6 +479,7 @@ public partial class TransformReplication : MatchSystem, ISnapshotContributor
             RejectedSequence = sequence,
             Transform        = PlayerTransformValidator.CloneEntry(state.LastAcceptedEntry),
         });
+        _diagnostics.RecordServerCorrection(reportedPosition.DistanceTo(state.LastAcceptedPosition));
     }
 
     /// <summary>
@@ -362,27 +500,37 @@ public partial class TransformReplication : MatchSystem, ISnapshotContributor
     {
         var player = Match.Players.Find(peerId);
         return new PlayerTransformValidationContext(
-            peerExists:            player != null,
-            peerAlive:             player?.IsAlive == true,
-            sceneTransitionActive: Match.SceneDirector.IsServerTransitionInProgress,
-            currentTick:           Services.NetworkTick.CurrentTick);
+            PeerKnown:                 player != null,
+            PeerAlive:                 player?.IsAlive == true,
+            SceneTransitionInProgress: Match.SceneDirector.IsServerTransitionInProgress,
+            ServerTick:                Services.NetworkTick.CurrentTick);
     }
 
-    private void StoreClientSample(TransformEntry entry, ulong arrivalMs, bool preservePrevious)
+    /// <summary>
+    /// Adds the sample to the peer's buffer, or with preservePrevious false drops the buffered
+    /// history so the peer snaps to it.
+    /// </summary>
+    private void StoreClientSample(TransformEntry entry, ulong sampleMs, bool preservePrevious)
     {
-        var sample = BuildSample(entry, arrivalMs);
-        if (preservePrevious && _clientSamples.TryGetValue(entry.PeerId, out var existing))
-            _clientSamples[entry.PeerId] = (existing.next, sample);
+        var sample = BuildSample(entry, sampleMs);
+        if (!_clientSamples.TryGetValue(entry.PeerId, out var buffer))
+        {
+            buffer = new RemoteTransformBuffer();
+            _clientSamples[entry.PeerId] = buffer;
+        }
+
+        if (preservePrevious)
+            buffer.Add(sample);
         else
-            _clientSamples[entry.PeerId] = (sample, sample);
+            buffer.Reset(sample);
     }
 
-    private static Sample BuildSample(TransformEntry entry, ulong arrivalMs)
+    private static RemoteTransformSample BuildSample(TransformEntry entry, ulong arrivalMs)
     {
         // Non-finite angles become 0 so NaN never reaches the angle interpolation.
         float yaw = float.IsFinite(entry.Yaw) ? PlayerTransformValidator.NormalizeYaw(entry.Yaw) : 0f;
         float pitch = float.IsFinite(entry.Pitch) ? PlayerTransformValidator.ClampPitch(entry.Pitch) : 0f;
-        return new Sample(
+        return new RemoteTransformSample(
             Position:        new Vector3(entry.X, entry.Y, entry.Z),
             Yaw:             yaw,
             Pitch:           pitch,

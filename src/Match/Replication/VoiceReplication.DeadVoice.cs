@@ -76,8 +76,8 @@ public partial class DeadVoiceChatController : Node
         }
 
         bool shouldCapture = VoiceTransmissionPolicy.ShouldCapture(
-            isLocalDead: true,
-            chatOpen: _clientRuntime.IsConsoleOverlayOpen || _clientRuntime.IsChatTyping,
+            canTransmit: true,
+            consoleOpen: _clientRuntime.IsConsoleOverlayOpen || _clientRuntime.IsChatTyping,
             pushToTalkPressed: Input.IsActionPressed(PushToTalkAction),
             mode: _clientRuntime.Voice.TransmissionMode);
 
@@ -115,7 +115,7 @@ public partial class DeadVoiceChatController : Node
         // wait for the next call.
         while (sentFrames < MaxOutgoingFramesPerProcess && _capture.TryDequeueFrame(out EncodedVoiceFrame frame))
         {
-            ushort sequence = _voiceReplication.AllocateLocalOutgoingSequence();
+            uint sequence = _voiceReplication.AllocateLocalOutgoingSequence();
             var packet = new VoiceFrameRequestPacket
             {
                 Sequence = sequence,

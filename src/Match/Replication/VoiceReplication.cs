@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ButlersMansion.Core.Logging;
+using ButlersMansion.Game.Audio;
 using ButlersMansion.Game.Voice;
 using ButlersMansion.Game.Voice.Playback;
 using ButlersMansion.Match.Players;
@@ -48,6 +49,30 @@ public partial class VoiceReplication : MatchSystem
     // voice cadence; short enough to drop off when someone stops talking.
     [Export] public uint VoiceActivityWindowMs { get; set; } = 250;
 
+    /// <summary>
+    /// Farthest distance in metres a whisper carries; the pawn's whisper ring is drawn at this
+    /// radius.
+    /// </summary>
+    [Export] public float WhisperMaxRelayDistance { get; set; } = 3f;
+
+    /// <summary>
+    /// Height above a pawn's origin at which its voice leaves and is heard, used to raise both
+    /// endpoints of a voice route off the floor.
+    /// </summary>
+    [Export] public float VoiceEndpointHeight { get; set; } = 1.6f;
+
+    /// <summary>
+    /// Obstruction in dB at or above which a voice route with no clear sampled ray is blocked
+    /// outright instead of attenuated.
+    /// </summary>
+    [Export] public float HardBlockObstructionDb { get; set; } = AudioPropagationConstants.DefaultHardBlockObstructionDb;
+
+    // Spread of the extra rays an occlusion query casts around the straight line, and how far the
+    // combined loss moves from the clearest ray toward the mean of all rays.
+    [Export] public float ObstructionSampleHorizontalRadius { get; set; } = AudioOcclusionQueryOptions.Default.HorizontalSampleRadius;
+    [Export] public float ObstructionSampleVerticalRadius { get; set; } = AudioOcclusionQueryOptions.Default.VerticalSampleRadius;
+    [Export] public float PartialOcclusionBlend { get; set; } = AudioOcclusionQueryOptions.Default.PartialOcclusionBlend;
+
     private readonly Dictionary<int, RateWindow> _rateWindows = new();
     private readonly Dictionary<int, RemoteVoiceStream> _streams = new();
     private readonly Dictionary<(int, int), RoutingCacheEntry> _routingCache = new();
@@ -56,6 +81,32 @@ public partial class VoiceReplication : MatchSystem
     private MatchPlayers? _players;
     private uint _nextLocalOutgoingSequence;
     private bool _isServer;
+    private float _localTransmitLevel01;
+    private VoiceSpeechMode _localTransmitMode = VoiceSpeechMode.Normal;
+    private Action<VoiceDropReason>? _dropSink;
+
+    // Diagnostics counters. Drops can be reported from a capture device's own thread, so every
+    // counter is changed through Interlocked.
+    private ulong _framesRelayed;
+    private ulong _framesOutOfRange;
+    private ulong _framesReceived;
+    private ulong _encoderDrops;
+    private ulong _serverDrops;
+    private ulong _listenerDrops;
+    private int _lastDropReason;
+
+    /// <summary>
+    /// One sink for the drops of every stage (capture encoder, server relay, listener stream); each
+    /// report is counted in <see cref="CreateDiagnosticsSnapshot"/>. The same delegate is returned
+    /// on every read.
+    /// </summary>
+    public Action<VoiceDropReason> DropSink => _dropSink ??= RecordDrop;
+
+    /// <summary>Level (0..1) of the loudest frame the local player last sent.</summary>
+    public float LocalTransmitLevel01 => _localTransmitLevel01;
+
+    /// <summary>Speech mode of the local player's last sent frames.</summary>
+    public VoiceSpeechMode LocalTransmitMode => _localTransmitMode;
 
     public override void _Ready()
     {
@@ -70,6 +121,10 @@ public partial class VoiceReplication : MatchSystem
             Services.PacketRouter.OnClient<VoiceFramePacket>(this, OnVoiceFrame);
             _players = Match.Players;
             _players.Changed += OnPlayersChanged;
+            // The dead player's capture and the dead voices' playback live beside the relay.
+            var deadVoice = new DeadVoiceChatController { Name = "DeadVoice" };
+            deadVoice.Initialize(Match);
+            AddChild(deadVoice);
         }
     }
 
@@ -115,12 +170,25 @@ public partial class VoiceReplication : MatchSystem
         // Targets come from connected transport peers, not the player list. Validation ran once
         // above, so one frame counts once against the rate limit however many listeners receive
         // it.
+        var sender = Match.Players.Find(peerId);
         foreach (var targetPeerId in Services.Transport.ConnectedPeerIds)
         {
             if (targetPeerId == peerId)
                 continue;
-            if (!TryComputeRouting(peerId, targetPeerId, nowMs, out var routing))
+            // Living speech reaches living listeners by proximity; the dead hear each other
+            // everywhere at full level. No spectate target is known here, so a dead listener
+            // does not hear the living.
+            var audience = VoiceAudiencePolicy.Evaluate(sender, Match.Players.Find(targetPeerId), null);
+            if (!audience.Allowed)
                 continue;
+            VoiceRouting routing = default;
+            if (audience.Route == VoiceAudienceRoute.LiveProximity &&
+                !TryComputeRouting(peerId, audience.FocusPeerId, nowMs, out routing))
+            {
+                System.Threading.Interlocked.Increment(ref _framesOutOfRange);
+                continue;
+            }
+            System.Threading.Interlocked.Increment(ref _framesRelayed);
             Services.Transport.SendPacket(targetPeerId, new VoiceFramePacket
             {
                 SenderPeerId = peerId,
@@ -140,16 +208,19 @@ public partial class VoiceReplication : MatchSystem
             Log.Warn("Voice", $"Ignoring voice frame from unknown peer {peerId}");
             return false;
         }
-        if (!sender.IsAlive)
-            return false;
+        // A dead sender passes here; VoiceAudiencePolicy keeps its frames among the dead.
         if (packet.Payload.Length == 0 || packet.Payload.Length > MaxPayloadBytes)
         {
             Log.Warn("Voice", $"Ignoring invalid voice payload from peer {peerId}: {packet.Payload.Length} bytes");
+            RecordDrop(VoiceDropReason.ServerInvalidPayload);
             return false;
         }
-        // Rate is checked last, so frames rejected for an unknown or dead sender or a bad payload
+        // Rate is checked last, so frames rejected for an unknown sender or a bad payload
         // never use up the sender's per-second budget.
-        return AcceptRate(peerId);
+        if (AcceptRate(peerId))
+            return true;
+        RecordDrop(VoiceDropReason.ServerRateLimit);
+        return false;
     }
 
     // Returns true to send (the caller may consult `routing`) or false to
@@ -228,7 +299,9 @@ public partial class VoiceReplication : MatchSystem
         // With no physics space there is no wall attenuation, and the cutoff is 0.
         if (space == null)
             return (0f, 0);
-        var result = VoiceObstructionQuery.Sample(space, senderPos, listenerPos);
+        // Both ends are raised to voice height, so the ray runs mouth to ear, not along the floor.
+        var up = new Vector3(0f, VoiceEndpointHeight, 0f);
+        var result = VoiceObstructionQuery.Sample(space, senderPos + up, listenerPos + up);
         return (result.DbAttenuation, result.CutoffHz);
     }
 
@@ -252,12 +325,16 @@ public partial class VoiceReplication : MatchSystem
     {
         // The client applies its own payload bound again before buffering.
         if (packet.Payload.Length == 0 || packet.Payload.Length > MaxPayloadBytes)
+        {
+            RecordDrop(VoiceDropReason.ListenerInvalidPayload);
             return;
+        }
+        System.Threading.Interlocked.Increment(ref _framesReceived);
         if (!_streams.TryGetValue(packet.SenderPeerId, out var stream))
         {
             // A stream is created on the first frame from a sender. OnPlayersChanged removes it
             // once that sender leaves the player list.
-            stream = new RemoteVoiceStream();
+            stream = new RemoteVoiceStream(DropSink);
             _streams[packet.SenderPeerId] = stream;
         }
 
@@ -268,9 +345,10 @@ public partial class VoiceReplication : MatchSystem
 
     /// <summary>
     /// Records that the local player just pushed audio to the network, so the
-    /// VoiceHUD's speaking-highlight can light up our own row. No-op on the server.
+    /// VoiceHUD's speaking-highlight can light up our own row, and keeps the sent level (0..1)
+    /// and speech mode for the transmit meter. No-op on the server.
     /// </summary>
-    public void MarkLocalSpeaking()
+    public void MarkLocalSpeaking(float level01 = 1f, VoiceSpeechMode speechMode = VoiceSpeechMode.Normal)
     {
         if (_isServer)
             return;
@@ -279,6 +357,109 @@ public partial class VoiceReplication : MatchSystem
         if (peerId < 0)
             return;
         _lastActivityMs[peerId] = Time.GetTicksMsec();
+        // A non-finite level reads as silence; the rest is held to 0..1.
+        _localTransmitLevel01 = float.IsFinite(level01) ? Math.Clamp(level01, 0f, 1f) : 0f;
+        _localTransmitMode = speechMode;
+    }
+
+    /// <summary>
+    /// Compares the direct path and the portal-graph path between two voice endpoints (already
+    /// raised by <see cref="VoiceEndpointHeight"/>) as the audio propagation layer sees them, and
+    /// selects the one that carries the voice loudest. For debug views only; the relay itself
+    /// uses <see cref="VoiceObstructionQuery"/>.
+    /// </summary>
+    public AudioRouteDebugSample SampleDebugRoute(Vector3 senderEndpoint, Vector3 listenerEndpoint)
+    {
+        var propagation = Match.AudioPropagation;
+        var profile = new AudioRouteProfile(MaxRelayDistance, ReferenceDistance, MinGainDb, HardBlockObstructionDb);
+        var options = new AudioOcclusionQueryOptions(
+            ObstructionSampleHorizontalRadius,
+            ObstructionSampleVerticalRadius,
+            PartialOcclusionBlend);
+
+        float directDistance = senderEndpoint.DistanceTo(listenerEndpoint);
+        AudioOcclusionDebugSample directSample = propagation.SampleOcclusionDebug(senderEndpoint, listenerEndpoint, options);
+        AudioRouteDecision directDecision = AudioRoutingPolicy.Evaluate(directDistance, directSample.Combined, profile);
+
+        // A MaxRelayDistance of zero or less means no range limit for the graph search either.
+        float maxRouteDistance = MaxRelayDistance > 0f ? MaxRelayDistance : float.PositiveInfinity;
+        bool hasPortalRoute = propagation.TryFindGraphRoute(
+            senderEndpoint, listenerEndpoint, options, maxRouteDistance, out AudioAcousticRoute portalRoute);
+        AudioRouteDecision portalDecision = hasPortalRoute
+            ? AudioRoutingPolicy.Evaluate(portalRoute.Distance, portalRoute.Obstruction, profile)
+            : AudioRouteDecision.Block(AudioRouteBlockReason.OutOfRange);
+
+        // The louder relayable candidate wins; on equal gain the direct path is kept.
+        AudioRouteDebugKind kind = AudioRouteDebugKind.Blocked;
+        float selectedDistance = directDistance;
+        AudioRouteDecision selectedDecision = directDecision;
+        if (directDecision.CanRelay)
+        {
+            kind = AudioRouteDebugKind.Direct;
+        }
+
+        if (portalDecision.CanRelay && (!directDecision.CanRelay || portalDecision.GainDb > directDecision.GainDb))
+        {
+            kind = AudioRouteDebugKind.GraphPath;
+            selectedDistance = portalRoute.Distance;
+            selectedDecision = portalDecision;
+        }
+
+        return new AudioRouteDebugSample(
+            kind,
+            selectedDistance,
+            selectedDecision,
+            directDistance,
+            directSample,
+            directDecision,
+            propagation.PortalCount,
+            propagation.JunctionCount,
+            propagation.CreateDebugSnapshot(senderEndpoint, listenerEndpoint),
+            hasPortalRoute,
+            portalRoute,
+            portalDecision);
+    }
+
+    /// <summary>
+    /// Counters of this side of the match: frames relayed or gated out by range on the server,
+    /// frames received and live streams on a client, and drops per stage.
+    /// </summary>
+    public VoiceDiagnosticsSnapshot CreateDiagnosticsSnapshot()
+    {
+        return new VoiceDiagnosticsSnapshot(
+            HasMatch: true,
+            HasServer: _isServer,
+            HasClient: !_isServer,
+            ServerFramesRelayed: System.Threading.Interlocked.Read(ref _framesRelayed),
+            ServerFramesOutOfRange: System.Threading.Interlocked.Read(ref _framesOutOfRange),
+            ClientFramesReceived: System.Threading.Interlocked.Read(ref _framesReceived),
+            ClientActiveStreams: _streams.Count,
+            EncoderDrops: System.Threading.Interlocked.Read(ref _encoderDrops),
+            ServerDrops: System.Threading.Interlocked.Read(ref _serverDrops),
+            ListenerDrops: System.Threading.Interlocked.Read(ref _listenerDrops),
+            LastDropReason: (VoiceDropReason)System.Threading.Volatile.Read(ref _lastDropReason));
+    }
+
+    private void RecordDrop(VoiceDropReason reason)
+    {
+        // The stage is read from the reason's name group: Encoder*, Server*, then Listener*.
+        switch (reason)
+        {
+            case VoiceDropReason.EncoderInputOverflow:
+            case VoiceDropReason.EncoderException:
+            case VoiceDropReason.EncoderQueueOverflow:
+                System.Threading.Interlocked.Increment(ref _encoderDrops);
+                break;
+            case VoiceDropReason.ServerInvalidPayload:
+            case VoiceDropReason.ServerRateLimit:
+                System.Threading.Interlocked.Increment(ref _serverDrops);
+                break;
+            default:
+                System.Threading.Interlocked.Increment(ref _listenerDrops);
+                break;
+        }
+
+        System.Threading.Volatile.Write(ref _lastDropReason, (int)reason);
     }
 
     /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ButlersMansion.lib;
+using ButlersMansion.Match.Actions;
 using ButlersMansion.Match.Phases;
 using ButlersMansion.Match.Players;
 using ButlersMansion.Match.Rules.Policy;
@@ -27,6 +27,11 @@ public partial class MurderRoundRules : MatchSystem, ISnapshotContributor, IServ
 	public const uint VoteDurationMs = 20_000;
 	public const uint VoteResultDurationMs = 5_000;
 
+	/// <summary>
+	/// Action id reported for body inspections.
+	/// </summary>
+	public static readonly GameplayActionId InspectBodyActionId = new("body.inspect");
+
 	static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options;
 
 	readonly RoundState _state = new();
@@ -34,6 +39,7 @@ public partial class MurderRoundRules : MatchSystem, ISnapshotContributor, IServ
 	ServerKillHandler _killHandler = null!;
 	ServerMeetingHandler _meetingHandler = null!;
 	ServerWinWatcher _winWatcher = null!;
+	ServerBodyInspectionService _bodyInspection = null!;
 
 	Match _match = null!;
 
@@ -92,9 +98,11 @@ public partial class MurderRoundRules : MatchSystem, ISnapshotContributor, IServ
 			_killHandler = new ServerKillHandler(this);
 			_meetingHandler = new ServerMeetingHandler(this);
 			_winWatcher = new ServerWinWatcher(this);
+			_bodyInspection = new ServerBodyInspectionService(this);
 
 			_killHandler.Subscribe();
 			_meetingHandler.Subscribe();
+			Services.PacketRouter.OnServer<BodyInspectionRequestPacket>(this, HandleBodyInspection);
 
 			Services.NetworkTick.Tick += OnTick;
 			Services.Transport.PeerDisconnected += OnPeerDisconnected;
@@ -175,6 +183,9 @@ public partial class MurderRoundRules : MatchSystem, ISnapshotContributor, IServ
 		}
 		_state.BeginRound();
 		_killHandler.Reset();
+		// Evidence times are measured from here, so deaths report how far into the round they
+		// happened.
+		_match.Evidence.ServerBeginRound(Time.GetTicksMsec());
 		// Every player starts the round alive.
 		_match.Players.ServerSetAllAlive(true);
 		BroadcastState();
@@ -197,6 +208,13 @@ public partial class MurderRoundRules : MatchSystem, ISnapshotContributor, IServ
 		}
 		_meetingHandler.ResolveVote();
 	}
+
+	/// <summary>
+	/// Server-only. The world's meeting bell calls a meeting at the options' gathering place; false
+	/// when the caller may not call one or a meeting is already running.
+	/// </summary>
+	public bool ServerCallMeetingBell(int peerId, MeetingCallOptions options) =>
+		_isServer && _meetingHandler.TryCallBellMeeting(peerId, options);
 
 	/// <summary>
 	/// Server-only. Decides where the match goes after the Result
@@ -243,6 +261,22 @@ public partial class MurderRoundRules : MatchSystem, ISnapshotContributor, IServ
 		return KillPolicy.EvaluateAmbient(in inputs);
 	}
 
+	/// <summary>
+	/// The kill gates for any peer. The server knows every role and cooldown; a client knows only
+	/// its own role, so any other peer reads as not a murderer there.
+	/// </summary>
+	public KillBlockReason EvaluateKillAmbientFor(int peerId)
+	{
+		if (_isServer)
+		{
+			var inputs = _killHandler.BuildAmbient(peerId);
+			return KillPolicy.EvaluateAmbient(in inputs);
+		}
+		return peerId == _match.Players.MyPeerId
+			? EvaluateLocalKillAmbient()
+			: KillBlockReason.NotMurderer;
+	}
+
 	internal string PlayerName(int peerId) => _match.Players.Find(peerId)?.DisplayName ?? $"Peer {peerId}";
 
 	internal void BroadcastState()
@@ -287,6 +321,20 @@ public partial class MurderRoundRules : MatchSystem, ISnapshotContributor, IServ
 	{
 		// Handlers exist only on the server, so these calls do nothing before they are created.
 		_meetingHandler?.OnTick();
+	}
+
+	/// <summary>
+	/// The inspector hears the outcome through the action feedback, and on success also gets the
+	/// report. Inspection changes no round state.
+	/// </summary>
+	void HandleBodyInspection(int peerId, BodyInspectionRequestPacket request)
+	{
+		GameplayActionResult result = _bodyInspection.TryInspect(peerId, request.BodyId, request.Movement, out var report);
+		_match.ActionFeedback.ServerReport(peerId, result);
+		if (report is not null)
+		{
+			Services.Transport.SendPacket(peerId, report);
+		}
 	}
 
 	void OnPeerDisconnected(int peerId)
@@ -401,6 +449,8 @@ public partial class MurderRoundRules : MatchSystem, ISnapshotContributor, IServ
 			X = body.X,
 			Y = body.Y,
 			Z = body.Z,
+			Yaw = body.Yaw,
+			Garments = body.Garments,
 		};
 
 	/// <summary>

@@ -11,11 +11,11 @@ public static class MatchSceneCatalog
 	public const string LobbyScenePath = "res://scenes/levels/lobby.tscn";
 
 	/// <summary>
-	/// Every phase except Lobby maps to the Mansion scene.
+	/// Every phase except Prepare (the lobby) maps to the Mansion scene.
 	/// </summary>
 	public static MatchSceneId SceneForPhase(MatchPhase phase) => phase switch
 	{
-		MatchPhase.Lobby => MatchSceneId.Lobby,
+		MatchPhase.Prepare => MatchSceneId.Lobby,
 		_ => MatchSceneId.Mansion,
 	};
 

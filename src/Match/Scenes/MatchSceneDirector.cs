@@ -207,6 +207,7 @@ namespace ButlersMansion.Match.Scenes
 			Match.SetActiveWorld(scene);
 			Match.WorldObjects.RegisterFromScene(scene);
 			Match.Inventory.RegisterFromScene(scene);
+			Match.LootSpawns.RegisterFromScene(scene);
 			Match.Chores.RegisterFromScene(scene, Match.WorldObjects);
 			// Needs the tree, so it runs after all registries are rebuilt.
 			Match.WorldObjects.ClearInvalidPlacementLocks(GetTree());

@@ -13,7 +13,7 @@ namespace ButlersMansion.Match.Ui;
 /// </summary>
 public partial class MatchUiRoot : MatchSystem
 {
-	private MatchHudActions? _actions;
+	private MatchPresenter? _presenter;
 
 	public MatchHudStateStore? StateStore { get; private set; }
 
@@ -28,61 +28,38 @@ public partial class MatchUiRoot : MatchSystem
 		}
 
 		var localPeerId = Services.Runtime.LocalPeerId;
-		// A negative peer id leaves StateStore and _actions null, so BindSceneHud and
-		// SetTrackedPawn then do nothing.
+		// A negative peer id leaves the presenter null, so BindSceneHud and SetTrackedPawn then do
+		// nothing.
 		if (localPeerId < 0)
 			return;
 
-		StateStore = new MatchHudStateStore { Name = "HudState" };
-		AddChild(StateStore);
-
-		_actions = new MatchHudActions(Services.Transport);
-		_actions.LeaveRequested += OnLeaveRequested;
-
-		StateStore.Initialize(Match, localPeerId);
-
-		PawnHud pawnHud = new()
-		{
-			Name = "PawnHud"
-		};
-		AddChild(pawnHud);
-		pawnHud.Bind(StateStore);
-
-		ConnectedSessionOverlay overlay = new()
-		{
-			Name = "ConnectedSessionOverlay"
-		};
-		// Configured before AddChild so its settings are in place when Godot runs the overlay's
-		// _Ready.
-		overlay.Configure(Match, StateStore, _actions, Services.UiRuntime);
-		AddChild(overlay);
+		// The presenter builds the HUD state store (node "HudState"), the pawn HUD, the round
+		// outcome overlay, the wardrobe and animation panels and the session overlay under this
+		// node, and handles leaving.
+		_presenter = new MatchPresenter();
+		_presenter.Mount(this, Match, Services, localPeerId);
+		StateStore = GetNodeOrNull<MatchHudStateStore>("HudState");
 	}
 
 	public override void _ExitTree()
 	{
-		if (_actions != null)
-			_actions.LeaveRequested -= OnLeaveRequested;
+		_presenter?.Dispose();
+		_presenter = null;
 	}
 
 	public void BindSceneHud(MatchHud? hud)
 	{
-		if (Services.Transport.IsServer || hud == null || _actions == null)
+		if (Services.Transport.IsServer || hud == null || _presenter == null)
 			return;
-		// StateStore is non-null here because _actions is only assigned after StateStore is
-		// created.
-		hud.Bind(StateStore!, _actions);
+		_presenter.BindSceneHud(hud);
 	}
 
 	public void SetTrackedPawn(Game.Pawn.PlayerPawn? pawn)
 	{
-		if (Services.Transport.IsServer || StateStore == null)
+		if (Services.Transport.IsServer || _presenter == null)
 			return;
 
-		StateStore.SetTrackedPawn(pawn);
-	}
-
-	private void OnLeaveRequested()
-	{
-		Services.UiRuntime.RequestLeaveSession();
+		// A null pawn is passed on: the store then clears its tracked pawn.
+		_presenter.SetTrackedPawn(pawn!);
 	}
 }

@@ -21,8 +21,8 @@ public static class WardrobeGarmentCatalog
                 "Ape Shirt",
                 WardrobeSlots.Shirt,
                 "res://assets/models/characters/Quaternius/skins/demo/ape_shirt/ape_shirt_mesh.tres",
-                iconResourcePath: null,
-                skinResourcePath: "res://assets/models/characters/Quaternius/skins/demo/ape_shirt/skeletas_ape_shirt.png"),
+                IconPath: null,
+                SkinResourcePath: "res://assets/models/characters/Quaternius/skins/demo/ape_shirt/skeletas_ape_shirt.png"),
         ],
         [WardrobeSlots.Pants] =
         [
@@ -32,8 +32,8 @@ public static class WardrobeGarmentCatalog
                 "Banana Pants",
                 WardrobeSlots.Pants,
                 "res://assets/models/characters/Quaternius/skins/demo/banana_pants/banana_pants_mesh.tres",
-                iconResourcePath: null,
-                skinResourcePath: "res://assets/models/characters/Quaternius/skins/demo/banana_pants/skeletas_banana_pants.png"),
+                IconPath: null,
+                SkinResourcePath: "res://assets/models/characters/Quaternius/skins/demo/banana_pants/skeletas_banana_pants.png"),
         ],
     };
 

@@ -69,9 +69,11 @@ public static class WardrobeGarmentLoader
         if (SkinCache.TryGetValue(path, out var cached))
             return cached;
 
-        var skin = ResourceLoader.Load<Skin>(path);
+        // Skin paths may name an image (a .png texture), which is no Skin; only a Skin resource is
+        // taken, anything else counts as no skin.
+        var skin = ResourceLoader.Load(path) as Skin;
         if (skin == null)
-            Log.Warn("Wardrobe", $"Garment skin not found at '{path}'");
+            Log.Warn("Wardrobe", $"Garment skin at '{path}' is missing or not a Skin resource");
         SkinCache[path] = skin;
         return skin;
     }

@@ -1,4 +1,3 @@
-using ButlersMansion.Core.Contracts;
 using ButlersMansion.Game.World.Interactions;
 using ButlersMansion.Network.Protocol.Packets;
 

@@ -3,6 +3,7 @@ using ButlersMansion.Game.World;
 using ButlersMansion.Game.World.Interactions;
 using ButlersMansion.Match;
 using ButlersMansion.Match.Phases;
+using ButlersMansion.Match.Scenes;
 using ButlersMansion.Network.Protocol;
 using ButlersMansion.Network.Protocol.Packets;
 
@@ -38,8 +39,14 @@ internal class InteractionTracker {
         hold.OnHoldBegin(peerId, _hub);
     }
 
-    public void End(int peerId, HoldCancelReason reason) {
+    /// <summary>
+    /// Ends the peer's hold on <paramref name="objectId"/>; an end naming another object (a late
+    /// release of an earlier target) leaves the current hold running.
+    /// </summary>
+    public void End(int peerId, string objectId, HoldCancelReason reason) {
         if (!_holdsByPeer.TryGetValue(peerId, out var hold))
+            return;
+        if (!string.IsNullOrEmpty(objectId) && objectId != hold.ServerObject.Id)
             return;
         // A client release needs no packet, since the client already knows; any server-side reason
         // is reported back.
@@ -132,7 +139,7 @@ internal class InteractionTracker {
 
 internal static class WorldInteractionPolicy {
     /// <summary>
-    /// An object that implements its own phase gate overrides the default of Setup and Action.
+    /// An object that implements its own phase gate overrides the default of Prepare and Action.
     /// </summary>
     public static bool CanObjectInteractInPhase(IServerWorldObject target, MatchPhase phase) {
         if (target is IServerWorldObjectPhaseGate gate)
@@ -141,5 +148,35 @@ internal static class WorldInteractionPolicy {
     }
 
     public static bool IsDefaultInteractionPhase(MatchPhase phase) =>
-        phase == MatchPhase.Setup || phase == MatchPhase.Action;
+        phase == MatchPhase.Prepare || phase == MatchPhase.Action;
+
+    /// <summary>
+    /// A player's own world action, the hub's gate: alive, then a default interaction phase, so a
+    /// dead player reports Dead whatever the phase. The scene does not restrict it.
+    /// </summary>
+    public static InteractionAvailability EvaluatePlayerInteraction(MatchPhase phase, MatchSceneId scene, bool isAlive) {
+        if (!isAlive)
+            return InteractionAvailability.Blocked(InteractionBlockReason.Dead);
+        if (!IsDefaultInteractionPhase(phase))
+            return InteractionAvailability.Blocked(InteractionBlockReason.Phase);
+        return InteractionAvailability.Allowed;
+    }
+
+    /// <summary>The lobby wardrobe: a living player, in Prepare, in the lobby scene.</summary>
+    public static InteractionAvailability EvaluateLobbyWardrobe(MatchPhase phase, MatchSceneId scene, bool isAlive) =>
+        EvaluateLobby(phase, scene, isAlive);
+
+    /// <summary>The lobby's ready button (and map slots): the same gate as the wardrobe.</summary>
+    public static InteractionAvailability EvaluateLobbyReadyButton(MatchPhase phase, MatchSceneId scene, bool isAlive) =>
+        EvaluateLobby(phase, scene, isAlive);
+
+    private static InteractionAvailability EvaluateLobby(MatchPhase phase, MatchSceneId scene, bool isAlive) {
+        if (!isAlive)
+            return InteractionAvailability.Blocked(InteractionBlockReason.Dead);
+        if (phase != MatchPhase.Prepare)
+            return InteractionAvailability.Blocked(InteractionBlockReason.Phase);
+        if (scene != MatchSceneId.Lobby)
+            return InteractionAvailability.Blocked(InteractionBlockReason.Scene);
+        return InteractionAvailability.Allowed;
+    }
 }

@@ -7,6 +7,9 @@ using ButlersMansion.Game.Pawn;
 using ButlersMansion.Game.World;
 using ButlersMansion.Game.World.Interactions;
 using ButlersMansion.Game.World.Occupancy;
+using ButlersMansion.Match.Actions;
+using ButlersMansion.Match.Replication;
+using ButlersMansion.Match.Rules;
 using ButlersMansion.Network.Protocol;
 using ButlersMansion.Network.Protocol.Packets;
 using ButlersMansion.Sessions;
@@ -17,22 +20,26 @@ namespace ButlersMansion.Match.World
     /// <summary>
     /// The world-object registry: turns the match scene's authored IWorldObjectSource nodes into
     /// server objects, fans state and one-shot events to clients, and runs server-authoritative
-    /// interaction tracking.
+    /// interaction tracking. It is the world runtime the objects see: server objects act on the
+    /// match through <see cref="IServerWorldRuntime"/>, scene nodes read replicated state through
+    /// <see cref="IClientWorldRuntime"/>.
     /// </summary>
-    public partial class WorldObjects : MatchSystem, ISnapshotContributor, IServerPrepareResettable
+    public partial class WorldObjects : MatchSystem, ISnapshotContributor, IServerPrepareResettable, IServerWorldRuntime, IClientWorldRuntime
     {
         public const float InteractionRayLength = 2.25f;
         public const float ServerInteractionRayLength = 2.75f;
         public const string InteractablesGroup = "interactables";
 
+        public static readonly GameplayActionId PickupItemActionId = new("item.pickup");
+        public static readonly GameplayActionId DropItemActionId = new("item.drop");
+
         private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options;
 
         private readonly Dictionary<string, IServerWorldObject> _serverObjects = new();
         private readonly Dictionary<string, Node3D> _sceneNodes = new();
-        private readonly Dictionary<string, IWorldObjectStatePacket> _clientStates = new();
-        private readonly Dictionary<string, int> _clientOccupantByObject = new();
-        private readonly Dictionary<int, string> _clientOccupiedObjectByPeer = new();
-        private InteractionTracker _tracker;
+        private readonly WorldObjectClientStateStore _clientStore = new();
+        private InteractionRouter _router;
+        private WorldObjectStateBroadcaster _stateBroadcaster;
         private bool _serverSubscribed;
 
         public string SnapshotKey => "world_objects";
@@ -43,18 +50,38 @@ namespace ButlersMansion.Match.World
         public event System.Action<string, string> ObjectEventReceived;
         public event System.Action<string, HoldCancelReason> InteractionCancelled;
 
+        /// <summary>Raised on a client when the server refused one of its interactions.</summary>
+        public event System.Action<InteractRejectedPacket> InteractionRejected;
+
+        /// <summary>Accept/reject counters of this side's interaction pipeline.</summary>
+        public InteractionDiagnostics DiagnosticsSink { get; } = new();
+
+        /// <summary>Server holds in progress; null on clients.</summary>
+        internal InteractionTracker HoldTracker { get; private set; }
+
+        /// <summary>Server objects of the current scene by id (empty on clients).</summary>
+        public IReadOnlyDictionary<string, IServerWorldObject> ServerObjectsView => _serverObjects;
+
+        /// <summary>Scene nodes of the current scene's world objects by id.</summary>
+        public IReadOnlyDictionary<string, Node3D> SceneNodesView => _sceneNodes;
+
         public override void _Ready()
         {
-            Services.PacketRouter.OnServer<InteractBeginPacket>(this, HandleInteractBegin);
-            Services.PacketRouter.OnServer<InteractEndPacket>(this, HandleInteractEnd);
+            _router = new InteractionRouter(this);
+            _stateBroadcaster = new WorldObjectStateBroadcaster(this);
+            Services.PacketRouter.OnServer<InteractBeginPacket>(this, _router.HandleInteractBegin);
+            Services.PacketRouter.OnServer<InteractEndPacket>(this, _router.HandleInteractEnd);
             Services.PacketRouter.OnClientAssignable<IWorldObjectStatePacket>(this, StoreState);
             Services.PacketRouter.OnClient<WorldObjectEventPacket>(this, HandleObjectEvent);
             Services.PacketRouter.OnClient<InteractCancelPacket>(this, HandleInteractCancel);
+            Services.PacketRouter.OnClient<InteractRejectedPacket>(this, HandleInteractRejected);
             // Tick, disconnect and alive subscriptions exist only on the server. _serverSubscribed
             // records them so _ExitTree unsubscribes exactly what was added.
             if (Services.Transport.IsServer)
             {
-                _tracker = new InteractionTracker(this);
+                HoldTracker = new InteractionTracker(this);
+                // State broadcast inside a rule transaction is sent once, when the transaction ends.
+                Match.ServerStatePublisher.Register(ServerStateChannel.WorldObjects, _stateBroadcaster.FlushDeferred);
                 Services.NetworkTick.Tick += OnServerTick;
                 Services.Transport.PeerDisconnected += OnPeerDisconnected;
                 Match.Players.ServerAliveChanged += OnServerAliveChanged;
@@ -67,6 +94,7 @@ namespace ButlersMansion.Match.World
             Services.PacketRouter.UnsubscribeOwner(this);
             if (_serverSubscribed)
             {
+                Match.ServerStatePublisher.Unregister(ServerStateChannel.WorldObjects);
                 Services.NetworkTick.Tick -= OnServerTick;
                 Services.Transport.PeerDisconnected -= OnPeerDisconnected;
                 Match.Players.ServerAliveChanged -= OnServerAliveChanged;
@@ -77,28 +105,24 @@ namespace ButlersMansion.Match.World
         /// <summary>Latest state received for an object id. Returns false when no state has arrived yet.</summary>
         public bool TryGetState<T>(string objectId, out T state) where T : class, IWorldObjectStatePacket
         {
-            if (_clientStates.TryGetValue(objectId, out var found) && found is T typed)
-            { state = typed; return true; }
-            state = null;
-            return false;
+            return _clientStore.TryGetState(objectId, out state);
         }
 
         public bool TryGetClientState(string objectId, out IWorldObjectStatePacket state)
         {
-            return _clientStates.TryGetValue(objectId, out state);
+            return _clientStore.TryGetState(objectId, out state);
         }
 
         public bool TryGetClientOccupiedObjectId(int peerId, out string objectId)
         {
-            if (!_clientOccupiedObjectByPeer.TryGetValue(peerId, out objectId))
+            if (!_clientStore.TryGetOccupiedObjectId(peerId, out objectId))
                 return false;
             // A cached occupancy only counts while the object's node is live in the scene. A stale
             // entry is removed from both maps, so the two dictionaries stay in step.
             if (HasLiveSceneObject(objectId))
                 return true;
             Log.Warn("World", $"Ignoring stale occupancy for peer {peerId}: object '{objectId}' is not in the active scene");
-            _clientOccupiedObjectByPeer.Remove(peerId);
-            _clientOccupantByObject.Remove(objectId);
+            _clientStore.RemoveOccupancyForObject(objectId);
             objectId = string.Empty;
             return false;
         }
@@ -131,10 +155,27 @@ namespace ButlersMansion.Match.World
             return false;
         }
 
-        public void ServerReleaseOccupancyForPeer(int peerId, string exceptObjectId = null, bool teleportToExit = true)
+        /// <summary>The server occupancy the peer holds, if any.</summary>
+        public bool TryGetServerOccupancyForPeer(int peerId, out IServerPlayerOccupancy occupancy)
+        {
+            foreach (var obj in _serverObjects.Values)
+            {
+                if (obj is IServerPlayerOccupancy candidate && peerId != 0 && candidate.OccupantPeerId == peerId)
+                {
+                    occupancy = candidate;
+                    return true;
+                }
+            }
+            occupancy = null;
+            return false;
+        }
+
+        /// <returns>True when the peer held an occupancy that was released.</returns>
+        public bool ServerReleaseOccupancyForPeer(int peerId, string exceptObjectId = null, bool teleportToExit = true)
         {
             if (!Services.Transport.IsServer)
-                return;
+                return false;
+            var released = false;
             foreach (var obj in _serverObjects.Values)
             {
                 // exceptObjectId lets a caller keep the object the peer is moving into, while
@@ -142,8 +183,12 @@ namespace ButlersMansion.Match.World
                 if (obj.Id == exceptObjectId)
                     continue;
                 if (obj is IServerPlayerOccupancy occupancy && occupancy.OccupantPeerId == peerId)
+                {
                     occupancy.ServerExitOccupant(peerId, this, teleportToExit);
+                    released = true;
+                }
             }
+            return released;
         }
 
         public void ServerReleaseOccupancyForSceneSwap()
@@ -193,23 +238,34 @@ namespace ButlersMansion.Match.World
         }
 
         /// <summary>
-        /// Sends a packet to all peers. On the server, state packets are also recorded locally.
+        /// Sends a packet to all peers. On the server, state packets are also recorded locally, and
+        /// inside a rule transaction they are sent once when it ends.
         /// </summary>
         public void Broadcast(IPacket packet)
         {
-            if (Services.Transport.IsServer)
-            {
-                // The server records its own state packets, so host-side reads through TryGetState
-                // see the same state the clients receive.
-                if (packet is IWorldObjectStatePacket statePacket)
-                    StoreState(statePacket);
-            }
-            Services.Transport.BroadcastPacket(packet);
+            _stateBroadcaster.Broadcast(packet);
         }
 
+        /// <summary>
+        /// Sends a one-shot event for an object to all peers; on the server, objects listening for
+        /// world events (e.g. a keyhole watching its door) hear it too.
+        /// </summary>
         public void FireEvent(string objectId, string eventKey)
         {
             Broadcast(new WorldObjectEventPacket { ObjectId = objectId, EventKey = eventKey });
+            if (!Services.Transport.IsServer)
+                return;
+            foreach (var obj in new List<IServerWorldObject>(_serverObjects.Values))
+            {
+                if (obj is IServerWorldObjectEventListener listener)
+                    listener.OnServerWorldObjectEvent(objectId, eventKey, this);
+            }
+        }
+
+        /// <summary>The server's own record of a state packet, so host-side reads see what clients receive.</summary>
+        internal void StoreClientStateMirror(IWorldObjectStatePacket statePacket)
+        {
+            StoreState(statePacket);
         }
 
         // --- Scene discovery ---
@@ -263,7 +319,7 @@ namespace ButlersMansion.Match.World
             // Holds are cancelled before the objects are cleared, so the tracker never ticks
             // against objects from the old scene.
             if (Services.Transport.IsServer)
-                _tracker?.CancelAll(HoldCancelReason.TargetInvalidated);
+                HoldTracker?.CancelAll(HoldCancelReason.TargetInvalidated);
             ClearSceneState();
         }
 
@@ -327,12 +383,24 @@ namespace ButlersMansion.Match.World
             return new InteractionContext(peerId, player?.IsAlive ?? false, caps);
         }
 
+        /// <summary>The interaction context of a peer in this match.</summary>
+        public InteractionContext BuildInteractionContext(int peerId)
+        {
+            return BuildInteractionContext(peerId, Match);
+        }
+
         /// <summary>
         /// The checks run in order: roster, then phase, then alive. The log names the first check
         /// that failed. The phase check is given the target object.
         /// </summary>
-        private bool CanPeerUseWorldObjects(int peerId, Match match, string action, IServerWorldObject target = null)
+        internal bool TryAuthorizePeerWorldObjectUse(
+            int peerId,
+            Match match,
+            string action,
+            IServerWorldObject target,
+            out InteractionRejectReason rejectReason)
         {
+            rejectReason = InteractionRejectReason.BlockedByPolicy;
             var player = match.Players.Find(peerId);
             if (player == null)
             {
@@ -349,6 +417,7 @@ namespace ButlersMansion.Match.World
                 Log.Warn("World", $"Peer {peerId} {action} rejected: dead");
                 return false;
             }
+            rejectReason = InteractionRejectReason.None;
             return true;
         }
 
@@ -357,6 +426,18 @@ namespace ButlersMansion.Match.World
         {
             if (!match.Transforms.TryGetServerViewRay(peerId, out var from, out var dir))
                 return false;
+            return ViewRayHits(from, dir, target);
+        }
+
+        /// <summary>Does the view ray of the transform the action was taken from hit this object?</summary>
+        public bool ServerRaycastHits(IServerWorldObject target, TransformEntry actionTransform)
+        {
+            TransformReplication.GetViewRay(actionTransform, out var from, out var dir);
+            return ViewRayHits(from, dir, target);
+        }
+
+        private bool ViewRayHits(Vector3 from, Vector3 dir, IServerWorldObject target)
+        {
             // The server ray is longer than the client's InteractionRayLength, 2.75 against 2.25.
             // A request the client made at the edge of its range still passes after small position
             // drift between client and server.
@@ -404,159 +485,58 @@ namespace ButlersMansion.Match.World
             ServerResetWorldState();
         }
 
-        private void HandleInteractBegin(int peerId, InteractBeginPacket request)
+        /// <summary>Counters of this side's interaction pipeline for the diagnostics panel.</summary>
+        public InteractionDiagnosticsSnapshot GetDiagnosticsSnapshot()
         {
-            var match = Match;
-            var id = request.ObjectId;
-            if (!_serverObjects.TryGetValue(id, out var obj))
-            {
-                Log.Warn("World", $"Peer {peerId} interact with unknown object '{id}'");
-                return;
-            }
-            if (!CanPeerUseWorldObjects(peerId, match, "interaction", obj))
-                return;
-
-            var ctx = BuildInteractionContext(peerId, match);
-            // The client's kind is trusted only as a claim. It must match the kind of the
-            // descriptor the server builds.
-            var requestedKind = (InteractionKind)request.Kind;
-            // A non-empty ActionId sends the request down the menu path, which does its own
-            // interface and descriptor checks.
-            if (!string.IsNullOrWhiteSpace(request.ActionId))
-            {
-                HandleActionMenuBegin(peerId, request, obj, match, ctx, requestedKind);
-                return;
-            }
-
-            if (obj is not IInteractable interactable)
-            {
-                Log.Warn("World", $"Peer {peerId} interact with non-interactable '{id}'");
-                return;
-            }
-
-            // Source of truth is the object's authored descriptor; the client's packet is advisory.
-            var descriptor = interactable.GetDescriptor(ctx);
-            if (descriptor == null)
-            {
-                Log.Warn("World", $"Peer {peerId} interact with '{id}' rejected: no descriptor");
-                return;
-            }
-            var desc = descriptor.Value;
-            if (desc.Kind != requestedKind)
-            {
-                Log.Warn("World", $"Peer {peerId} interact with '{id}' rejected: kind mismatch (req={requestedKind}, actual={desc.Kind})");
-                return;
-            }
-            // The loose-distance fallback is consulted only after the precise ray misses.
-            if (!ServerRaycastHits(peerId, obj, match))
-            {
-                if (!ServerLooseInteractionAllowed(peerId, obj, match, ctx))
-                {
-                    Log.Warn("World", $"Peer {peerId} interact with '{id}' rejected: raycast miss");
-                    return;
-                }
-            }
-
-            // Accept
-            if (desc.Kind == InteractionKind.Tap)
-            {
-                if (obj is not IInteractableTap tap)
-                {
-                    Log.Warn("World", $"Peer {peerId} tap on '{id}' has Tap descriptor but no IInteractableTap impl");
-                    return;
-                }
-                tap.OnTap(peerId, this);
-            }
-            else if (desc.Kind == InteractionKind.Hold)
-            {
-                if (obj is not IInteractableHold hold)
-                {
-                    Log.Warn("World", $"Peer {peerId} hold on '{id}' has Hold descriptor but no IInteractableHold impl");
-                    return;
-                }
-                // Holds are not completed here. The tracker advances them each network tick and
-                // can cancel them.
-                _tracker.Begin(peerId, obj, hold, desc, Services.NetworkTick.CurrentTick);
-            }
+            var isServer = Services.Transport.IsServer;
+            return DiagnosticsSink.CreateSnapshot(isServer, !isServer);
         }
 
-        private void HandleActionMenuBegin(
-            int peerId,
-            InteractBeginPacket request,
-            IServerWorldObject obj,
-            Match match,
-            in InteractionContext ctx,
-            InteractionKind requestedKind)
+        // --- IServerWorldRuntime: match actions the world objects ask for ---
+
+        public ServerGameplayActionContext BuildGameplayActionContext(int peerId, string targetId)
         {
-            if (obj is not IInteractableActionMenu actionMenu)
-            {
-                Log.Warn("World", $"Peer {peerId} menu action '{request.ActionId}' on '{obj.Id}' rejected: no action-menu impl");
-                return;
-            }
-
-            // The client picks the entry, but the object still asks for the current descriptor
-            // before mutating state. A stale menu row cannot run after inventory/state changed.
-            if (!actionMenu.TryGetMenuEntry(request.ActionId, ctx, out var descriptor))
-            {
-                Log.Warn("World", $"Peer {peerId} menu action '{request.ActionId}' on '{obj.Id}' rejected: no entry");
-                return;
-            }
-            if (descriptor.Kind != requestedKind)
-            {
-                Log.Warn("World", $"Peer {peerId} menu action '{request.ActionId}' on '{obj.Id}' rejected: kind mismatch (req={requestedKind}, actual={descriptor.Kind})");
-                return;
-            }
-            // Menu entries can only be taps. A Hold entry is rejected even when its kind matches
-            // the request.
-            if (descriptor.Kind != InteractionKind.Tap)
-            {
-                Log.Warn("World", $"Peer {peerId} menu action '{request.ActionId}' on '{obj.Id}' rejected: menu holds are not supported yet");
-                return;
-            }
-            if (!ServerRaycastHits(peerId, obj, match))
-            {
-                if (!ServerLooseInteractionAllowed(peerId, obj, match, ctx))
-                {
-                    Log.Warn("World", $"Peer {peerId} menu action '{request.ActionId}' on '{obj.Id}' rejected: raycast miss");
-                    return;
-                }
-            }
-
-            actionMenu.OnMenuTap(peerId, request.ActionId, this);
+            return ServerGameplayActionContext.FromMatch(peerId, targetId, Match);
         }
 
-        private void HandleInteractEnd(int peerId, InteractEndPacket request)
+        public void ReportActionResult(int peerId, GameplayActionResult result)
         {
-            // End is safe to call on clients, where _tracker is null.
-            _tracker?.End(peerId, HoldCancelReason.ClientReleased);
+            Match.ActionFeedback.ServerReport(peerId, result);
         }
 
-        private bool ServerLooseInteractionAllowed(
-            int peerId,
-            IServerWorldObject obj,
-            Match match,
-            in InteractionContext ctx)
+        public GameplayActionResult ServerTryPickupWorldItemAction(int peerId, string worldObjectId)
         {
-            if (obj is not IServerWorldObjectLooseInteraction looseInteraction)
-                return false;
+            return Match.Inventory.ServerTryPickupWorldItem(peerId, worldObjectId)
+                ? GameplayActionResult.Success(PickupItemActionId, GameplayActionEffects.Inventory | GameplayActionEffects.WorldState)
+                : GameplayActionResult.Blocked(PickupItemActionId, GameplayActionBlockReason.RejectedByRules);
+        }
 
-            // The gate is optional. Objects that allow loose interaction but have no gate accept
-            // any peer that passes the distance check.
-            if (obj is IServerWorldObjectLooseInteractionGate gate && !gate.CanUseLooseInteraction(peerId, ctx))
-                return false;
+        public GameplayActionResult ServerDropEquippedItemAction(int peerId, string requiredCapability)
+        {
+            return Match.Inventory.ServerDropEquippedItem(peerId, requiredCapability)
+                ? GameplayActionResult.Success(DropItemActionId, GameplayActionEffects.Inventory | GameplayActionEffects.WorldState)
+                : GameplayActionResult.Blocked(DropItemActionId, GameplayActionBlockReason.RejectedByRules);
+        }
 
-            if (!match.Transforms.TryGetServerViewRay(peerId, out var from, out _))
-                return false;
+        public bool ServerCallMeetingBell(int peerId, MeetingCallOptions options)
+        {
+            return Match.Rules.ServerCallMeetingBell(peerId, options);
+        }
 
-            // The live scene node's position is preferred. The server object's own Position is
-            // used only when no node was cached for the id.
-            var objectPosition = _sceneNodes.TryGetValue(obj.Id, out var node)
-                ? node.GlobalPosition
-                : obj.Position;
-            // Loose interaction is a distance check from the view-ray origin and needs no line of
-            // sight. With a radius of 0.5 the limit is 2.75 + 0.5 = 3.25. A negative radius is
-            // clamped to 0, so it can never shrink the limit below the ray length.
-            return from.DistanceTo(objectPosition) <= ServerInteractionRayLength + Mathf.Max(0.0f, looseInteraction.LooseInteractionRadius);
+        public bool ServerToggleReady(int peerId)
+        {
+            var player = Match.Players.Find(peerId);
+            return player != null && Match.Players.ServerSetReady(peerId, !player.IsReady);
+        }
+
+        public bool ServerSelectMap(int peerId, string mapId)
+        {
+            return Match.MapSelection.ServerTrySelect(peerId, mapId);
+        }
+
+        public void ServerForceTransform(int peerId, PlayerWorldPose pose)
+        {
+            Match.Transforms.ServerForceTransform(peerId, pose);
         }
 
         private void HandleInteractCancel(InteractCancelPacket packet)
@@ -564,12 +544,18 @@ namespace ButlersMansion.Match.World
             InteractionCancelled?.Invoke(packet.ObjectId, (HoldCancelReason)packet.Reason);
         }
 
+        private void HandleInteractRejected(InteractRejectedPacket packet)
+        {
+            DiagnosticsSink.RecordClientRejected(packet);
+            InteractionRejected?.Invoke(packet);
+        }
+
         private void OnServerTick()
         {
-            if (_tracker == null)
+            if (HoldTracker == null)
                 return;
             var match = Match;
-            _tracker.Tick(Services.NetworkTick.CurrentTick, match);
+            HoldTracker.Tick(Services.NetworkTick.CurrentTick, match);
         }
 
         /// <summary>
@@ -578,7 +564,7 @@ namespace ButlersMansion.Match.World
         /// </summary>
         private void OnPeerDisconnected(int peerId)
         {
-            _tracker?.CancelForPeer(peerId, HoldCancelReason.PlayerDisconnected);
+            HoldTracker?.CancelForPeer(peerId, HoldCancelReason.PlayerDisconnected);
             ServerReleaseOccupancyForPeer(peerId, teleportToExit: false);
         }
 
@@ -587,7 +573,7 @@ namespace ButlersMansion.Match.World
             // Only deaths are handled. A revive changes nothing here.
             if (isAlive)
                 return;
-            _tracker?.CancelForPeer(peerId, HoldCancelReason.PlayerDied);
+            HoldTracker?.CancelForPeer(peerId, HoldCancelReason.PlayerDied);
             ServerReleaseOccupancyForPeer(peerId, teleportToExit: false);
         }
 
@@ -595,28 +581,9 @@ namespace ButlersMansion.Match.World
 
         private void StoreState(IWorldObjectStatePacket statePacket)
         {
-            _clientStates[statePacket.ObjectId] = statePacket;
-            if (statePacket is IPlayerOccupancyStatePacket occupancy)
-                StoreClientOccupancy(occupancy);
+            // The store keeps the latest state and the two-way occupancy index together.
+            _clientStore.Store(statePacket);
             StateChanged?.Invoke(statePacket.ObjectId, statePacket);
-        }
-
-        private void StoreClientOccupancy(IPlayerOccupancyStatePacket occupancy)
-        {
-            // The old occupant's reverse entry is dropped first. Otherwise a peer who left this
-            // seat would still map to it after another peer takes it, or after it is emptied.
-            if (_clientOccupantByObject.TryGetValue(occupancy.ObjectId, out var oldPeerId) && oldPeerId != 0)
-                _clientOccupiedObjectByPeer.Remove(oldPeerId);
-
-            // Peer id 0 means the object is unoccupied. It is never stored as an occupant.
-            if (occupancy.OccupantPeerId == 0)
-            {
-                _clientOccupantByObject.Remove(occupancy.ObjectId);
-                return;
-            }
-
-            _clientOccupantByObject[occupancy.ObjectId] = occupancy.OccupantPeerId;
-            _clientOccupiedObjectByPeer[occupancy.OccupantPeerId] = occupancy.ObjectId;
         }
 
         private void HandleObjectEvent(WorldObjectEventPacket packet)
@@ -633,9 +600,8 @@ namespace ButlersMansion.Match.World
         {
             _serverObjects.Clear();
             _sceneNodes.Clear();
-            _clientStates.Clear();
-            _clientOccupantByObject.Clear();
-            _clientOccupiedObjectByPeer.Clear();
+            _clientStore.Clear();
+            _stateBroadcaster?.Clear();
         }
 
         /// <summary>

@@ -222,6 +222,51 @@ public sealed class FacepunchSteamLobbyService : ISteamLobbyService
         }
     }
 
+    public async Task<IReadOnlyList<SteamFriendPresence>> ListFriendsAsync()
+    {
+        if (!IsAvailable) return Array.Empty<SteamFriendPresence>();
+
+        // The friends' lobbies come from the lobby listing, which already leaves out the lobby the
+        // player is in, so a friend there carries no lobby to join.
+        IReadOnlyList<SteamFriendLobbySession> lobbies = await ListFriendLobbiesAsync();
+        try
+        {
+            var friends = new List<SteamFriendPresence>();
+            foreach (Friend friend in SteamFriends.GetFriends())
+            {
+                if (!friend.IsFriend) continue;
+
+                ulong steamId = friend.Id;
+                ulong lobbyId = friend.GameInfo is Friend.FriendGameInfo { Lobby: Lobby steamLobby } ? steamLobby.Id : 0UL;
+                SteamFriendLobbySession? friendLobby = null;
+                foreach (SteamFriendLobbySession lobby in lobbies)
+                {
+                    if (lobbyId != 0 && lobby.Lobby.LobbyId == lobbyId) friendLobby = lobby;
+                }
+
+                friends.Add(new SteamFriendPresence(
+                    steamId,
+                    string.IsNullOrWhiteSpace(friend.Name) ? steamId.ToString() : friend.Name,
+                    friend.IsOnline,
+                    friend.IsAway,
+                    friend.IsBusy,
+                    friend.IsSnoozing,
+                    friend.IsPlayingThisGame,
+                    lobbyId != 0 && _currentSession?.LobbyId == lobbyId,
+                    friendLobby));
+            }
+
+            friends.Sort((left, right) =>
+                string.Compare(left.DisplayName, right.DisplayName, StringComparison.OrdinalIgnoreCase));
+            return friends;
+        }
+        catch (Exception ex)
+        {
+            Log.Warn("Steam", $"Steam friend listing failed: {ex.Message}");
+            return Array.Empty<SteamFriendPresence>();
+        }
+    }
+
     public void LeaveLobby()
     {
         // Clearing the local state runs even when Steam fails to leave, so the service never keeps

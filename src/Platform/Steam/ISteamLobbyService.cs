@@ -22,6 +22,11 @@ public interface ISteamLobbyService
     Task<SteamLobbyResult> JoinLobbyAsync(ulong lobbyId);
     Task<IReadOnlyList<SteamFriendLobbySession>> ListFriendLobbiesAsync();
     /// <summary>
+    /// The local user's friends with their presence; a friend in a joinable lobby of this game
+    /// carries that lobby.
+    /// </summary>
+    Task<IReadOnlyList<SteamFriendPresence>> ListFriendsAsync();
+    /// <summary>
     /// Null when no avatar is available.
     /// </summary>
     Task<SteamLobbyAvatarImage?> LoadAvatarAsync(ulong steamId);

@@ -37,6 +37,11 @@ public sealed class NoSteamLobbyService : ISteamLobbyService
         return Task.FromResult<IReadOnlyList<SteamFriendLobbySession>>(Array.Empty<SteamFriendLobbySession>());
     }
 
+    public Task<IReadOnlyList<SteamFriendPresence>> ListFriendsAsync()
+    {
+        return Task.FromResult<IReadOnlyList<SteamFriendPresence>>(Array.Empty<SteamFriendPresence>());
+    }
+
     public Task<SteamLobbyAvatarImage?> LoadAvatarAsync(ulong steamId)
     {
         return Task.FromResult<SteamLobbyAvatarImage?>(null);

@@ -5,7 +5,7 @@ using Godot;
 
 namespace ButlersMansion.UI.Audio
 {
-public sealed class UiSoundDeck
+public sealed class UiSoundDeck : System.IDisposable
 {
     private const string AudioRoot = "res://assets/audio/sfx/ui_misc/";
 
@@ -23,12 +23,20 @@ public sealed class UiSoundDeck
             [UiSoundKind.Slider] = new("mansion_ui_slider_tiny_gear_tooth_01.wav", -16.0f, 55),
             [UiSoundKind.Move] = new("mansion_ui_move_parchment_shift_03.wav", -13.0f, 80),
             [UiSoundKind.Denied] = new("mansion_ui_denied_locked_knob_01.wav", -8.0f, 140),
+            // The chat ping reuses the paper tab, quieter, with a longer gap so a burst of lines
+            // pings once.
+            [UiSoundKind.ChatMessage] = new("mansion_ui_tab_paper_tab_01.wav", -14.0f, 250),
         };
 
     private readonly Node _owner;
     private readonly Dictionary<UiSoundKind, AudioStreamPlayer> _players = [];
     private readonly Dictionary<UiSoundKind, ulong> _lastPlayed = [];
     private readonly HashSet<string> _bindings = [];
+    /// <summary>
+    /// Per node instance id, the binding keys and the actions that detach their handlers, so
+    /// UnbindTree can undo exactly what the Bind methods attached.
+    /// </summary>
+    private readonly Dictionary<ulong, List<(string Key, System.Action Detach)>> _unbinders = [];
 
     public UiSoundDeck(Node owner)
     {
@@ -72,11 +80,19 @@ public sealed class UiSoundDeck
     {
         // The key includes the pressed sound, so rebinding with the same sound does nothing, but a
         // different sound adds a second handler pair.
-        if (!MarkBound(button, $"button:{pressedSound}"))
+        var key = $"button:{pressedSound}";
+        if (!MarkBound(button, key))
             return;
 
-        button.MouseEntered += () => Play(button.Disabled ? UiSoundKind.Denied : UiSoundKind.Hover);
-        button.Pressed += () => Play(button.Disabled ? UiSoundKind.Denied : pressedSound);
+        System.Action entered = () => Play(button.Disabled ? UiSoundKind.Denied : UiSoundKind.Hover);
+        System.Action pressed = () => Play(button.Disabled ? UiSoundKind.Denied : pressedSound);
+        button.MouseEntered += entered;
+        button.Pressed += pressed;
+        AddUnbinder(button, key, () =>
+        {
+            button.MouseEntered -= entered;
+            button.Pressed -= pressed;
+        });
     }
 
     public void BindOptionButton(OptionButton option)
@@ -84,9 +100,18 @@ public sealed class UiSoundDeck
         if (!MarkBound(option, "option"))
             return;
 
-        option.MouseEntered += () => Play(option.Disabled ? UiSoundKind.Denied : UiSoundKind.Hover);
-        option.Pressed += () => Play(option.Disabled ? UiSoundKind.Denied : UiSoundKind.Select);
-        option.ItemSelected += _ => Play(UiSoundKind.Move);
+        System.Action entered = () => Play(option.Disabled ? UiSoundKind.Denied : UiSoundKind.Hover);
+        System.Action pressed = () => Play(option.Disabled ? UiSoundKind.Denied : UiSoundKind.Select);
+        OptionButton.ItemSelectedEventHandler selected = _ => Play(UiSoundKind.Move);
+        option.MouseEntered += entered;
+        option.Pressed += pressed;
+        option.ItemSelected += selected;
+        AddUnbinder(option, "option", () =>
+        {
+            option.MouseEntered -= entered;
+            option.Pressed -= pressed;
+            option.ItemSelected -= selected;
+        });
     }
 
     public void BindSlider(HSlider slider)
@@ -94,8 +119,15 @@ public sealed class UiSoundDeck
         if (!MarkBound(slider, "slider"))
             return;
 
-        slider.MouseEntered += () => Play(UiSoundKind.Hover);
-        slider.ValueChanged += _ => Play(UiSoundKind.Slider);
+        System.Action entered = () => Play(UiSoundKind.Hover);
+        Godot.Range.ValueChangedEventHandler changed = _ => Play(UiSoundKind.Slider);
+        slider.MouseEntered += entered;
+        slider.ValueChanged += changed;
+        AddUnbinder(slider, "slider", () =>
+        {
+            slider.MouseEntered -= entered;
+            slider.ValueChanged -= changed;
+        });
     }
 
     public void BindTabs(TabContainer tabs)
@@ -103,7 +135,9 @@ public sealed class UiSoundDeck
         if (!MarkBound(tabs, "tabs"))
             return;
 
-        tabs.TabChanged += _ => Play(UiSoundKind.Tab);
+        TabContainer.TabChangedEventHandler changed = _ => Play(UiSoundKind.Tab);
+        tabs.TabChanged += changed;
+        AddUnbinder(tabs, "tabs", () => tabs.TabChanged -= changed);
     }
 
     public void BindFocusMove(Control control)
@@ -111,7 +145,54 @@ public sealed class UiSoundDeck
         if (!MarkBound(control, "focus"))
             return;
 
-        control.FocusEntered += () => Play(UiSoundKind.Move);
+        System.Action entered = () => Play(UiSoundKind.Move);
+        control.FocusEntered += entered;
+        AddUnbinder(control, "focus", () => control.FocusEntered -= entered);
+    }
+
+    /// <summary>
+    /// Detaches every sound handler this deck attached to <paramref name="root"/> and its
+    /// descendants and forgets those bindings, so the nodes can be freed or bound again.
+    /// </summary>
+    public void UnbindTree(Node root)
+    {
+        foreach (var child in root.GetChildren())
+            UnbindTree(child);
+
+        if (!_unbinders.Remove(root.GetInstanceId(), out var unbinders))
+            return;
+
+        foreach (var (key, detach) in unbinders)
+        {
+            detach();
+            _bindings.Remove(key);
+        }
+    }
+
+    /// <summary>
+    /// Detaches every handler the deck attached and stops and frees its players, as its owner
+    /// leaves.
+    /// </summary>
+    public void Dispose()
+    {
+        foreach (var unbinders in _unbinders.Values)
+        {
+            foreach (var (_, detach) in unbinders)
+                detach();
+        }
+
+        _unbinders.Clear();
+        _bindings.Clear();
+        foreach (var player in _players.Values)
+        {
+            if (!GodotObject.IsInstanceValid(player))
+                continue;
+            player.Stop();
+            player.QueueFree();
+        }
+
+        _players.Clear();
+        _lastPlayed.Clear();
     }
 
     public void Play(UiSoundKind kind, float volumeOffsetDb = 0)
@@ -158,6 +239,24 @@ public sealed class UiSoundDeck
         _owner.AddChild(player);
         _players[kind] = player;
         return player;
+    }
+
+    private void AddUnbinder(Node node, string binding, System.Action detach)
+    {
+        var id = node.GetInstanceId();
+        if (!_unbinders.TryGetValue(id, out var unbinders))
+        {
+            unbinders = [];
+            _unbinders[id] = unbinders;
+        }
+
+        // A node freed meanwhile has dropped its handlers with its signals already, so it is left
+        // alone.
+        unbinders.Add(($"{id}:{binding}", () =>
+        {
+            if (GodotObject.IsInstanceValid(node))
+                detach();
+        }));
     }
 
     private bool MarkBound(Node node, string binding)

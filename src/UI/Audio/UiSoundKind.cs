@@ -11,5 +11,6 @@ public enum UiSoundKind
     Tab,
     Slider,
     Move,
-    Denied
+    Denied,
+    ChatMessage
 }

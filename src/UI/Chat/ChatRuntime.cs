@@ -9,6 +9,11 @@ public enum ChatMessageKind : byte
     System,
     Player,
     Announcement,
+    /// <summary>
+    /// A line about the match itself, shown in the accent colour without a sender. No packet kind
+    /// maps to it.
+    /// </summary>
+    Match,
 }
 
 public enum ChatChannel : byte

@@ -300,14 +300,14 @@ internal partial class ChatView : Control
         // only markup in the line.
         string body = EscapeBbcode(message.Body);
 
-        // Announcements and match lines return before any sender is read, so they never show a
-        // sender name.
+        // Announcements, system and match lines return before any sender is read, so they never
+        // show a sender name.
         if (message.Kind == ChatMessageKind.Announcement)
         {
             return $"[color=#{color}][{timestamp}][/color] [b][color=#e25a5a][SYSTEM][/color][/b] {body}";
         }
 
-        if (message.Kind == ChatMessageKind.Match)
+        if (message.Kind is ChatMessageKind.Match or ChatMessageKind.System)
         {
             string accent = Colors.AccentPrimary.ToHtml(false);
             return $"[color=#{color}][{timestamp}][/color] [color=#{accent}]{body}[/color]";

@@ -1,8 +1,11 @@
 using ButlersMansion.Core.Logging;
 using ButlersMansion.Match.Phases;
+using ButlersMansion.Network.Protocol;
+using ButlersMansion.UI.Chat;
 using ButlersMansion.UI.Match;
 using ButlersMansion.UI.Match.Actions;
 using ButlersMansion.UI.Match.State;
+using ButlersMansion.UI.Scaling;
 using Godot;
 
 namespace ButlersMansion.UI.Connected;
@@ -50,6 +53,15 @@ public partial class ConnectedSessionOverlay : CanvasLayer
 		_tabMenu = CreateTabMenu();
 		AddChild(_tabMenu);
 
+		// Chat lives as long as the connected session's overlay: it listens for the match's chat
+		// packets and sends typed lines to the server. It enters the tree hidden and is shown here.
+		var chat = new ChatService { Name = "ChatService" };
+		AddChild(chat);
+		chat.Visible = true;
+		chat.Configure(UiScaleService.Instance, _match.Services.PacketRouter);
+		var transport = _match.Services.Transport;
+		chat.SetSendCallback(body => transport.SendChatRequest(body));
+
 		var steamPanel = new SteamLobbyPanel();
 		steamPanel.Configure(_uiRuntime);
 		_escMenu.AttachSteamLobbyPanel(steamPanel);
@@ -63,9 +75,9 @@ public partial class ConnectedSessionOverlay : CanvasLayer
 
 	public override void _ExitTree()
 	{
-		if (_store != null)
+		if (_store != null && _escMenu != null)
 		{
-			_store.EscMenuChanged -= _escMenu!.Render;
+			_store.EscMenuChanged -= _escMenu.Render;
 		}
 
 		// The match or its children may already be freed, so each is checked before unsubscribing.

@@ -3,6 +3,7 @@ using ButlersMansion.Core.Logging;
 using ButlersMansion.Core.Settings;
 using ButlersMansion.Game.Pawn;
 using ButlersMansion.Network.Transport;
+using ButlersMansion.UI.Scaling;
 using Godot;
 using GodotPanelContainer = Godot.PanelContainer;
 
@@ -26,10 +27,20 @@ public partial class GameInfoOverlay : CanvasLayer
     private string _lastNetworkTransportName = string.Empty;
     private GameInfoCorner _currentCorner = HudSettings.Default.GameInfoCorner;
     private IGameInfoRuntime? _runtime;
+    private SettingsService? _settings;
+    private IUiScaleService? _uiScale;
+    private Control? _scaleRoot;
 
-    public void Configure(IGameInfoRuntime? runtime)
+    /// <summary>
+    /// Sets where the network rows come from and, optionally, the settings service whose HUD
+    /// settings place the panel (the autoload's when none is given) and the scale service that
+    /// scales the panel's parent control. Call it before the overlay enters the tree.
+    /// </summary>
+    public void Configure(IGameInfoRuntime? runtime, SettingsService? settings = null, IUiScaleService? uiScale = null)
     {
         _runtime = runtime;
+        _settings = settings;
+        _uiScale = uiScale;
     }
 
     public override void _Ready()
@@ -47,7 +58,17 @@ public partial class GameInfoOverlay : CanvasLayer
             return;
         }
 
-        var settings = SettingsService.Instance;
+        // The panel's parent control is the root that the scale service sizes and scales.
+        _scaleRoot = _panel.GetParent() as Control;
+        if (_uiScale != null && _scaleRoot != null)
+        {
+            _uiScale.RegisterRoot(_scaleRoot);
+        }
+
+        // The configured settings service wins over the autoload; it is kept so _ExitTree
+        // unsubscribes from the same one.
+        _settings ??= SettingsService.Instance;
+        var settings = _settings;
         if (settings != null)
         {
             settings.HudChanged += Apply;
@@ -64,11 +85,16 @@ public partial class GameInfoOverlay : CanvasLayer
 
     public override void _ExitTree()
     {
-        if (SettingsService.Instance != null)
+        if (_settings != null)
         {
             // Unsubscribing here keeps the settings service from calling into a node that has left
             // the tree.
-            SettingsService.Instance.HudChanged -= Apply;
+            _settings.HudChanged -= Apply;
+        }
+
+        if (_uiScale != null && _scaleRoot != null)
+        {
+            _uiScale.UnregisterRoot(_scaleRoot);
         }
     }
 

@@ -24,6 +24,11 @@ public interface IMainMenuApp
     Task<Godot.Error> BeginSteamPartyAsync(string lobbyPassword);
     Task<Godot.Error> BeginSteamFriendLobbyJoinAsync(ulong lobbyId, string lobbyPassword);
     Task<IReadOnlyList<SteamFriendLobbySession>> ListSteamFriendLobbiesAsync();
+    /// <summary>
+    /// The local user's Steam friends with their presence; a friend in a lobby of this game carries
+    /// that lobby. Empty when Steam is not available.
+    /// </summary>
+    Task<IReadOnlyList<SteamFriendPresence>> ListSteamFriendsAsync();
     Task<SteamLobbyAvatarImage?> LoadSteamLobbyAvatarAsync(ulong steamId);
     /// <summary>
     /// Direct address join; it returns a Godot Error synchronously.

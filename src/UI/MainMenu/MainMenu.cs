@@ -765,7 +765,8 @@ public partial class MainMenu : Control
         // earlier.
         _steamProfileAvatar.SetProfile(
             personaName,
-            steamReady ? _steamProfileTexture : null);
+            steamReady ? _steamProfileTexture : null,
+            isHost: false);
 
         // At most one avatar load runs at a time. A loaded texture is reused on every refresh
         // after that.

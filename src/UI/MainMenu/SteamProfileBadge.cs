@@ -76,7 +76,7 @@ public partial class SteamProfileBadge : PanelContainer
 
         // When offline the texture is left out, so a cached avatar is not shown beside "Steam
         // unavailable".
-        _avatar.SetProfile(displayName, connected ? _profileTexture : null, refreshStatus: false);
+        _avatar.SetProfile(displayName, connected ? _profileTexture : null, isHost: false);
 
         // The flag keeps repeated Refresh calls from starting parallel loads. Once a texture is
         // cached, no further load is made.
@@ -108,7 +108,7 @@ public partial class SteamProfileBadge : PanelContainer
         margin.AddChild(row);
 
         _avatar = CreateSteamAvatar();
-        _avatar.Configure(size: 58, borderWidth: 8);
+        _avatar.Configure(portraitSize: 58, avatarInset: 8);
         _avatar.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
         _avatar.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         row.AddChild(_avatar);

@@ -2,6 +2,7 @@ using ButlersMansion.Match.Phases;
 using ButlersMansion.UI.Match.Actions;
 using ButlersMansion.UI.Match.State;
 using ButlersMansion.UI.Match.Views;
+using ButlersMansion.UI.Scaling;
 using Godot;
 
 namespace ButlersMansion.UI.Match;
@@ -11,6 +12,7 @@ namespace ButlersMansion.UI.Match;
 // 任何 Core/Game 类型都不会出现在这里 (子视图也一样)；View 通过 MatchHudStateStore 中的纯数据状态更新.
 public partial class MatchHud : CanvasLayer
 {
+    private Control _root = null!;
     private Label _playerNameLabel = null!;
     private Label _phaseLabel = null!;
     private Label _voiceLabel = null!;
@@ -28,10 +30,12 @@ public partial class MatchHud : CanvasLayer
 
     private MatchHudStateStore? _store;
     private MatchHudActions? _actions;
+    private IUiScaleService? _uiScale;
     private MatchHudChromeState _chrome = MatchHudChromeState.Empty;
 
     public override void _Ready()
     {
+        _root = GetNode<Control>("Root");
         _playerNameLabel = GetNode<Label>("Root/TopLeft/PlayerNameLabel");
         _phaseLabel = GetNode<Label>("Root/TopLeft/PhaseLabel");
         _voiceLabel = GetNode<Label>("Root/TopLeft/VoiceLabel");
@@ -50,6 +54,9 @@ public partial class MatchHud : CanvasLayer
 
         _resetButton.Pressed += OnResetPressed;
         _leaveButton.Pressed += OnLeavePressed;
+        // Registers only if ConfigureUiScale already supplied a scale service; otherwise
+        // ConfigureUiScale registers the root later.
+        BindUiScale();
         // Stays hidden and idle until Bind supplies a store.
         Visible = false;
         SetProcess(false);
@@ -64,6 +71,23 @@ public partial class MatchHud : CanvasLayer
         _leaveButton.Pressed -= OnLeavePressed;
         // Unsubscribe so the store no longer calls into this node after it leaves the tree.
         UnbindStore();
+        UnbindUiScale();
+    }
+
+    /// <summary>
+    /// Scales the HUD's root with the UI scale setting, as the chat does. A repeated call with the
+    /// same service registers the root once.
+    /// </summary>
+    public void ConfigureUiScale(IUiScaleService? uiScale)
+    {
+        if (_uiScale == uiScale)
+        {
+            return;
+        }
+
+        UnbindUiScale();
+        _uiScale = uiScale;
+        BindUiScale();
     }
 
     // Facade 调用入口：把 store + actions 注入给所属 HUD 节点，顶层 chrome 与各子视图并行渲染.
@@ -95,6 +119,25 @@ public partial class MatchHud : CanvasLayer
         _actionView.Render(store.Action);
         _choreListView.Render(store.Tasks);
         _resultView.Render(store.Result);
+    }
+
+    private void BindUiScale()
+    {
+        // _root is null until _Ready has run.
+        if (_root != null && _uiScale != null)
+        {
+            _uiScale.RegisterRoot(_root);
+        }
+    }
+
+    private void UnbindUiScale()
+    {
+        if (_uiScale != null && _root != null)
+        {
+            _uiScale.UnregisterRoot(_root);
+        }
+
+        _uiScale = null;
     }
 
     private void UnbindStore()

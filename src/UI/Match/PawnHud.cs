@@ -4,6 +4,7 @@ using ButlersMansion.Game.Pawn;
 using ButlersMansion.Game.World.Interactions;
 using ButlersMansion.UI.Audio;
 using ButlersMansion.UI.Match.State;
+using ButlersMansion.UI.Scaling;
 using Godot;
 
 namespace ButlersMansion.UI.Match
@@ -27,6 +28,7 @@ namespace ButlersMansion.UI.Match
         private ulong _lastMenuSelectSoundVersion;
         private ulong _lastMenuCancelSoundVersion;
         private MatchHudStateStore _store;
+        private IUiScaleService? _uiScale;
         private MatchHudChromeState _chrome = MatchHudChromeState.Empty;
         private ActionHudState _action = ActionHudState.Empty;
 
@@ -36,6 +38,9 @@ namespace ButlersMansion.UI.Match
             Layer = 20;
             _uiSounds = new UiSoundDeck(this);
             BuildUi();
+            // Registers only if ConfigureUiScale already supplied a scale service; otherwise
+            // ConfigureUiScale registers the root later.
+            BindUiScale();
             Render();
         }
 
@@ -51,6 +56,34 @@ namespace ButlersMansion.UI.Match
             // Unsubscribing on exit keeps the store from calling into a HUD that has left the
             // tree.
             Unbind();
+            UnbindUiScale();
+        }
+
+        /// <summary>
+        /// Scales the HUD's root with the UI scale setting, as the chat does. It may be called
+        /// before the HUD enters the tree; the root is registered once it is built.
+        /// </summary>
+        public void ConfigureUiScale(IUiScaleService? uiScale)
+        {
+            if (_uiScale == uiScale)
+                return;
+
+            UnbindUiScale();
+            _uiScale = uiScale;
+            BindUiScale();
+        }
+
+        private void BindUiScale()
+        {
+            if (_root != null && _uiScale != null)
+                _uiScale.RegisterRoot(_root);
+        }
+
+        private void UnbindUiScale()
+        {
+            if (_uiScale != null && _root != null)
+                _uiScale.UnregisterRoot(_root);
+            _uiScale = null;
         }
 
         public void Bind(MatchHudStateStore store)
@@ -94,9 +127,9 @@ namespace ButlersMansion.UI.Match
             if (_root == null)
                 return;
 
-            // The HUD is shown only in the Lobby and Action phases. While it is hidden, the prompt
+            // The HUD is shown only in the Prepare (lobby) and Action phases. While it is hidden, the prompt
             // keeps its last values until the next render.
-            var visible = _chrome.Phase is ButlersMansion.Match.Phases.MatchPhase.Lobby or ButlersMansion.Match.Phases.MatchPhase.Action;
+            var visible = _chrome.Phase is ButlersMansion.Match.Phases.MatchPhase.Prepare or ButlersMansion.Match.Phases.MatchPhase.Action;
             _root.Visible = visible;
             if (!visible)
                 return;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Godot;
-using ButlersMansion.Utility;
 using ButlersMansion.Game.World;
 using ButlersMansion.Game.World.Interactions;
 using ButlersMansion.Match;

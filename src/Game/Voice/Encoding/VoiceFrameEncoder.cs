@@ -22,12 +22,17 @@ public sealed class VoiceFrameEncoder
     private readonly byte[] _encodedScratch = new byte[1275];
     private readonly object _sync = new();
     private readonly ConcurrentQueue<EncodedVoiceFrame> _encodedFrames = new();
+    private readonly Action<VoiceDropReason>? _dropSink;
 
     private int _pendingSampleCount;
     private uint _nextSequence;
 
-    public VoiceFrameEncoder()
+    /// <summary>
+    /// The optional drop sink is told each time input, a frame or a queued packet is dropped.
+    /// </summary>
+    public VoiceFrameEncoder(Action<VoiceDropReason>? dropSink = null)
     {
+        _dropSink = dropSink;
         _encoder = OpusCodecFactory.CreateEncoder(
             16000,
             1,
@@ -99,6 +104,7 @@ public sealed class VoiceFrameEncoder
         if (_pendingSampleCount >= _pendingPcm.Length)
         {
             _pendingSampleCount = 0;
+            _dropSink?.Invoke(VoiceDropReason.EncoderInputOverflow);
             return;
         }
 
@@ -134,6 +140,7 @@ public sealed class VoiceFrameEncoder
         catch
         {
             // One bad frame must not kill voice capture.
+            _dropSink?.Invoke(VoiceDropReason.EncoderException);
             return;
         }
 
@@ -144,12 +151,25 @@ public sealed class VoiceFrameEncoder
         var packet = new byte[encodedLength];
         Buffer.BlockCopy(_encodedScratch, 0, packet, 0, encodedLength);
 
-        _encodedFrames.Enqueue(new EncodedVoiceFrame(_nextSequence++, packet));
+        _encodedFrames.Enqueue(new EncodedVoiceFrame(_nextSequence++, packet, MeasureLevel01(_framePcm)));
 
         // Keeps only the newest 12 frames (240 ms); older frames are dropped when nobody dequeues
         // fast enough.
-        while (_encodedFrames.Count > MaxQueuedEncodedFrames)
-            _encodedFrames.TryDequeue(out _);
+        while (_encodedFrames.Count > MaxQueuedEncodedFrames && _encodedFrames.TryDequeue(out _))
+            _dropSink?.Invoke(VoiceDropReason.EncoderQueueOverflow);
+    }
+
+    /// <summary>
+    /// Root-mean-square level of one frame relative to full scale, from 0 to 1; a full-scale sine
+    /// reads about 0.71.
+    /// </summary>
+    private static float MeasureLevel01(short[] frame)
+    {
+        double sum = 0.0;
+        for (var i = 0; i < frame.Length; i++)
+            sum += (double)frame[i] * frame[i];
+
+        return Math.Clamp((float)(Math.Sqrt(sum / frame.Length) / short.MaxValue), 0.0f, 1.0f);
     }
 
     private void ClearEncodedQueue()

@@ -25,16 +25,24 @@ public sealed class RemoteVoiceStream
     private readonly Queue<float> _decodedSamples = new Queue<float>();
     private readonly short[] _decodedPcm = new short[320];
     private float _currentGainLinear = 1f;
+    private readonly Action<VoiceDropReason>? _dropSink;
 
-    public RemoteVoiceStream()
+    /// <summary>
+    /// The optional drop sink is told about every packet or frame this stream drops.
+    /// </summary>
+    public RemoteVoiceStream(Action<VoiceDropReason>? dropSink = null)
     {
         _decoder = OpusCodecFactory.CreateDecoder(16000, 1);
+        _dropSink = dropSink;
     }
 
     public void Enqueue(uint sequence, byte[] payload, sbyte gainDb, ushort lowPassCutoffHz, ulong arrivalMs)
     {
         if (payload.Length == 0 || payload.Length > 1275)
+        {
+            _dropSink?.Invoke(VoiceDropReason.ListenerInvalidPayload);
             return;
+        }
 
         if (!_initialized)
         {
@@ -48,6 +56,7 @@ public sealed class RemoteVoiceStream
         }
         else if (_playoutStarted && sequence < _nextSequence)
         {
+            _dropSink?.Invoke(VoiceDropReason.ListenerLatePacket);
             return;
         }
 
@@ -60,6 +69,7 @@ public sealed class RemoteVoiceStream
         {
             uint oldest = FirstPendingSequence();
             _pendingPackets.Remove(oldest);
+            _dropSink?.Invoke(VoiceDropReason.ListenerQueueOverflow);
             // Before playout, dropping the expected first packet moves the start to the oldest one
             // still held.
             if (!_playoutStarted && oldest == _nextSequence && _pendingPackets.Count > 0)
@@ -111,6 +121,7 @@ public sealed class RemoteVoiceStream
             if (first - _nextSequence > 5u)
             {
                 _nextSequence = first;
+                _dropSink?.Invoke(VoiceDropReason.ListenerGapSkip);
             }
             else
             {
@@ -137,6 +148,7 @@ public sealed class RemoteVoiceStream
         }
         catch
         {
+            _dropSink?.Invoke(VoiceDropReason.ListenerDecoderException);
             return;
         }
 

@@ -1,5 +1,6 @@
 using ButlersMansion.Game.World.Interactions;
 using ButlersMansion.Match.Phases;
+using ButlersMansion.Match.World;
 using ButlersMansion.Network.Protocol;
 using Godot;
 
@@ -86,6 +87,8 @@ public sealed class ServerMapSlot(string id, Vector3 position, string mapId) : I
 	/// The map comes from this slot, not from anything the peer sends.
 	/// </summary>
 	public void OnTap(int peerId, IServerWorldRuntime hub) => hub.ServerSelectMap(peerId, MapId);
+
+	void IInteractableTap.OnTap(int peerId, WorldObjects hub) => OnTap(peerId, hub);
 
 	public IPacket? BuildStatePacket() => null;
 }

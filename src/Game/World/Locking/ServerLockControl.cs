@@ -1,5 +1,6 @@
 using ButlersMansion.Core.Logging;
 using ButlersMansion.Game.World.Interactions;
+using ButlersMansion.Match.World;
 using ButlersMansion.Network.Protocol;
 using Godot;
 
@@ -86,6 +87,8 @@ public sealed class ServerLockControl : IServerWorldObject, IInteractableTap, IS
 
     // --- IInteractableTap --------------------------------------------------
 
+    void IInteractableTap.OnTap(int peerId, WorldObjects hub) => OnTap(peerId, hub);
+
     public void OnTap(int peerId, IServerWorldRuntime hub)
     {
         if (_target is not ILockableOwner owner)
@@ -116,6 +119,8 @@ public sealed class ServerLockControl : IServerWorldObject, IInteractableTap, IS
     }
 
     // --- IServerWorldObjectValidator ---------------------------------------
+
+    void IServerWorldObjectValidator.Validate(WorldObjects hub) => Validate(hub);
 
     public void Validate(IServerWorldRuntime hub)
     {
@@ -150,11 +155,11 @@ public sealed class ServerLockControl : IServerWorldObject, IInteractableTap, IS
 
     private bool HasAuthority(in InteractionContext ctx)
     {
-        // Any value other than Anyone requires the capability, so unknown authority modes fail
+        // Any value other than Manual requires the capability, so unknown authority modes fail
         // closed.
         return _authority switch
         {
-            LockControlAuthority.Anyone => true,
+            LockControlAuthority.Manual => true,
             _ => _requiredCapabilityId is not null
                  && ctx.HasCapability(_requiredCapabilityId),
         };

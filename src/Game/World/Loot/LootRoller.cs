@@ -98,9 +98,9 @@ public static class LootRoller
         float total = nothingWeight > 0f ? nothingWeight : 0f;
         foreach (var candidate in ordered)
         {
-            // Written as a negated test so NaN weights are also skipped, matching the skip in the
-            // pick loop.
-            if (!(candidate.Weight <= 0f))
+            // Only positive weights count, so zero, negative and NaN weights are all skipped,
+            // matching the skip in the pick loop.
+            if (candidate.Weight > 0f)
             {
                 total += candidate.Weight;
             }
@@ -118,7 +118,7 @@ public static class LootRoller
         double cursor = 0;
         foreach (var candidate in ordered)
         {
-            if (candidate.Weight <= 0f)
+            if (!(candidate.Weight > 0f))
             {
                 continue;
             }

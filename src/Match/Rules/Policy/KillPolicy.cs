@@ -31,7 +31,7 @@ public static class KillPolicy
             return KillBlockReason.NotInActionPhase;
         if (!ctx.RoundStarted)
             return KillBlockReason.RoundNotStarted;
-        if (ctx.Winner != RoundWinner.InProgress)
+        if (ctx.Winner != RoundWinner.None)
             return KillBlockReason.RoundEnded;
         // Only Voting blocks; other meeting states let kills through.
         if (ctx.MeetingState == MeetingState.Voting)

@@ -19,15 +19,15 @@ public static class MeetingCallPolicy
     }
 
     /// <summary>
-    /// Gathering leads to Discussion, Discussion ends the meeting, and any other state also maps to
-    /// None.
+    /// Notice leads to Voting and Voting to VoteResult; any other state, VoteResult included, maps
+    /// to None, as the server's meeting timer steps them.
     /// </summary>
     public static MeetingState NextTimedState(MeetingState current)
     {
         return current switch
         {
-            MeetingState.Gathering => MeetingState.Discussion,
-            MeetingState.Discussion => MeetingState.None,
+            MeetingState.Notice => MeetingState.Voting,
+            MeetingState.Voting => MeetingState.VoteResult,
             _ => MeetingState.None
         };
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using ButlersMansion.Core.Logging;
 using ButlersMansion.Game.Pawn;
+using ButlersMansion.Match.Evidence;
 using ButlersMansion.Match.Players;
 using ButlersMansion.Match.Roles;
 using ButlersMansion.Match.Rules.Policy;
@@ -20,12 +21,14 @@ internal sealed class ServerKillHandler
     private const string KillPeerMetaKey = "kill_peer_id";
 
     private readonly MurderRoundRules _rules;
+    private readonly ServerBodyService _bodies;
     private readonly Dictionary<int, ulong> _nextKillReadyAt = new();
     private readonly Dictionary<int, StaticBody3D> _killTargets = new();
 
     public ServerKillHandler(MurderRoundRules rules)
     {
         _rules = rules;
+        _bodies = new ServerBodyService(rules.State);
     }
 
     public void Subscribe()
@@ -66,7 +69,10 @@ internal sealed class ServerKillHandler
         bool hasKillerTransform = match.Transforms.TryGetServerLatest(peerId, out Vector3 killerPos);
         bool hasTargetTransform = match.Transforms.TryGetServerLatest(
             request.TargetPeerId,
-            out Vector3 targetPos);
+            out Vector3 targetPos,
+            out float targetYaw,
+            out _,
+            out _);
         float distance = hasKillerTransform && hasTargetTransform
             ? killerPos.DistanceTo(targetPos)
             : float.PositiveInfinity;
@@ -95,17 +101,31 @@ internal sealed class ServerKillHandler
         // Order matters: the victim is marked dead before the win check, so a kill that leaves too
         // few innocents ends the round at once.
         RoundState state = _rules.State;
-        match.Players.ServerSetAlive(request.TargetPeerId, alive: false);
+        match.Players.ServerSetAlive(request.TargetPeerId, isAlive: false);
         StartCooldown(peerId);
 
-        state.Bodies.Add(new BodyStateEntry
-        {
-            BodyId = state.NextBodyId++,
-            VictimPeerId = request.TargetPeerId,
-            X = targetPos.X,
-            Y = targetPos.Y,
-            Z = targetPos.Z,
-        });
+        // The body lies where the victim stood, facing their way and dressed as they were; the
+        // same facts go to the evidence ledger that body inspection reads.
+        ulong serverTick = match.Services.NetworkTick.CurrentTick;
+        uint roundMs = match.Evidence.ServerRoundElapsedMs(Time.GetTicksMsec());
+        BodyStateEntry body = _bodies.CreateBody(new ServerDeathContext(
+            request.TargetPeerId,
+            peerId,
+            DeathCause.Murder,
+            targetPos,
+            targetYaw,
+            match.Wardrobe.BuildPeerGarments(request.TargetPeerId),
+            serverTick,
+            roundMs));
+        match.Evidence.ServerRecordDeath(new DeathEvidenceRecord(
+            body.BodyId,
+            peerId,
+            request.TargetPeerId,
+            targetPos,
+            targetYaw,
+            DeathCause.Murder,
+            serverTick,
+            roundMs));
         state.StatusMessage = $"{_rules.PlayerName(request.TargetPeerId)} was killed.";
 
         Log.Info("Rules", $"Peer {peerId} killed peer {request.TargetPeerId}");
@@ -136,7 +156,11 @@ internal sealed class ServerKillHandler
             new KillCooldownPacket { RemainingMs = remainingMs });
     }
 
-    private KillPolicy.AmbientInputs BuildAmbient(int peerId)
+    /// <summary>
+    /// The peer's kill gates as the server sees them: its granted role, alive flag, the round and
+    /// meeting state, and its own remaining cooldown.
+    /// </summary>
+    internal KillPolicy.AmbientInputs BuildAmbient(int peerId)
     {
         Match match = _rules.RoundMatch;
         RoundState state = _rules.State;
@@ -209,7 +233,7 @@ internal sealed class ServerKillHandler
             return false;
         }
 
-        MurderRay ray = MurderRaycast.FromView(origin, direction);
+        MurderRay ray = MurderRaycast.FromView(origin, direction, KillPolicy.KillRange);
         PhysicsDirectSpaceState3D space = _rules.GetTree().Root.World3D.DirectSpaceState;
         Godot.Collections.Dictionary hit = MurderRaycast.Intersect(space, ray, exclude);
         if (hit.Count == 0)

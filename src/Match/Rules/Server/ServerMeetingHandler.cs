@@ -103,7 +103,7 @@ internal sealed class ServerMeetingHandler
         {
             string name = _rules.PlayerName(ejectedPeerId);
             Role role = match.Players.ServerGetRole(ejectedPeerId);
-            match.Players.ServerSetAlive(ejectedPeerId, alive: false);
+            match.Players.ServerSetAlive(ejectedPeerId, isAlive: false);
             state.StatusMessage = $"{name} was ejected. Role: {role}.";
         }
 
@@ -129,6 +129,21 @@ internal sealed class ServerMeetingHandler
         state.Votes.Clear();
         state.StatusMessage = string.Empty;
         _rules.EmitMeetingTransitionEvents(previousState, MeetingState.None);
+    }
+
+    /// <summary>
+    /// The meeting bell in the world: the same caller checks as a bell request, with the gathering
+    /// place in the notice. False when refused or a meeting is already running.
+    /// </summary>
+    public bool TryCallBellMeeting(int peerId, MeetingCallOptions options)
+    {
+        if (!IsCallerEligible(peerId) || _rules.State.MeetingState != MeetingState.None)
+        {
+            return false;
+        }
+
+        StartMeeting($"Gather in {options.EffectiveLocationName}. Voting opens soon.", clearBodies: false);
+        return true;
     }
 
     private void HandleBellMeeting(int peerId, BellMeetingRequestPacket _)

@@ -11,6 +11,10 @@ namespace ButlersMansion.Match.Rules.State;
 internal sealed class RoundState
 {
     public readonly List<BodyStateEntry> Bodies = new();
+    /// <summary>
+    /// Server-only evidence for each body in <see cref="Bodies"/>, keyed by the same body id.
+    /// </summary>
+    public readonly Dictionary<int, BodyEvidenceEntry> BodyEvidenceById = new();
     public readonly Dictionary<int, int> Votes = new();
 
     public RoundWinner Winner = RoundWinner.None;
@@ -34,6 +38,7 @@ internal sealed class RoundState
     public void ResetForPrepare()
     {
         Bodies.Clear();
+        BodyEvidenceById.Clear();
         Votes.Clear();
         Winner = RoundWinner.None;
         MeetingState = MeetingState.None;
@@ -53,6 +58,7 @@ internal sealed class RoundState
     public void BeginRound()
     {
         Bodies.Clear();
+        BodyEvidenceById.Clear();
         Votes.Clear();
         Winner = RoundWinner.None;
         MeetingState = MeetingState.None;

@@ -23,6 +23,12 @@ public class VoiceFrameRequestPacket : IPacket
     /// </summary>
     [Key(1)]
     public byte[] Payload { get; set; } = System.Array.Empty<byte>();
+
+    /// <summary>
+    /// The frame's loudness as sent, 0..255 for 0..1 (VoiceLevelCodec).
+    /// </summary>
+    [Key(2)]
+    public byte TransmitLevel { get; set; }
 }
 
 [MessagePackObject]

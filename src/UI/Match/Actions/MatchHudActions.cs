@@ -28,6 +28,11 @@ public sealed class MatchHudActions
     /// </summary>
     public event Action LeaveRequested;
 
+    /// <summary>
+    /// Asks to preview the named animation on the local pawn; it stays on this client.
+    /// </summary>
+    public event Action<string> PreviewAnimationRequested;
+
     public void SetReady(bool isReady)
     {
         // Sends the absolute ready value rather than a toggle, so a repeated call with the same
@@ -66,6 +71,28 @@ public sealed class MatchHudActions
         {
             TargetPeerId = targetPeerId,
         });
+    }
+
+    /// <summary>Asks the server to dress the player's slot in the given garment.</summary>
+    public void SelectWardrobeGarment(string slot, string garmentId)
+    {
+        _transport.SendPacketToServer(new WardrobeSelectGarmentRequestPacket
+        {
+            Slot = slot,
+            GarmentId = garmentId,
+        });
+    }
+
+    /// <summary>Asks the server to let the player step out of the wardrobe.</summary>
+    public void ExitWardrobe()
+    {
+        _transport.SendPacketToServer(new WardrobeExitRequestPacket());
+    }
+
+    public void PlayPreviewAnimation(string animationName)
+    {
+        // Like leaving, a preview stays on this client: subscribers play it on the local pawn.
+        PreviewAnimationRequested?.Invoke(animationName);
     }
 
     public void LeaveMatch()

@@ -1,3 +1,4 @@
+using ButlersMansion.Game.Voice;
 using ButlersMansion.Match.Roles;
 using ButlersMansion.Match.Rules.State;
 
@@ -23,6 +24,21 @@ namespace ButlersMansion.UI.Match.State
         string Text)
     {
         public static VoiceHudState Hidden { get; } = new(false, string.Empty);
+
+        /// <summary>
+        /// True while the tracked (local) player is sending voice; false by default.
+        /// </summary>
+        public bool IsTrackedTransmitting { get; init; }
+
+        /// <summary>
+        /// Loudness of the tracked player's outgoing voice, 0 to 1.
+        /// </summary>
+        public float TransmitLevel01 { get; init; }
+
+        /// <summary>
+        /// The mode the tracked player transmits in; Normal unless whispering.
+        /// </summary>
+        public VoiceSpeechMode TransmitMode { get; init; } = VoiceSpeechMode.Normal;
     }
 
     /// <summary>
@@ -77,11 +93,11 @@ namespace ButlersMansion.UI.Match.State
         bool BeginActionButtonDisabled)
     {
         /// <summary>
-        /// Role is Committer here, so Role alone can't tell an unassigned player apart; RoleText
-        /// carries the still-assigning message.
+        /// Role is Unassigned until the grant arrives; RoleText carries the still-assigning
+        /// message.
         /// </summary>
         public static RoleRevealHudState Empty { get; } = new(
-            Role: Role.Committer,
+            Role: Role.Unassigned,
             RoleText: "Assigning role...",
             HintText: "Waiting for the leader to begin action...",
             ShowBeginActionButton: false,

@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ButlersMansion.Game.Pawn;
+using ButlersMansion.Game.World.Interactions;
+using ButlersMansion.Game.World.Props.Wardrobe;
 using ButlersMansion.Match;
 using ButlersMansion.Match.Phases;
 using ButlersMansion.Match.Players;
 using ButlersMansion.Match.Rules.State;
+using ButlersMansion.Match.Wardrobe;
 using Godot;
 
 namespace ButlersMansion.UI.Match.State;
@@ -15,6 +18,17 @@ namespace ButlersMansion.UI.Match.State;
 /// </summary>
 internal static class MatchHudDomainProjection
 {
+    /// <summary>
+    /// The garment lists per slot, built once from the static catalog. The wardrobe view rebuilds
+    /// its cards only when it is handed a different array, so every state reuses these.
+    /// </summary>
+    private static readonly Dictionary<string, WardrobeGarmentHudItem[]> WardrobeGarmentsBySlot =
+        WardrobeSlots.All.ToDictionary(
+            slot => slot,
+            slot => WardrobeGarmentCatalog.ForSlot(slot)
+                .Select(garment => new WardrobeGarmentHudItem(garment.Id, garment.DisplayName, garment.IconPath))
+                .ToArray());
+
     public static MatchHudStateSnapshot Build(
         ButlersMansion.Match.Match match,
         int myPeerId,
@@ -27,7 +41,8 @@ internal static class MatchHudDomainProjection
             BuildAction(match, myPeerId, trackedPawn),
             BuildTasks(match),
             BuildResult(match),
-            EscMenuHudProjection.Build(match, myPeerId, trackedPawn));
+            EscMenuHudProjection.Build(match, myPeerId, trackedPawn),
+            BuildWardrobe(match, myPeerId));
     }
 
     /// <summary>
@@ -85,10 +100,10 @@ internal static class MatchHudDomainProjection
                 match.Rules.MeetingState,
                 match.Rules.StatusMessage,
                 match.Rules.StateRemainingMs),
-            Voice: BuildVoice(match));
+            Voice: BuildVoice(match, myPeerId));
     }
 
-    private static VoiceHudState BuildVoice(ButlersMansion.Match.Match match)
+    private static VoiceHudState BuildVoice(ButlersMansion.Match.Match match, int myPeerId)
     {
         IReadOnlyList<int> speakers = match.Voice.GetActiveSpeakerPeerIds();
         if (speakers.Count == 0)
@@ -96,9 +111,11 @@ internal static class MatchHudDomainProjection
             return VoiceHudState.Hidden;
         }
 
+        bool selfTransmitting = false;
         List<string> names = new(speakers.Count);
         for (int i = 0; i < speakers.Count; i++)
         {
+            selfTransmitting |= speakers[i] == myPeerId;
             string? name = match.Players.Find(speakers[i])?.DisplayName;
             // Speakers missing from the roster or with blank names are skipped. If every speaker
             // is skipped, the label stays hidden rather than showing a bare "Speaking: ".
@@ -108,11 +125,22 @@ internal static class MatchHudDomainProjection
             }
         }
 
-        return names.Count == 0
+        VoiceHudState state = names.Count == 0
             ? VoiceHudState.Hidden
             : new VoiceHudState(
                 IsVisible: true,
                 Text: "Speaking: " + string.Join(", ", names));
+
+        // The local player counts as transmitting while listed among the speakers; the level and
+        // mode are those of the frames it last sent.
+        return selfTransmitting
+            ? state with
+            {
+                IsTrackedTransmitting = true,
+                TransmitLevel01 = match.Voice.LocalTransmitLevel01,
+                TransmitMode = match.Voice.LocalTransmitMode,
+            }
+            : state;
     }
 
     private static PrepareHudState BuildPrepare(ButlersMansion.Match.Match match, int myPeerId)
@@ -172,14 +200,20 @@ internal static class MatchHudDomainProjection
 
         InteractionController interactor = trackedPawn.Interactor;
         MurderController? murder = trackedPawn.Murder;
+        string interactKey = interactor.InteractKey.ToString();
 
         // A focused kill target (peer id above 0) takes priority over any hover or hold prompt.
         if (murder is { FocusedTargetPeerId: > 0 })
         {
             return new InteractionHudState(
                 $"{murder.KillKey} - Kill {murder.FocusedTargetName}",
-                IsActive: false,
-                Progress01: 0f);
+                ShowHoldProgress: false,
+                HoldProgress01: 0f)
+            {
+                KeyText = murder.KillKey.ToString(),
+                VerbText = "Kill",
+                TargetName = murder.FocusedTargetName,
+            };
         }
 
         switch (interactor.CurrentState)
@@ -193,8 +227,12 @@ internal static class MatchHudDomainProjection
                 {
                     return new InteractionHudState(
                         $"{interactor.InteractKey} - {menu.Value.Title}",
-                        IsActive: false,
-                        Progress01: 0f);
+                        ShowHoldProgress: false,
+                        HoldProgress01: 0f)
+                    {
+                        KeyText = interactKey,
+                        VerbText = menu.Value.Title,
+                    };
                 }
 
                 var descriptor = interactor.HoveredDescriptor;
@@ -204,8 +242,14 @@ internal static class MatchHudDomainProjection
                         MatchHudProjection.BuildInteractionPrompt(
                             interactor.InteractKey,
                             descriptor.Value),
-                        IsActive: false,
-                        Progress01: 0f);
+                        ShowHoldProgress: false,
+                        HoldProgress01: 0f)
+                    {
+                        KeyText = interactKey,
+                        VerbText = descriptor.Value.Verb,
+                        TargetName = descriptor.Value.TargetName ?? string.Empty,
+                        IsHold = descriptor.Value.Kind == InteractionKind.Hold,
+                    };
                 }
 
                 // A hover with neither a menu nor a descriptor falls through to the empty prompt.
@@ -219,8 +263,14 @@ internal static class MatchHudDomainProjection
                 {
                     return new InteractionHudState(
                         $"{descriptor.Value.Verb}...",
-                        IsActive: true,
-                        interactor.HoldProgress01);
+                        ShowHoldProgress: true,
+                        interactor.HoldProgress01)
+                    {
+                        KeyText = interactKey,
+                        VerbText = descriptor.Value.Verb,
+                        TargetName = descriptor.Value.TargetName ?? string.Empty,
+                        IsHold = true,
+                    };
                 }
 
                 break;
@@ -247,6 +297,34 @@ internal static class MatchHudDomainProjection
     private static ResultHudState BuildResult(ButlersMansion.Match.Match match)
     {
         var rules = match.Rules;
-        return MatchHudProjection.BuildResult(rules.Winner, rules.StatusMessage);
+        return MatchHudProjection.BuildResult(match.Players.MyRole, rules.Winner, rules.StatusMessage);
+    }
+
+    /// <summary>
+    /// The wardrobe is open while the local player occupies a wardrobe in the scene; each slot
+    /// then shows what the player wears and what it can change to.
+    /// </summary>
+    private static WardrobeHudState BuildWardrobe(ButlersMansion.Match.Match match, int myPeerId)
+    {
+        if (!match.WorldObjects.TryGetClientOccupiedObjectId(myPeerId, out var objectId) ||
+            !match.WorldObjects.TryGetClientOccupancySpot(objectId, out var spot) ||
+            spot is not WardrobeObject)
+        {
+            return WardrobeHudState.Empty;
+        }
+
+        WardrobeSlotHudItem[] slots = WardrobeSlots.All
+            .Select(slot => new WardrobeSlotHudItem(
+                Slot: slot,
+                SlotDisplayName: slot switch
+                {
+                    WardrobeSlots.Shirt => "Shirt",
+                    WardrobeSlots.Pants => "Pants",
+                    _ => slot,
+                },
+                CurrentGarmentId: match.Wardrobe.GetGarmentId(myPeerId, slot),
+                Available: WardrobeGarmentsBySlot[slot]))
+            .ToArray();
+        return new WardrobeHudState(IsActive: true, Slots: slots);
     }
 }

@@ -7,6 +7,7 @@ using ButlersMansion.Match.Roles;
 using ButlersMansion.Match.Rules.Policy;
 using ButlersMansion.Match.Rules.State;
 using ButlersMansion.Network.Protocol.Packets;
+using ButlersMansion.UI.Theme;
 using Godot;
 
 namespace ButlersMansion.UI.Match.State;
@@ -39,8 +40,8 @@ public static class MatchHudProjection
             IsVisible: true,
             State: state,
             Title: title,
-            BodyText: statusMessage ?? string.Empty,
-            CountdownSeconds: ToCeilSeconds(remainingMs));
+            Message: statusMessage ?? string.Empty,
+            RemainingSeconds: ToCeilSeconds(remainingMs));
     }
 
     public static PrepareHudState BuildPrepare(
@@ -99,7 +100,7 @@ public static class MatchHudProjection
 
     public static RoleRevealHudState BuildRoleReveal(Role role, bool isLeader) => new(
         Role: role,
-        RoleTitle: role switch
+        RoleText: role switch
         {
             Role.Innocent => "You are: Innocent",
             Role.Murderer => "You are: the Murderer",
@@ -108,8 +109,8 @@ public static class MatchHudProjection
         HintText: isLeader
             ? "Press Begin Action when ready"
             : "Waiting for the leader to begin action...",
-        ShowBeginAction: isLeader,
-        IsResultOverlay: false);
+        ShowBeginActionButton: isLeader,
+        BeginActionButtonDisabled: false);
 
     public static ActionHudState BuildAction(
         Role role,
@@ -145,15 +146,59 @@ public static class MatchHudProjection
     }
 
     public static ResultHudState BuildResult(
+        Role role,
         RoundWinner winner,
-        string statusMessage) => new(
-            Title: winner switch
+        string statusMessage)
+    {
+        RoundOutcomeKind outcome = ResolveOutcomeKind(role, winner);
+        UiColorScheme colors = UiColorScheme.Current;
+        return new ResultHudState(
+            TitleText: winner switch
             {
                 RoundWinner.Innocents => "Innocents Win",
                 RoundWinner.Murderer => "Murderer Wins",
                 _ => "Vote Result",
             },
-            BodyText: statusMessage ?? string.Empty);
+            StatusText: statusMessage ?? string.Empty)
+        {
+            // The outcome overlay is up from the moment the round has a winner until the reset to
+            // Prepare clears it.
+            IsActive = winner != RoundWinner.None,
+            AccentColor = outcome switch
+            {
+                RoundOutcomeKind.Won => colors.StatusSuccess,
+                RoundOutcomeKind.Lost => colors.StatusWarning,
+                _ => colors.TextPrimary,
+            },
+            SubtitleText = outcome switch
+            {
+                RoundOutcomeKind.Won => "Victory",
+                RoundOutcomeKind.Lost => "Defeat",
+                RoundOutcomeKind.Spectator => "Spectating",
+                _ => string.Empty,
+            },
+            FlavorText = statusMessage ?? string.Empty,
+        };
+    }
+
+    /// <summary>
+    /// The local player's outcome of a round: None while nobody has won, Spectator for a player
+    /// without a role, otherwise Won when the winning side is the player's own and Lost when not.
+    /// </summary>
+    public static RoundOutcomeKind ResolveOutcomeKind(Role role, RoundWinner winner)
+    {
+        if (winner == RoundWinner.None)
+        {
+            return RoundOutcomeKind.None;
+        }
+
+        return role switch
+        {
+            Role.Innocent => winner == RoundWinner.Innocents ? RoundOutcomeKind.Won : RoundOutcomeKind.Lost,
+            Role.Murderer => winner == RoundWinner.Murderer ? RoundOutcomeKind.Won : RoundOutcomeKind.Lost,
+            _ => RoundOutcomeKind.Spectator,
+        };
+    }
 
     public static TaskListHudState BuildTasks(
         IReadOnlyList<string> assigned,

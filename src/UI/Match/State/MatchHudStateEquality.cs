@@ -50,5 +50,13 @@ internal static class MatchHudStateEquality
            a.ShowReset == b.ShowReset &&
            a.VoteOptions.SequenceEqual(b.VoteOptions);
 
+    /// <summary>
+    /// Slots are compared element by element; each slot's Available list is compared by reference,
+    /// as the projection reuses one list per slot.
+    /// </summary>
+    public static bool WardrobeEquals(WardrobeHudState a, WardrobeHudState b)
+        => a.IsActive == b.IsActive &&
+           a.Slots.SequenceEqual(b.Slots);
+
     private static bool NearlyEqual(float a, float b) => Math.Abs(a - b) < 0.001f;
 }

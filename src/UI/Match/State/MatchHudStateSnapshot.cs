@@ -8,4 +8,5 @@ internal sealed record MatchHudStateSnapshot(
     ActionHudState Action,
     TaskListHudState Tasks,
     ResultHudState Result,
-    EscMenuHudState EscMenu);
+    EscMenuHudState EscMenu,
+    WardrobeHudState Wardrobe);

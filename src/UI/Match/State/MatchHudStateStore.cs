@@ -26,6 +26,7 @@ public partial class MatchHudStateStore : Node
     public TaskListHudState Tasks { get; private set; } = TaskListHudState.Empty;
     public ResultHudState Result { get; private set; } = ResultHudState.Empty;
     public EscMenuHudState EscMenu { get; private set; } = EscMenuHudState.Empty;
+    public WardrobeHudState Wardrobe { get; private set; } = WardrobeHudState.Empty;
     public PlayerPawn? TrackedPawn => _trackedPawn;
 
     public event Action<MatchHudChromeState>? ChromeChanged;
@@ -35,6 +36,7 @@ public partial class MatchHudStateStore : Node
     public event Action<TaskListHudState>? TasksChanged;
     public event Action<ResultHudState>? ResultChanged;
     public event Action<EscMenuHudState>? EscMenuChanged;
+    public event Action<WardrobeHudState>? WardrobeChanged;
 
     public void Initialize(ButlersMansion.Match.Match match, int myPeerId)
     {
@@ -174,8 +176,8 @@ public partial class MatchHudStateStore : Node
             ChromeChanged?.Invoke(snapshot.Chrome);
         }
 
-        // Prepare, Tasks and EscMenu are compared with MatchHudStateEquality rather than record
-        // equality.
+        // Prepare, Tasks, EscMenu and Wardrobe are compared with MatchHudStateEquality rather than
+        // record equality.
         if (force || !MatchHudStateEquality.PrepareEquals(Prepare, snapshot.Prepare))
         {
             Prepare = snapshot.Prepare;
@@ -210,6 +212,12 @@ public partial class MatchHudStateStore : Node
         {
             EscMenu = snapshot.EscMenu;
             EscMenuChanged?.Invoke(snapshot.EscMenu);
+        }
+
+        if (force || !MatchHudStateEquality.WardrobeEquals(Wardrobe, snapshot.Wardrobe))
+        {
+            Wardrobe = snapshot.Wardrobe;
+            WardrobeChanged?.Invoke(snapshot.Wardrobe);
         }
     }
 

@@ -16,13 +16,13 @@ public sealed record RoleHeaderHudState(
 {
     /// <summary>
     /// Placeholder header: the player name reads "Unknown" while the viewed name stays empty, and
-    /// Role and Phase use their Unknown members.
+    /// Role is Unassigned and Phase Unknown.
     /// </summary>
     public static RoleHeaderHudState Empty { get; } = new(
         IsVisible: false,
         PlayerDisplayName: "Unknown",
         ViewedDisplayName: string.Empty,
-        Role: Role.Unknown,
+        Role: Role.Unassigned,
         Phase: MatchPhase.Unknown,
         StatusText: string.Empty);
 }

@@ -91,9 +91,9 @@ public partial class WardrobeHudView : CanvasLayer
         if (@event is InputEventMouseMotion or InputEventMouseButton)
             return;
 
-        if (@event.IsActionPressed("ui_cancel", exactMatch: false, echo: false)
-            || @event.IsActionPressed("ui_accept", exactMatch: false, echo: false)
-            || @event.IsActionPressed("player_interact", exactMatch: false, echo: false))
+        if (@event.IsActionPressed("ui_cancel", exactMatch: false, allowEcho: false)
+            || @event.IsActionPressed("ui_accept", exactMatch: false, allowEcho: false)
+            || @event.IsActionPressed("player_interact", exactMatch: false, allowEcho: false))
         {
             // This only requests the exit. The panel hides once the store publishes an inactive
             // state and Render plays the exit tween.

@@ -36,6 +36,9 @@ public partial class DoorObject : InteractableObject
     private WorldObjects? _hub;
     private Vector3 _closedPivotRotation;
 
+    /// <summary>Whether this client shows the door open, as last applied from the hub's state.</summary>
+    public bool IsOpen { get; private set; }
+
     public override WorldCs.Interactions.InteractionDescriptor? GetClientDescriptor(in WorldCs.Interactions.InteractionContext ctx)
     {
         if (!ctx.IsAlive) return null;
@@ -104,6 +107,7 @@ public partial class DoorObject : InteractableObject
 
     private void ApplyState(bool isOpen)
     {
+        IsOpen = isOpen;
         if (_pivot != null)
         {
             // Rotation is rebuilt from the closed pose each time rather than accumulated, so

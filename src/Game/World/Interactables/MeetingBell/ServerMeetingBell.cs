@@ -4,6 +4,7 @@ using ButlersMansion.Game.World.Interactions;
 using ButlersMansion.Match.Actions;
 using ButlersMansion.Match.Phases;
 using ButlersMansion.Match.Rules;
+using ButlersMansion.Match.World;
 using ButlersMansion.Network.Protocol;
 
 namespace ButlersMansion.Game.World.Interactables.MeetingBell;
@@ -37,6 +38,8 @@ public sealed class ServerMeetingBell : IServerWorldObject, IInteractableTap, IS
         if (!ctx.IsAlive) return null;
         return InteractionDescriptor.Tap("Ring bell");
     }
+
+    void IInteractableTap.OnTap(int peerId, WorldObjects hub) => OnTap(peerId, hub);
 
     public void OnTap(int peerId, IServerWorldRuntime hub)
     {

@@ -21,7 +21,7 @@ public sealed class GodotVoiceCapture : IVoiceCapture
     private readonly string _captureBusName;
     private readonly double _sourceRate;
     private readonly double _outputPerInputFrame;
-    private readonly VoiceFrameEncoder _encoder = new();
+    private readonly VoiceFrameEncoder _encoder;
 
     private bool _recording;
     private double _resamplePhase;
@@ -31,9 +31,11 @@ public sealed class GodotVoiceCapture : IVoiceCapture
     public GodotVoiceCapture(
         Node owner,
         string captureBusName = "VoiceCapture",
-        float captureBufferSeconds = 0.25f)
+        float captureBufferSeconds = 0.25f,
+        Action<VoiceDropReason>? dropSink = null)
     {
         _owner = owner;
+        _encoder = new VoiceFrameEncoder(dropSink);
 
         _captureBusName = string.IsNullOrWhiteSpace(captureBusName)
             ? "VoiceCapture"

@@ -10,18 +10,19 @@ namespace ButlersMansion.Game.Voice.Capture.Providers.NAudio;
 public sealed class NAudioVoiceCapture : IVoiceCapture
 {
     private readonly int _deviceNumber;
-    private readonly VoiceFrameEncoder _encoder = new();
+    private readonly VoiceFrameEncoder _encoder;
 
     private WaveInEvent? _waveIn;
     private volatile bool _recording;
 
-    public NAudioVoiceCapture(int deviceNumber = -1)
+    public NAudioVoiceCapture(int deviceNumber = -1, Action<VoiceDropReason>? dropSink = null)
     {
         // Throws from the constructor on non-Windows platforms.
         if (!OperatingSystem.IsWindows())
             throw new PlatformNotSupportedException("NAudio microphone capture is currently available only on Windows.");
 
         _deviceNumber = deviceNumber;
+        _encoder = new VoiceFrameEncoder(dropSink);
     }
 
     public string BackendName => "NAudio";

@@ -1,5 +1,6 @@
 using ButlersMansion.Game.World.Interactions;
 using ButlersMansion.Core.Logging;
+using ButlersMansion.Match.World;
 using ButlersMansion.Network.Protocol;
 using ButlersMansion.Network.Protocol.Packets;
 using Godot;
@@ -62,6 +63,8 @@ public sealed class ServerGramophone : IServerWorldObject, IInteractableTap, IIn
 	{
 		return Describe(ctx.IsAlive, IsPlaying, _startLabel, _stopLabel);
 	}
+
+	void IInteractableTap.OnTap(int peerId, WorldObjects hub) => OnTap(peerId, hub);
 
 	public void OnTap(int peerId, IServerWorldRuntime hub)
 	{
