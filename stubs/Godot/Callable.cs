@@ -38,9 +38,13 @@ public readonly struct Callable : IEquatable<Callable> {
 		return Target.Call(Method, args);
 	}
 
+	/// <summary>Calls it at the end of the frame, unless its object has been freed by then.</summary>
 	public void CallDeferred(params Variant[] args) {
 		var self = this;
-		SceneTree.Deferred(() => self.Call(args));
+		SceneTree.Deferred(() => {
+			if ((self._delegate?.Target ?? self.Target) is GodotObject target && !GodotObject.IsInstanceValid(target)) return;
+			self.Call(args);
+		});
 	}
 
 	internal static object? InvokeDelegate(Delegate del, Variant[] args) {
