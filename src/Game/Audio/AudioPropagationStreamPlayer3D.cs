@@ -19,6 +19,10 @@ public partial class AudioPropagationStreamPlayer3D : AudioStreamPlayer3D
     /// <summary>Godot's highest attenuation-filter cutoff, which leaves the sound unfiltered.</summary>
     public const float UnfilteredCutoffHz = 20500f;
 
+    /// <summary>
+    /// The route profile: range in metres, distance of full loudness, quietest gain, the
+    /// obstruction that blocks outright, and the air-absorption low-pass reached at full range.
+    /// </summary>
     [ExportGroup("Propagation")]
     [Export] public float MaxAudibleDistance { get; set; } = 30f;
     [Export] public float ReferenceDistance { get; set; } = 3f;
@@ -38,6 +42,7 @@ public partial class AudioPropagationStreamPlayer3D : AudioStreamPlayer3D
     /// <summary>The route decision applied last; blocked until a route has been computed.</summary>
     public AudioRouteDecision LastDecision { get; private set; } = AudioRouteDecision.Block(AudioRouteBlockReason.InvalidEndpoint);
 
+    /// <summary>The exported route settings as the routing policy takes them.</summary>
     public AudioRouteProfile RouteProfile => new(
         MaxAudibleDistance,
         ReferenceDistance,

@@ -12,6 +12,7 @@ namespace ButlersMansion.Game.Pawn;
 /// </summary>
 public partial class PawnAnimationController : Node
 {
+    /// <summary>Animation names played for each locomotion state.</summary>
     [Export] public string IdleAnimation { get; set; } = "Idle";
     [Export] public string WalkAnimation { get; set; } = "Walk";
     [Export] public string RunAnimation { get; set; } = "Run";
@@ -63,6 +64,7 @@ public partial class PawnAnimationController : Node
         _horizontalSpeed = float.IsFinite(horizontalSpeed) ? horizontalSpeed : 0f;
     }
 
+    /// <summary>Plays the animation the current occupancy, preview or locomotion asks for.</summary>
     public void ProcessAnimation(double delta)
     {
         bool moving = _isMovingOnFloor && _horizontalSpeed > MovingSpeedThreshold;
@@ -86,6 +88,7 @@ public partial class PawnAnimationController : Node
         Play(ResolveAnimation(false));
     }
 
+    /// <summary>Returns the pawn to locomotion after an occupancy ends.</summary>
     public void ClearOccupied()
     {
         _occupiedAnimation = string.Empty;

@@ -209,6 +209,7 @@ namespace ButlersMansion.Match.Scenes
 			Match.Inventory.RegisterFromScene(scene);
 			Match.LootSpawns.RegisterFromScene(scene);
 			Match.Chores.RegisterFromScene(scene, Match.WorldObjects);
+			Match.AudioPropagation.RegisterFromScene(scene);
 			// Needs the tree, so it runs after all registries are rebuilt.
 			Match.WorldObjects.ClearInvalidPlacementLocks(GetTree());
 			Log.Info("SceneDirector", $"Loaded {sceneId} from {path}");
@@ -221,6 +222,7 @@ namespace ButlersMansion.Match.Scenes
 			Match.WorldObjects.ResetForSceneSwap();
 			Match.Inventory.ResetForSceneSwap();
 			Match.Chores.ResetForSceneSwap();
+			Match.AudioPropagation.ResetForSceneSwap();
 		}
 
 		private void HandleClientLoadRequest(MatchSceneLoadRequestPacket packet)
