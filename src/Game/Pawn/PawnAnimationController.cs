@@ -6,9 +6,9 @@ namespace ButlersMansion.Game.Pawn;
 
 /// <summary>
 /// Drives the pawn's AnimationPlayer (found through <see cref="PlayerPawn.AnimationPlayerPath"/>).
-/// An occupancy animation outranks a preview, and a preview outranks locomotion; a preview lasts
-/// until the pawn moves. Local pawns feed locomotion from their movement, remote pawns from the
-/// replicated transform.
+/// A preview outranks an occupancy animation (the wardrobe's preview panel plays clips on the
+/// seated pawn), and both outrank locomotion; a preview lasts until the pawn moves or is placed.
+/// Local pawns feed locomotion from their movement, remote pawns from the replicated transform.
 /// </summary>
 public partial class PawnAnimationController : Node
 {
@@ -116,14 +116,14 @@ public partial class PawnAnimationController : Node
 
     private string ResolveAnimation(bool moving)
     {
-        if (_occupiedAnimation.Length > 0)
-        {
-            return _occupiedAnimation;
-        }
-
         if (_previewAnimation.Length > 0)
         {
             return _previewAnimation;
+        }
+
+        if (_occupiedAnimation.Length > 0)
+        {
+            return _occupiedAnimation;
         }
 
         return _movementMode switch

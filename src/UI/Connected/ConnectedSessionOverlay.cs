@@ -124,9 +124,9 @@ public partial class ConnectedSessionOverlay : CanvasLayer
 			return;
 		}
 
-		// While the pawn's own interactor menu is open, Escape is left for that menu and is not
-		// marked handled here.
-		if (_store.TrackedPawn?.Interactor?.IsMenuOpen == true)
+		// While the pawn's own interactor menu or the wardrobe drawer is open, Escape is left for
+		// it and is not marked handled here.
+		if (_store.TrackedPawn?.Interactor?.IsMenuOpen == true || _store.Wardrobe.IsActive)
 		{
 			return;
 		}
@@ -202,6 +202,7 @@ public partial class ConnectedSessionOverlay : CanvasLayer
 		                   _match.SceneDirector.IsInputBlocked ||
 		                   _uiRuntime?.IsConsoleOverlayOpen == true ||
 		                   _store?.TrackedPawn?.Interactor?.IsMenuOpen == true ||
+		                   _store?.Wardrobe.IsActive == true ||
 		                   NeedsPointer(_match.PhaseMachine.Current.Id);
 		Input.MouseMode = needsPointer ? Input.MouseModeEnum.Visible : Input.MouseModeEnum.Captured;
 	}
