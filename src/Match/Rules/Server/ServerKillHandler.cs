@@ -234,7 +234,7 @@ internal sealed class ServerKillHandler
         }
 
         MurderRay ray = MurderRaycast.FromView(origin, direction, KillPolicy.KillRange);
-        PhysicsDirectSpaceState3D space = _rules.GetTree().Root.World3D.DirectSpaceState;
+        PhysicsDirectSpaceState3D space = Physics.MatchPhysicsSpace.GetDirectSpaceState(_rules);
         Godot.Collections.Dictionary hit = MurderRaycast.Intersect(space, ray, exclude);
         if (hit.Count == 0)
         {
