@@ -25,19 +25,26 @@ internal sealed class MatchRig : IDisposable {
 	public Peer Server { get; }
 	public List<Peer> Clients { get; } = new();
 	public int Port { get; }
+	/// <summary>The runtime context's player cap on every peer (the server's transport takes 8).</summary>
+	public int MaxPlayers { get; }
 
-	private MatchRig(SceneTree tree, int port, string password) {
+	private MatchRig(SceneTree tree, int port, string password, int maxPlayers) {
 		Tree = tree;
 		Port = port;
+		MaxPlayers = maxPlayers;
 		Server = new Peer(this, "Server", server: true, password);
 	}
 
 	/// <summary>Starts the server and joins one client per name; returns once every roster is full.</summary>
 	public static MatchRig Start(params string[] names) => StartWithPassword(string.Empty, names);
 
-	public static MatchRig StartWithPassword(string password, params string[] names) {
-		var rig = new MatchRig(TestSetup.NewTree(), Waiting.FreeUdpPort(), password);
-		foreach (var name in names) rig.Join(name);
+	public static MatchRig StartWithPassword(string password, params string[] names) => Start(password, 8, names);
+
+	public static MatchRig StartCapped(int maxPlayers, params string[] names) => Start(string.Empty, maxPlayers, names);
+
+	private static MatchRig Start(string password, int maxPlayers, string[] names) {
+		var rig = new MatchRig(TestSetup.NewTree(), Waiting.FreeUdpPort(), password, maxPlayers);
+		foreach (var name in names) rig.Join(name, password);
 		rig.Until(() => rig.Clients.All(c => c.Match?.Players.Players.Count == names.Length));
 		return rig;
 	}
@@ -169,7 +176,7 @@ internal sealed class MatchRig : IDisposable {
 
 		// IMatchServicesFactory
 		public MatchServices Create(int localPeerId) => new(Transport, Router, Tick, Snapshot,
-			new MatchRuntimeContext(localPeerId, 8, "Test Manor", "A test server", "127.0.0.1", _rig.Port, LobbyPassword),
+			new MatchRuntimeContext(localPeerId, _rig.MaxPlayers, "Test Manor", "A test server", "127.0.0.1", _rig.Port, LobbyPassword),
 			NoSteamAuthService.Instance, this, this);
 
 		// IMatchClientRuntime / IMatchUiRuntime: no console, chat or Steam in these tests.
