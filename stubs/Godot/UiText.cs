@@ -108,12 +108,13 @@ public partial class RichTextLabel : Control {
 
 	public void PopAll() { while (_openTags.Count > 0) Pop(); }
 
-	/// <summary>The text without BBCode tags ([lb] and [rb] become brackets).</summary>
+	/// <summary>The text without BBCode tags ([lb] and [rb] become brackets). As in Godot, a tag
+	/// it does not know (e.g. "[Dead]") is shown as written.</summary>
 	public string GetParsedText() {
 		var text = _text.ToString();
 		if (!BbcodeEnabled) return text;
 		text = text.Replace("[lb]", "\u0001").Replace("[rb]", "\u0002");
-		text = Regex.Replace(text, @"\[/?[a-zA-Z_]+(?:[= ][^\]]*)?\]", string.Empty);
+		text = Regex.Replace(text, @"\[/?(?:b|i|u|s|code|p|center|left|right|fill|indent|url|hint|img|font|font_size|color|bgcolor|fgcolor|outline_size|outline_color|table|cell|ul|ol|wave|tornado|shake|fade|rainbow|pulse)(?:[= ][^\]]*)?\]", string.Empty);
 		return text.Replace('\u0001', '[').Replace('\u0002', ']');
 	}
 

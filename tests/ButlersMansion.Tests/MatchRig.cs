@@ -49,6 +49,11 @@ internal sealed class MatchRig : IDisposable {
 		return client;
 	}
 
+	/// <summary>A dedicated server added to an existing tree (e.g. a GameHost client's), with no clients yet.</summary>
+	public static MatchRig ServerIn(SceneTree tree, string password = "") => new(tree, Waiting.FreeUdpPort(), password) { _guest = true };
+
+	private bool _guest;
+
 	/// <summary>A connected client that has not sent its handshake yet.</summary>
 	public Peer Connect(string name) {
 		var client = new Peer(this, name, server: false, string.Empty);
@@ -80,7 +85,8 @@ internal sealed class MatchRig : IDisposable {
 	public IEnumerable<Peer> Innocents => Clients.Where(c => c.Match.Players.MyRole == Role.Innocent);
 
 	public void Dispose() {
-		foreach (var node in Tree.Root.GetChildren()) node.Free();
+		IEnumerable<Node> nodes = _guest ? Clients.Prepend(Server).Select(p => (Node)p.Viewport) : Tree.Root.GetChildren();
+		foreach (var node in nodes) if (GodotObject.IsInstanceValid(node)) node.Free();
 		SceneTree.FlushDeletes();
 	}
 
