@@ -442,7 +442,7 @@ namespace ButlersMansion.Match.World
             // A request the client made at the edge of its range still passes after small position
             // drift between client and server.
             var to = from + dir * ServerInteractionRayLength;
-            var space = GetTree().Root.World3D.DirectSpaceState;
+            var space = GetViewport().FindWorld3D().DirectSpaceState;
             var query = PhysicsRayQueryParameters3D.Create(from, to);
             query.CollideWithAreas = true;
             query.CollideWithBodies = true;
