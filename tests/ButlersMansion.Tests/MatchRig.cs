@@ -57,7 +57,7 @@ internal sealed class MatchRig : IDisposable {
 	}
 
 	/// <summary>A dedicated server added to an existing tree (e.g. a GameHost client's), with no clients yet.</summary>
-	public static MatchRig ServerIn(SceneTree tree, string password = "") => new(tree, Waiting.FreeUdpPort(), password) { _guest = true };
+	public static MatchRig ServerIn(SceneTree tree, string password = "") => new(tree, Waiting.FreeUdpPort(), password, 8) { _guest = true };
 
 	private bool _guest;
 
