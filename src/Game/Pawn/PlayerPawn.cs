@@ -215,10 +215,11 @@ public partial class PlayerPawn : CharacterBody3D
 
     public bool CanInteract()
     {
-        // && binds tighter than ||, so this reads as the Action phase, or the Result phase while
-        // the Lobby scene is loaded. An owner missing from the player list counts as alive.
+        // && binds tighter than ||, so this reads as the Action phase, or the Prepare phase while
+        // the Lobby scene is loaded (wardrobe, map slots). An owner missing from the player list
+        // counts as alive.
         return _match != null && (_match.PhaseMachine.Current.Id == MatchPhase.Action ||
-            _match.PhaseMachine.Current.Id == MatchPhase.Result &&
+            _match.PhaseMachine.Current.Id == MatchPhase.Prepare &&
             _match.SceneDirector.CurrentSceneId == MatchSceneId.Lobby) &&
             (_match.Players.Find(OwnerPeerId)?.IsAlive ?? true);
     }

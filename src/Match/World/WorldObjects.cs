@@ -442,7 +442,7 @@ namespace ButlersMansion.Match.World
             // A request the client made at the edge of its range still passes after small position
             // drift between client and server.
             var to = from + dir * ServerInteractionRayLength;
-            var space = GetTree().Root.World3D.DirectSpaceState;
+            var space = GetViewport().FindWorld3D().DirectSpaceState;
             var query = PhysicsRayQueryParameters3D.Create(from, to);
             query.CollideWithAreas = true;
             query.CollideWithBodies = true;
@@ -677,7 +677,7 @@ namespace ButlersMansion.Match.World
                 CollideWithBodies = true,
             };
             // One result is enough to prove the pose is blocked.
-            var hits = GetTree().Root.World3D.DirectSpaceState.IntersectShape(query, 1);
+            var hits = GetViewport().FindWorld3D().DirectSpaceState.IntersectShape(query, 1);
             return hits.Count == 0;
         }
     }
