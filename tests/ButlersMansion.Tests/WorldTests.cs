@@ -251,7 +251,7 @@ public class WorldTests {
 			level.AddChild(MapSlot("OtherSlot", "mansion_v1", Spot(other, 90)));
 		});
 
-		Look(rig, other, 90, null);
+		Look(rig, other, 90, null); // only the leader is offered a slot
 		Tap(rig, leader, 90, Node<MapSlotObject>(leader, "LeaderSlot"));
 		rig.Until(() => rig.Clients.All(c => c.Match.MapSelection.SelectedMapId == "dev_map_2"));
 		Assert.All(rig.Clients, c => Assert.True(Node<Node3D>(c, "LeaderSlot/Wax").Visible));
@@ -284,7 +284,7 @@ public class WorldTests {
 		Look(rig, alice, 0, null);
 		rig.Until(() => cancels.Count > 0);
 		Assert.Equal((byte)HoldCancelReason.LookAway, cancels[0].Reason);
-		rig.Step(60);
+		rig.Step(90);
 		Assert.DoesNotContain(events, e => e.EventKey == "demo.heavy_door.closed");
 	}
 
@@ -353,8 +353,8 @@ public class WorldTests {
 		});
 
 		Tap(rig, alice, yaw, Node<MeetingBellObject>(alice, "Bell"));
+		rig.Until(() => events.Any(e => e.ObjectId == "bell" && e.EventKey == "ring"));
 		rig.Until(() => rig.Clients.All(c => c.Match.Rules.MeetingState == MeetingState.Notice));
-		Assert.Contains(events, e => e.ObjectId == "bell" && e.EventKey == "ring");
 	}
 
 	[Fact]
