@@ -677,7 +677,7 @@ namespace ButlersMansion.Match.World
                 CollideWithBodies = true,
             };
             // One result is enough to prove the pose is blocked.
-            var hits = GetTree().Root.World3D.DirectSpaceState.IntersectShape(query, 1);
+            var hits = GetViewport().FindWorld3D().DirectSpaceState.IntersectShape(query, 1);
             return hits.Count == 0;
         }
     }
