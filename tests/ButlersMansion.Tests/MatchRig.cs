@@ -25,12 +25,25 @@ internal sealed class MatchRig : IDisposable {
 	public Peer Server { get; }
 	public List<Peer> Clients { get; } = new();
 	public int Port { get; }
+	private readonly bool _ownsTree = true;
 
 	private MatchRig(SceneTree tree, int port, string password) {
 		Tree = tree;
 		Port = port;
 		Server = new Peer(this, "Server", server: true, password);
 	}
+
+	private MatchRig(SceneTree hostTree, int port, bool withServer) {
+		Tree = hostTree;
+		Port = port;
+		_ownsTree = false;
+		Server = withServer ? new Peer(this, "Server", server: true, string.Empty) : null!;
+	}
+
+	/// <summary>A rig in a tree a GameHost built: its own server on a free port, or none (withServer
+	/// false: clients of the server the host runs on that port). Dispose frees only the rig's peers.</summary>
+	public static MatchRig In(SceneTree hostTree, bool withServer, int port = 0) =>
+		new(hostTree, withServer ? Waiting.FreeUdpPort() : port, withServer);
 
 	/// <summary>Starts the server and joins one client per name; returns once every roster is full.</summary>
 	public static MatchRig Start(params string[] names) => StartWithPassword(string.Empty, names);
@@ -80,7 +93,9 @@ internal sealed class MatchRig : IDisposable {
 	public IEnumerable<Peer> Innocents => Clients.Where(c => c.Match.Players.MyRole == Role.Innocent);
 
 	public void Dispose() {
-		foreach (var node in Tree.Root.GetChildren()) node.Free();
+		var nodes = _ownsTree ? Tree.Root.GetChildren().ToList()
+			: Clients.Select(c => (Node)c.Viewport).Append(Server?.Viewport).OfType<Node>().ToList();
+		foreach (var node in nodes) node.Free();
 		SceneTree.FlushDeletes();
 	}
 
