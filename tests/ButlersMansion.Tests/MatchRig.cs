@@ -26,7 +26,8 @@ internal sealed class MatchRig : IDisposable {
 	public List<Peer> Clients { get; } = new();
 	public int Port { get; }
 	/// <summary>The runtime context's player cap on every peer (the server's transport takes 8).</summary>
-	public int MaxPlayers { get; }
+	public int MaxPlayers { get; } = 8;
+	private bool _ownsTree = true;
 
 	private MatchRig(SceneTree tree, int port, string password, int maxPlayers) {
 		Tree = tree;
@@ -34,6 +35,18 @@ internal sealed class MatchRig : IDisposable {
 		MaxPlayers = maxPlayers;
 		Server = new Peer(this, "Server", server: true, password);
 	}
+
+	private MatchRig(SceneTree hostTree, int port, bool withServer) {
+		Tree = hostTree;
+		Port = port;
+		_ownsTree = false;
+		Server = withServer ? new Peer(this, "Server", server: true, string.Empty) : null!;
+	}
+
+	/// <summary>A rig in a tree a GameHost built: its own server on a free port, or none (withServer
+	/// false: clients of the server the host runs on that port). Dispose frees only the rig's peers.</summary>
+	public static MatchRig In(SceneTree hostTree, bool withServer, int port = 0) =>
+		new(hostTree, withServer ? Waiting.FreeUdpPort() : port, withServer);
 
 	/// <summary>Starts the server and joins one client per name; returns once every roster is full.</summary>
 	public static MatchRig Start(params string[] names) => StartWithPassword(string.Empty, names);
@@ -57,9 +70,7 @@ internal sealed class MatchRig : IDisposable {
 	}
 
 	/// <summary>A dedicated server added to an existing tree (e.g. a GameHost client's), with no clients yet.</summary>
-	public static MatchRig ServerIn(SceneTree tree, string password = "") => new(tree, Waiting.FreeUdpPort(), password, 8) { _guest = true };
-
-	private bool _guest;
+	public static MatchRig ServerIn(SceneTree tree, string password = "") => new(tree, Waiting.FreeUdpPort(), password, 8) { _ownsTree = false };
 
 	/// <summary>A connected client that has not sent its handshake yet.</summary>
 	public Peer Connect(string name) {
@@ -92,7 +103,8 @@ internal sealed class MatchRig : IDisposable {
 	public IEnumerable<Peer> Innocents => Clients.Where(c => c.Match.Players.MyRole == Role.Innocent);
 
 	public void Dispose() {
-		IEnumerable<Node> nodes = _guest ? Clients.Prepend(Server).Select(p => (Node)p.Viewport) : Tree.Root.GetChildren();
+		var nodes = _ownsTree ? Tree.Root.GetChildren().ToList()
+			: Clients.Select(c => (Node)c.Viewport).Append(Server?.Viewport).OfType<Node>().ToList();
 		foreach (var node in nodes) if (GodotObject.IsInstanceValid(node)) node.Free();
 		SceneTree.FlushDeletes();
 	}
