@@ -53,4 +53,18 @@ public class ConsoleBridgeTests {
 			host.Shutdown();
 		}
 	}
+
+	[Fact]
+	public void On_a_listen_host_the_server_command_runs_locally() {
+		TestSetup.NewTree();
+		var host = GameHost.Start(new[] { "--listen-host", "--no-steam" }, TestSetup.ProjectDir);
+		try {
+			host.Tree.StepFrames(5);
+			var result = ConsoleService.Instance.ExecuteCommand("server echo here", ConsoleCommandOrigin.Local, -1, isServer: false);
+			Assert.Equal("here", Assert.Single(result.Lines));
+		} finally {
+			host.Tree.StepFrames(1);
+			host.Shutdown();
+		}
+	}
 }

@@ -77,12 +77,14 @@ public partial class ConsoleNetworkBridge : Node
             return ConsoleCommandResult.Fail($"server: command exceeds {MaxRemoteCommandLength} characters.");
 
         NetTransport transport = NetTransport.Instance;
+        // Offline/listen-server host can execute directly. There is still a server authority. A
+        // listen host serves its lobby over loopback, so the ENet transport is idle there.
+        bool listenHost = !transport.IsActive && App.AppBootstrap.Instance?.Mode == App.AppMode.ListenHost;
+        if (transport.IsServer || listenHost)
+            return context.Console.ExecuteCommand(commandText, ConsoleCommandOrigin.Local, -1, true);
+
         if (!transport.IsActive)
             return ConsoleCommandResult.Fail("server: not connected.");
-
-        // Offline/listen-server host can execute directly. There is still a server authority.
-        if (transport.IsServer)
-            return context.Console.ExecuteCommand(commandText, ConsoleCommandOrigin.Local, -1, true);
 
         uint sequence = _nextSequence++;
         if (_nextSequence == 0) _nextSequence = 1;
