@@ -462,6 +462,7 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
         var itemId = definition.EffectiveItemId;
         worldNode.GlobalPosition = position;
         worldNode.GlobalRotation = rotation;
+        Match.WorldObjects.ServerRegisterRuntimeObject(worldNode);
 
         _definitions[itemId] = definition;
         _worldNodes[instanceId] = worldNode;

@@ -314,6 +314,17 @@ namespace ButlersMansion.Match.World
             }
         }
 
+        /// <summary>Registers the server object of a world object spawned after the scene loaded
+        /// (runtime items such as loot), so taps reach it as they reach the scene's own objects.</summary>
+        public void ServerRegisterRuntimeObject(IWorldObjectSource source)
+        {
+            if (!Services.Transport.IsServer)
+                return;
+            if (source is Node3D node)
+                _sceneNodes[source.ObjectId] = node;
+            Register(source.CreateServerObject());
+        }
+
         public void ResetForSceneSwap()
         {
             // Holds are cancelled before the objects are cleared, so the tracker never ticks
@@ -442,7 +453,7 @@ namespace ButlersMansion.Match.World
             // A request the client made at the edge of its range still passes after small position
             // drift between client and server.
             var to = from + dir * ServerInteractionRayLength;
-            var space = GetTree().Root.World3D.DirectSpaceState;
+            var space = GetViewport().FindWorld3D().DirectSpaceState;
             var query = PhysicsRayQueryParameters3D.Create(from, to);
             query.CollideWithAreas = true;
             query.CollideWithBodies = true;
