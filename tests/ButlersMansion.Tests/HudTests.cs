@@ -36,7 +36,7 @@ public class HudTests {
 
 		var bob = rig.Join("Bob");
 		rig.Join("Carol");
-		rig.Until(() => Text(Hud(bob), Prepare + "StatusLabel") == "Waiting for everyone to ready up");
+		rig.Until(() => Text(Hud(bob), Prepare + "StatusLabel") == "Waiting for everyone to ready up" && Roster(Hud(bob)).Length == 3);
 		Assert.Equal(new[] { "Alice *", "Bob (you)", "Carol" }, Roster(Hud(bob)));
 		Assert.True(Shown(Hud(alice), "Root/Buttons/ResetButton"));
 		Assert.False(Shown(Hud(bob), "Root/Buttons/ResetButton"));
