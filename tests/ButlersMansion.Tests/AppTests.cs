@@ -101,6 +101,14 @@ public class AppTests {
 			host.Tree.StepUntil(() => Toasts(host).Contains($"Connected | Manor - 127.0.0.1:{port}"));
 			Assert.Equal(1, started);
 
+			// Mouse look at the centre of the screen, under the overlay and the level HUD, turns the pawn.
+			var pawn = session.Match.FindChildren("*", "", true, false).OfType<Game.Pawn.PlayerPawn>().Single(p => p.IsLocalAuthority);
+			host.Tree.StepUntil(() => Input.MouseMode == Input.MouseModeEnum.Captured);
+			float yaw = pawn.Rotation.Y;
+			Input.ParseInputEvent(new InputEventMouseMotion { Relative = new Vector2(100, 0), Position = host.Tree.Root.GetVisibleRect().Size / 2 });
+			host.Tree.StepFrames(1);
+			Assert.NotEqual(yaw, pawn.Rotation.Y, 3);
+
 			server.Kill();
 			host.Tree.StepUntil(() => Menu(app) is not null, 15);
 			Assert.Null(sessions.Current);

@@ -396,14 +396,14 @@ public class MatchTests {
 
 	private static PlayerPawn Pawn(Peer client) => (PlayerPawn)Entity(client, $"Pawn_{client.PeerId}")!;
 
-	private static Vector3 ServerPosition(MatchRig rig, Peer client) {
+	internal static Vector3 ServerPosition(MatchRig rig, Peer client) {
 		Assert.True(rig.Server.Match.Transforms.TryGetServerLatest(client.PeerId, out var position));
 		return position;
 	}
 
 	/// <summary>Walks the client's own pawn in half-metre steps (within what the server accepts
 	/// per tick), turns it to face a point, and waits until the server holds that pose.</summary>
-	private static void WalkTo(MatchRig rig, Peer client, Vector3 to, Vector3 face) {
+	internal static void WalkTo(MatchRig rig, Peer client, Vector3 to, Vector3 face) {
 		var pawn = Pawn(client);
 		while (pawn.GlobalPosition.DistanceTo(to) > 0.001f) {
 			pawn.GlobalPosition = pawn.GlobalPosition.MoveToward(to, 0.5f);

@@ -322,19 +322,29 @@ public class WorldTests {
 	}
 
 	[Fact]
-	public void Corpse_tap_sends_the_inspection_request_to_the_server_rules() {
-		using var rig = MatchRig.Start("Alice");
-		var alice = rig.Clients[0];
-		EnterAction(rig);
-		var corpse = new BodyCorpseObject { Name = "Body_7" };
-		corpse.AddChild(Box(0.6f));
-		alice.Match.World!.AddChild(corpse);
-		var at = Spot(alice, 90);
-		corpse.ApplyState(new BodyStateEntry { BodyId = 7, VictimPeerId = 99, X = at.X, Y = at.Y, Z = at.Z });
+	public void The_body_a_kill_leaves_is_tapped_for_inspection_by_a_living_player() {
+		using var rig = MatchRig.Start("Alice", "Bob", "Carol");
+		rig.StartRound();
+		var murderer = rig.Murderer;
+		var (victim, witness) = (rig.Innocents.First(), rig.Innocents.Last());
+		var target = MatchTests.ServerPosition(rig, victim);
+		MatchTests.WalkTo(rig, murderer, target.MoveToward(MatchTests.ServerPosition(rig, murderer), 1.5f), target);
+		murderer.Send(new KillRequestPacket { TargetPeerId = victim.PeerId });
+		BodyCorpseObject? corpse = null;
+		rig.Until(() => (corpse = witness.Match.World!.FindChildren("*", "", true, false).OfType<BodyCorpseObject>().FirstOrDefault(b => b.BodyId > 0)) is not null);
 
-		Tap(rig, alice, 90, corpse);
-		rig.Until(() => alice.Match.ActionFeedback.LastResult is not null);
-		Assert.Equal("body.inspect", alice.Match.ActionFeedback.LastResult!.ActionId.Value);
+		// The witness stands a metre from the body's head end and looks down at its chest.
+		var chest = corpse!.ToGlobal(new Vector3(0, 0.15f, 0.5f));
+		var stand = corpse.GlobalPosition - corpse.GlobalBasis.Z;
+		MatchTests.WalkTo(rig, witness, stand, chest with { Y = stand.Y });
+		var pawn = LocalPawn(witness);
+		var down = chest - pawn.Camera.GlobalPosition;
+		pawn.Camera.Rotation = new Vector3(Mathf.Atan2(down.Y, new Vector2(down.X, down.Z).Length()), 0, 0);
+		rig.Until(() => ReferenceEquals(pawn.Interactor.HoveredTarget, corpse));
+		Press(witness);
+		Press(witness, false);
+		rig.Until(() => witness.Match.ActionFeedback.LastResult is not null);
+		Assert.Equal(("body.inspect", true), (witness.Match.ActionFeedback.LastResult!.ActionId.Value, witness.Match.ActionFeedback.LastResult.Succeeded));
 	}
 
 	[Fact]
