@@ -16,6 +16,7 @@ using ButlersMansion.UI.Toasts;
 using ButlersMansion.UI.DebugConsole;
 using ButlersMansion.UI.Hud;
 using ButlersMansion.UI.MainMenu;
+using ButlersMansion.UI.Scaling;
 
 namespace ButlersMansion.App;
 
@@ -1218,6 +1219,7 @@ public partial class AppRoot : Node, ISessionAppCallbacks, ISessionRegistry, IMa
     {
         _packetBus.Configure(_transport);
         _appPacketRouter.Configure(_packetBus);
+        UiScaleService.Instance?.Configure(SettingsService.Instance);
     }
 
     private void AttachClientTransport(INetTransport transport)

@@ -1,6 +1,7 @@
 // Stand-in for the Godot engine's C# API: the audio server (buses and effects, kept and read back),
 // streams, generator playback with a bounded frame buffer, and players that keep their state. No
-// sound device and no microphone: capture yields no frames, device lists hold "Default".
+// sound device; the microphone is silent: a playing microphone stream feeds zero frames at the mix
+// rate to the capture effects on its bus. Device lists hold "Default".
 namespace Godot;
 
 public static partial class AudioServer {
@@ -93,6 +94,17 @@ public static partial class AudioServer {
 	public static string GetOutputDevice() => OutputDevice;
 	public static void SetInputDevice(string name) => InputDevice = name;
 	public static string GetInputDevice() => InputDevice;
+	/// <summary>What a playing microphone stream sends through the bus for that many seconds reaches its enabled capture effects.</summary>
+	internal static void Record(StringName busName, double seconds) {
+		List<AudioEffectCapture> captures;
+		lock (Buses) {
+			var bus = Buses.Find(b => b.Name == busName.ToString());
+			if (bus is null || bus.Bypass) return;
+			captures = bus.Effects.Where(e => e.Enabled).Select(e => e.Effect).OfType<AudioEffectCapture>().ToList();
+		}
+		foreach (var capture in captures) capture.Record(seconds);
+	}
+
 	public static void Lock() { }
 	public static void Unlock() { }
 
@@ -113,16 +125,43 @@ public static partial class AudioServer {
 
 public partial class AudioEffect : Resource { }
 
-/// <summary>Captures what passes through its bus; with no microphone nothing ever does.</summary>
+/// <summary>Keeps the last BufferLength seconds of what passes through its bus; older frames are
+/// discarded. Only the silent microphone passes, so every frame is zero.</summary>
 public partial class AudioEffectCapture : AudioEffect {
+	private long _available, _pushed, _discarded;
+	private double _frameRemainder;
+
 	public float BufferLength { get; set; } = 0.1f;
-	public int GetFramesAvailable() => 0;
-	public bool CanGetBuffer(int frames) => frames <= 0;
-	public Vector2[] GetBuffer(int frames) => System.Array.Empty<Vector2>();
-	public void ClearBuffer() { }
+	public int GetFramesAvailable() { lock (this) return (int)_available; }
+	public bool CanGetBuffer(int frames) => frames <= GetFramesAvailable();
+
+	/// <summary>That many frames, or none when fewer are available.</summary>
+	public Vector2[] GetBuffer(int frames) {
+		lock (this) {
+			if (frames <= 0 || frames > _available) return System.Array.Empty<Vector2>();
+			_available -= frames;
+			return new Vector2[frames];
+		}
+	}
+
+	public void ClearBuffer() { lock (this) _available = 0; }
 	public long GetBufferLengthFrames() => (long)(BufferLength * AudioServer.GetMixRate());
-	public long GetDiscardedFrames() => 0;
-	public long GetPushedFrames() => 0;
+	public long GetDiscardedFrames() { lock (this) return _discarded; }
+	public long GetPushedFrames() { lock (this) return _pushed; }
+
+	internal void Record(double seconds) {
+		lock (this) {
+			double frames = seconds * AudioServer.GetMixRate() + _frameRemainder;
+			long whole = (long)frames;
+			_frameRemainder = frames - whole;
+			_pushed += whole;
+			_available += whole;
+			long over = _available - GetBufferLengthFrames();
+			if (over <= 0) return;
+			_discarded += over;
+			_available -= over;
+		}
+	}
 }
 
 public partial class AudioStream : Resource {
@@ -301,6 +340,7 @@ public partial class AudioStreamPlayer : Node, IInternalProcess {
 	}
 
 	void IInternalProcess.InternalProcess(double delta) {
+		if (_state.Playing && !_state.Paused && _state.Stream is AudioStreamMicrophone) AudioServer.Record(Bus, delta);
 		if (_state.Advance(delta, PitchScale)) EmitSignal("finished");
 	}
 }

@@ -3,6 +3,7 @@ using ButlersMansion.Core.Input;
 using ButlersMansion.Core.Settings;
 using ButlersMansion.Game.Controls;
 using ButlersMansion.Host;
+using ButlersMansion.UI.Scaling;
 using Godot;
 
 namespace ButlersMansion.Tests;
@@ -33,16 +34,17 @@ public class CoreTests : IDisposable {
 		Assert.True(Run("window_mode fullscreen").Success);
 		Assert.True(Run("game_info_corner bottom_left").Success);
 		Assert.True(Run("resolution 1920x1080").Success);
+		SettingsService.Instance.Store(SettingsService.Instance.Current with { Interface = new InterfaceSettings(0.75f, false) }, save: false);
 		Assert.True(Run("settings_save").Success);
 		Assert.Contains("144", File.ReadAllText(ProjectSettings.GlobalizePath(SettingsService.SettingsPath)));
 
 		var settings = SettingsService.Instance;
 		var saved = settings.Current;
-		settings.Store(saved with { Audio = saved.Audio with { MasterVolume = 0.75f } }, save: false);
-		Assert.Equal(0.75f, settings.Audio.MasterVolume);
+		settings.Store(saved with { Audio = saved.Audio with { MasterVolume = 0.75f }, Interface = InterfaceSettings.Default }, save: false);
+		Assert.Equal((0.75f, 1f), (settings.Audio.MasterVolume, UiScaleService.Instance.Scale));
 		Assert.True(Run("settings_load").Success);
 
-		Assert.Equal(0.25f, settings.Audio.MasterVolume);
+		Assert.Equal((0.25f, 0.75f), (settings.Audio.MasterVolume, UiScaleService.Instance.Scale));
 		Assert.Equal(144, settings.Graphics.FrameRateLimit);
 		Assert.Equal(WindowDisplayMode.Fullscreen, settings.Graphics.WindowMode);
 		Assert.Equal(GameInfoCorner.BottomLeft, settings.Hud.GameInfoCorner);

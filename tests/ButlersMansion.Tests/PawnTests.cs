@@ -1,7 +1,6 @@
 using ButlersMansion.Game.Audio;
 using ButlersMansion.Game.Pawn;
 using ButlersMansion.Game.Voice;
-using ButlersMansion.Game.Voice.Capture;
 using ButlersMansion.Game.Voice.Encoding;
 using ButlersMansion.Game.Voice.Playback;
 using ButlersMansion.Game.World.Occupancy;
@@ -154,7 +153,6 @@ public class PawnTests {
 	public void Push_to_talk_sends_voice_that_the_other_client_plays_from_the_speakers_pawn_until_out_of_range() {
 		using var rig = StartWithPawns("A", "B");
 		var (a, b) = (rig.Clients[0], rig.Clients[1]);
-		UseCapture(LocalPawn(a).Voice, new SineCapture());
 		var generator = (AudioStreamGeneratorPlayback)PawnOf(b, a).Voice.GetStreamPlayback()!;
 		int capacity = generator.GetFramesAvailable();
 
@@ -196,7 +194,6 @@ public class PawnTests {
 		var relayed = () => rig.Server.Match.Voice.CreateDiagnosticsSnapshot().ServerFramesRelayed;
 		players.ServerSetAlive(a.PeerId, false);
 		rig.Until(() => a.Match.Players.Find(a.PeerId)?.IsAlive == false);
-		UseCapture(a.Match.Voice.GetNode("DeadVoice"), new SineCapture());
 
 		Input.ActionPress("player_push_to_talk");
 		rig.Until(() => a.Match.Voice.GetActiveSpeakerPeerIds().Contains(a.PeerId));
@@ -264,23 +261,5 @@ public class PawnTests {
 			return sum;
 		}
 		Assert.Equal(0.5f, Loudness(-6) / Loudness(0), 2);
-	}
-
-	private static void UseCapture(Node controller, IVoiceCapture capture) =>
-		controller.GetType().GetField("_capture", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(controller, capture);
-
-	/// <summary>A microphone that hears a steady tone while recording, encoded as the real captures encode.</summary>
-	private sealed class SineCapture : IVoiceCapture {
-		private readonly VoiceFrameEncoder _encoder = new();
-		private int _sample;
-		public string BackendName => "Sine";
-		public bool IsRecording { get; private set; }
-		public bool TryStart(out string error) { error = string.Empty; return IsRecording = true; }
-		public void Stop() => IsRecording = false;
-		public void Process(double delta) {
-			for (int i = 0; i < (int)(delta * 16000); i++) _encoder.PushMonoFloat(0.5f * MathF.Sin(_sample++ * 0.2f));
-		}
-		public bool TryDequeueFrame(out EncodedVoiceFrame frame) => _encoder.TryDequeueFrame(out frame);
-		public void Dispose() { }
 	}
 }

@@ -34,6 +34,7 @@ public static class GameInputActions
         Define("player_kill", "Kill", ActionsGroup, Key.F),
         Define("spectator_cycle_next", "Spectate next", ActionsGroup, InputBinding.FromMouseButton(MouseButton.Left)),
         Define("player_push_to_talk", "Push to talk", CommunicationGroup, Key.V),
+        Define("player_whisper", "Whisper", CommunicationGroup, InputBinding.None),
         Define("chat_open", "Open chat", CommunicationGroup, Key.T),
         Define("player_scoreboard", "Scoreboard", InterfaceGroup, Key.Tab),
         // The debug console key is fixed, so no rebinding can leave the console unreachable.
