@@ -285,8 +285,8 @@ internal sealed class AudioPlayState {
 		Position = 0;
 	}
 
-	/// <summary>Advances by delta seconds; true when a stream with an end reached it.</summary>
-	public bool Advance(double delta, float pitch) {
+	/// <summary>Advances by delta seconds, a microphone sending them through the bus; true when a stream with an end reached it.</summary>
+	public bool Advance(double delta, float pitch, StringName bus) {
 		if (!Playing || Paused || Stream is null) return false;
 		double seconds = delta * Math.Max(0f, pitch);
 		Position += seconds;
@@ -296,6 +296,7 @@ internal sealed class AudioPlayState {
 			_frameRemainder = frames - whole;
 			generator.Mix(whole, true);
 		}
+		if (Stream is AudioStreamMicrophone) AudioServer.Record(bus, seconds);
 		if (Stream.Ends && Position >= Stream.GetLength()) {
 			Stop();
 			return true;
@@ -340,8 +341,7 @@ public partial class AudioStreamPlayer : Node, IInternalProcess {
 	}
 
 	void IInternalProcess.InternalProcess(double delta) {
-		if (_state.Playing && !_state.Paused && _state.Stream is AudioStreamMicrophone) AudioServer.Record(Bus, delta);
-		if (_state.Advance(delta, PitchScale)) EmitSignal("finished");
+		if (_state.Advance(delta, PitchScale, Bus)) EmitSignal("finished");
 	}
 }
 
@@ -385,6 +385,6 @@ public partial class AudioStreamPlayer3D : Node3D, IInternalProcess {
 	}
 
 	void IInternalProcess.InternalProcess(double delta) {
-		if (_state.Advance(delta, PitchScale)) EmitSignal("finished");
+		if (_state.Advance(delta, PitchScale, Bus)) EmitSignal("finished");
 	}
 }
