@@ -237,8 +237,15 @@ public partial class AppRoot : Node, ISessionAppCallbacks, ISessionRegistry, IMa
         // the hosted server is torn down first.
         if (!ReferenceEquals(_transport, NetTransport.Instance))
         {
+            var previousTransport = _transport;
             ClearHostedServer();
             AttachClientTransport(NetTransport.Instance);
+            if (previousTransport.IsActive)
+            {
+                previousTransport.Disconnect();
+            }
+
+            ClearCurrentSession();
         }
 
         _lastError = null;
@@ -564,6 +571,7 @@ public partial class AppRoot : Node, ISessionAppCallbacks, ISessionRegistry, IMa
         }
         else
         {
+            _voluntaryDisconnect = false;
             ClearHostedServer();
             UpdateView();
         }
@@ -619,6 +627,7 @@ public partial class AppRoot : Node, ISessionAppCallbacks, ISessionRegistry, IMa
             return;
         }
 
+        _voluntaryDisconnect = false;
         ClearHostedServer();
     }
 
