@@ -62,6 +62,9 @@ public class ConsoleBridgeTests {
 			host.Tree.StepFrames(5);
 			var result = ConsoleService.Instance.ExecuteCommand("server echo here", ConsoleCommandOrigin.Local, -1, isServer: false);
 			Assert.Equal("here", Assert.Single(result.Lines));
+			// The command is tokenized again there; a quoted argument stays one.
+			result = ConsoleService.Instance.ExecuteCommand("server echo \"over  here\"", ConsoleCommandOrigin.Local, -1, isServer: false);
+			Assert.Equal("over  here", Assert.Single(result.Lines));
 		} finally {
 			host.Tree.StepFrames(1);
 			host.Shutdown();

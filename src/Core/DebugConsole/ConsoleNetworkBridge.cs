@@ -69,7 +69,7 @@ public partial class ConsoleNetworkBridge : Node
         if (args.Length == 0)
             return ConsoleCommandResult.Fail("usage: server <command>");
 
-        string commandText = string.Join(' ', args).Trim();
+        string commandText = string.Join(' ', Array.ConvertAll(args, QuoteArgument)).Trim();
         if (commandText.Length == 0)
             return ConsoleCommandResult.Fail("usage: server <command>");
 
@@ -169,6 +169,13 @@ public partial class ConsoleNetworkBridge : Node
         var severity = (ConsoleEntrySeverity)packet.Severity;
         ConsoleService.Instance?.AddEntry(severity, packet.Source, packet.Message, -1);
     }
+
+    // The server tokenizes the text again: an argument that is empty or holds whitespace or a
+    // quote is quoted, with its quotes and backslashes escaped, so it comes back as one token.
+    private static string QuoteArgument(string arg)
+        => arg.Length > 0 && !arg.Any(c => char.IsWhiteSpace(c) || c == '"')
+            ? arg
+            : $"\"{arg.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"";
 
     private void OnPeerDisconnected(int peerId)
     {
