@@ -218,7 +218,11 @@ public partial class InteractionController : Node
             HoveredTarget = null;
             HoveredDescriptor = null;
             HoveredMenu = null;
-            if (previousTarget is not null || previousDescriptor is not null || HasMenuEntries(previousMenu))
+            if (CurrentState == State.Holding)
+            {
+                SendEndAndClearHold();
+            }
+            else if (previousTarget is not null || previousDescriptor is not null || HasMenuEntries(previousMenu))
             {
                 SetStateIfChanged(State.Idle);
             }
@@ -239,7 +243,17 @@ public partial class InteractionController : Node
             HoveredDescriptor = descriptor;
             HoveredMenu = menu;
 
-            SetStateIfChanged(HoveredTarget is null ? State.Idle : State.Hovering);
+            if (CurrentState == State.Holding)
+            {
+                if (HoveredTarget is null)
+                {
+                    SendEndAndClearHold();
+                }
+            }
+            else
+            {
+                SetStateIfChanged(HoveredTarget is null ? State.Idle : State.Hovering);
+            }
 
             // The state signal fires when target, descriptor or menu content changes even if
             // CurrentState stays the same, so prompts refresh when a descriptor changes in place.
