@@ -177,7 +177,7 @@ public partial class VoiceChatController : AudioStreamPlayer3D
         }
 
         // Drain queued frames even after release so the final encoder frame reaches remotes.
-        if (pressed)
+        if (_capture.IsRecording)
             _capture.Process(delta);
 
         DrainOutgoingFrames();
