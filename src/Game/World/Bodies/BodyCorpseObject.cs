@@ -514,6 +514,8 @@ public partial class BodyCorpseObject : Area3D, IClientTapInteractionPacketSourc
 			CollisionLayer = 4,
 			CollisionMask = 1,
 		};
+		// bone_name is no C# property of PhysicalBone3D; it is set by name, as a scene sets it.
+		physicalBone.Set("bone_name", spec.BoneName);
 		physicalBone.AddChild(new CollisionShape3D
 		{
 			Name = "Shape",
