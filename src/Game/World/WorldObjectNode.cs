@@ -45,6 +45,17 @@ public abstract partial class WorldObjectNode : Node3D, IWorldObjectSource, IWor
         _eventRelay.BindFromOwningMatch();
     }
 
+    public override void _EnterTree()
+    {
+        // The relay is created in _Ready; on later entries into the tree it is bound again here.
+        if (Engine.IsEditorHint())
+        {
+            return;
+        }
+
+        _eventRelay?.BindFromOwningMatch();
+    }
+
     public override void _ExitTree()
     {
         // The editor never creates a relay, so there is nothing to unbind there.
