@@ -528,7 +528,9 @@ public partial class WorldObjects : MatchSystem, ISnapshotContributor
         // The reverse map is cleared for the previous occupant before writing the new one, so a
         // peer never keeps pointing at a seat it has left. Peer id 0 means no occupant.
         if (_clientOccupantByObject.TryGetValue(occupancy.ObjectId, out var previousPeer)
-            && previousPeer != 0)
+            && previousPeer != 0
+            && _clientOccupiedObjectByPeer.TryGetValue(previousPeer, out var previousObject)
+            && previousObject == occupancy.ObjectId)
             _clientOccupiedObjectByPeer.Remove(previousPeer);
 
         if (occupancy.OccupantPeerId == 0)
