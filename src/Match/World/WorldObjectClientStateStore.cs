@@ -67,6 +67,9 @@ internal sealed class WorldObjectClientStateStore
         if (occupancy.OccupantPeerId == 0)
             return;
 
+        if (_occupiedObjectByPeer.TryGetValue(occupancy.OccupantPeerId, out var previousObjectId))
+            _occupantByObject.Remove(previousObjectId);
+
         _occupantByObject[occupancy.ObjectId] = occupancy.OccupantPeerId;
         _occupiedObjectByPeer[occupancy.OccupantPeerId] = occupancy.ObjectId;
     }
