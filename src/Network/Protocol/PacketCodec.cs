@@ -15,7 +15,8 @@ namespace ButlersMansion.Network.Protocol;
 /// </summary>
 public static class PacketCodec
 {
-    private static readonly MessagePackSerializerOptions Options = MessagePack.Resolvers.StandardResolver.Options;
+    private static readonly MessagePackSerializerOptions Options = MessagePack.Resolvers.StandardResolver.Options
+        .WithSecurity(MessagePackSecurity.UntrustedData);
 
     public static byte[] Encode(IPacket packet)
     {
