@@ -119,6 +119,15 @@ public class TransportTests {
 		client.Disconnect();
 		network.Pump();
 		Assert.Equal(new[] { 1 }, serverLog.Disconnected);
+
+		// A deferred kick lets a packet sent just before it reach the client.
+		Assert.Equal(Error.Ok, client.StartClient(new LoopbackConnectionTarget(network, "lobby")));
+		network.Pump();
+		server.TrySendRaw(1, Bytes("bye"), TransportDeliveryMode.Reliable);
+		server.DisconnectPeer(1);
+		network.Pump();
+		Assert.Equal("bye", clientLog.ClientReceived.Last());
+		Assert.Equal(new[] { 1, 1 }, serverLog.Disconnected);
 	}
 
 	[Fact]

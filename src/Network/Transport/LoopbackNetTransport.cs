@@ -151,11 +151,19 @@ public sealed class LoopbackNetTransport : INetTransport
         // A freed id goes back on top of the stack, so the next client to join reuses it.
         _clientPeers.Remove( peerId );
         _availablePeerIds.Push( peerId );
-        // The client is reset at once, so its sends fail from here on, while the events wait for
-        // the next pump.
-        client.MarkDisconnectedFromServer();
-
         var network = _network;
+
+        // A deferred reset waits on the queue behind packets already sent to the client; otherwise
+        // the client is reset at once. Its sends fail from the reset on, while the events wait for
+        // the next pump.
+        if ( !deferred || network is null )
+        {
+            client.MarkDisconnectedFromServer();
+        }
+        else
+        {
+            network.Enqueue( client.MarkDisconnectedFromServer );
+        }
 
         // Without a network there is no queue, so both events fire immediately.
         if ( network is null )
