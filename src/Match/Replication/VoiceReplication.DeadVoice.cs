@@ -90,7 +90,7 @@ public partial class DeadVoiceChatController : Node
             return;
         }
 
-        if (shouldCapture)
+        if (_capture.IsRecording)
             _capture.Process(delta);
 
         // Draining runs even when capture is off, so frames encoded before push-to-talk was
