@@ -104,6 +104,15 @@ public abstract partial class ChoreSourceNode3D : Node3D, IChoreSource, IWorldOb
         _eventRelay.BindFromOwningMatch();
     }
 
+    public override void _EnterTree() {
+        // The relay is created in _Ready; on later entries into the tree it is bound again here.
+        if (Engine.IsEditorHint()) {
+            return;
+        }
+
+        _eventRelay?.BindFromOwningMatch();
+    }
+
     public override void _ExitTree() {
         if (Engine.IsEditorHint()) {
             return;
