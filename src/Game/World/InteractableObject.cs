@@ -66,6 +66,15 @@ public abstract partial class InteractableObject : StaticBody3D, IWorldObjectSou
         _eventRelay.BindFromOwningMatch();
     }
 
+    public override void _EnterTree()
+    {
+        // The relay is created in _Ready; on later entries into the tree it is bound again here.
+        if (Engine.IsEditorHint())
+            return;
+
+        _eventRelay?.BindFromOwningMatch();
+    }
+
     public override void _ExitTree()
     {
         if (Engine.IsEditorHint())
