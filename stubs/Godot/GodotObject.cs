@@ -12,7 +12,7 @@ public partial class GodotObject : IDisposable {
 
 	public enum ConnectFlags : uint { Deferred = 1, Persist = 2, OneShot = 4, ReferenceCounted = 8 }
 
-	/// <summary>Names the engine's code generator writes into scripts (see PLAN: generated names).</summary>
+	/// <summary>Names the engine's code generator writes into scripts.</summary>
 	public class SignalName {
 		public static readonly StringName EventFired = "EventFired";
 		public static readonly StringName StateChanged = "StateChanged";

@@ -10,7 +10,7 @@ using Godot;
 
 namespace ButlersMansion.Tests;
 
-/// <summary>Pawns, movement replication, footsteps, voice chat and audio propagation (issue 9), in the lobby.</summary>
+/// <summary>Pawns, movement replication, footsteps, voice chat and audio propagation, in the lobby.</summary>
 public class PawnTests {
 	private static List<PlayerPawn> Pawns(MatchRig.Peer peer) =>
 		peer.Match.World?.GetNodeOrNull("PawnRoot")?.GetChildren().OfType<PlayerPawn>().Where(GodotObject.IsInstanceValid).ToList() ?? new();
