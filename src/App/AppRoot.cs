@@ -390,12 +390,12 @@ public partial class AppRoot : Node, ISessionAppCallbacks, ISessionRegistry, IMa
         ClearConnectionMetadata();
         PendingDisplayName = string.IsNullOrWhiteSpace(displayName) ? _steamRuntime.LocalPersonaName : displayName;
         ConnectedAddress = "steam:" + _steamRuntime.LocalSteamId.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        ConnectedPort = 42069;
+        ConnectedPort = NetworkTransportDefaults.SteamRelayVirtualPort;
         SetJoinState(ClientJoinState.Connecting, "Starting Steam relay lobby...");
 
         var serverTransport = new SteamNetTransport();
         var serverError = serverTransport.StartServer(
-            new SteamRelayListenTarget(42069),
+            new SteamRelayListenTarget(NetworkTransportDefaults.SteamRelayVirtualPort),
             _bootstrap.MaxPlayers);
         if (serverError != Error.Ok)
         {
@@ -413,7 +413,7 @@ public partial class AppRoot : Node, ISessionAppCallbacks, ISessionRegistry, IMa
         var clientTransport = new SteamNetTransport();
         AttachClientTransport(clientTransport);
         var clientError = clientTransport.StartClient(
-            new SteamRelayConnectionTarget(_steamRuntime.LocalSteamId, 42069));
+            new SteamRelayConnectionTarget(_steamRuntime.LocalSteamId, NetworkTransportDefaults.SteamRelayVirtualPort));
         if (clientError != Error.Ok)
         {
             _lastError = $"Steam relay connect failed: {clientError}";
@@ -1359,7 +1359,7 @@ public partial class AppRoot : Node, ISessionAppCallbacks, ISessionRegistry, IMa
         {
             ["transport"] = "steam_relay",
             ["host_steam_id"] = _steamRuntime.LocalSteamId.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            ["virtual_port"] = 42069.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            ["virtual_port"] = NetworkTransportDefaults.SteamRelayVirtualPort.ToString(System.Globalization.CultureInfo.InvariantCulture),
             ["server_name"] = _bootstrap.ServerName,
             ["server_description"] = _bootstrap.ServerDescription
         };
@@ -1370,7 +1370,7 @@ public partial class AppRoot : Node, ISessionAppCallbacks, ISessionRegistry, IMa
         out SteamRelayConnectionTarget target,
         out string error)
     {
-        target = new SteamRelayConnectionTarget(0, 42069);
+        target = new SteamRelayConnectionTarget(0, NetworkTransportDefaults.SteamRelayVirtualPort);
         error = string.Empty;
         // Only lobbies advertising exactly "steam_relay" can be joined. These keys must match the
         // ones CreateSteamLobbyMetadata writes.
@@ -1392,7 +1392,7 @@ public partial class AppRoot : Node, ISessionAppCallbacks, ISessionRegistry, IMa
         // A missing virtual_port falls back to 42069, but one that is present and bad fails. "0"
         // fails the > 0 check, and "-5" fails to parse because NumberStyles.None rejects signs and
         // spaces.
-        var virtualPort = 42069;
+        var virtualPort = NetworkTransportDefaults.SteamRelayVirtualPort;
         if (lobby.Metadata.TryGetValue("virtual_port", out var virtualPortText)
             && (!int.TryParse(virtualPortText, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out virtualPort)
                 || virtualPort <= 0))

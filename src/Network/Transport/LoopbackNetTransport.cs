@@ -198,12 +198,12 @@ public sealed class LoopbackNetTransport : INetTransport
         }
 
         // The limit is inclusive: 65536 bytes is sent, 65537 is refused.
-        if ( data.Length > 65536 )
+        if ( data.Length > NetworkTransportLimits.MaxPacketBytes )
         {
             return RawSendResult.Failure(
                 RawSendFailureReason.Oversized,
                 Error.Failed,
-                $"raw packet is {data.Length} bytes, max is {65536} bytes",
+                $"raw packet is {data.Length} bytes, max is {NetworkTransportLimits.MaxPacketBytes} bytes",
                 0,
                 0
             );
@@ -245,12 +245,12 @@ public sealed class LoopbackNetTransport : INetTransport
             );
         }
 
-        if ( data.Length > 65536 )
+        if ( data.Length > NetworkTransportLimits.MaxPacketBytes )
         {
             return RawSendResult.Failure(
                 RawSendFailureReason.Oversized,
                 Error.Failed,
-                $"raw packet is {data.Length} bytes, max is {65536} bytes",
+                $"raw packet is {data.Length} bytes, max is {NetworkTransportLimits.MaxPacketBytes} bytes",
                 0,
                 0
             );
@@ -291,12 +291,12 @@ public sealed class LoopbackNetTransport : INetTransport
             );
         }
 
-        if ( data.Length > 65536 )
+        if ( data.Length > NetworkTransportLimits.MaxPacketBytes )
         {
             return RawSendResult.Failure(
                 RawSendFailureReason.Oversized,
                 Error.Failed,
-                $"raw packet is {data.Length} bytes, max is {65536} bytes",
+                $"raw packet is {data.Length} bytes, max is {NetworkTransportLimits.MaxPacketBytes} bytes",
                 0,
                 0
             );

@@ -180,8 +180,8 @@ public sealed class SteamNetTransport : INetTransport, IManualNetTransport, ISte
 			return RawSendResult.Failure(RawSendFailureReason.InvalidState, Error.Failed, "TrySendRaw called while not server");
 
 		// 65536 bytes is the largest allowed packet; 65537 is rejected before any lookup.
-		if (data.Length > 65536)
-			return RawSendResult.Failure(RawSendFailureReason.Oversized, Error.Failed, $"raw packet is {data.Length} bytes, max is {65536} bytes");
+		if (data.Length > NetworkTransportLimits.MaxPacketBytes)
+			return RawSendResult.Failure(RawSendFailureReason.Oversized, Error.Failed, $"raw packet is {data.Length} bytes, max is {NetworkTransportLimits.MaxPacketBytes} bytes");
 
 		if (!_clientPeers.TryGetValue(peerId, out var connection))
 			return RawSendResult.Failure(RawSendFailureReason.UnknownPeer, Error.Failed, $"unknown peer id {peerId}");
@@ -199,8 +199,8 @@ public sealed class SteamNetTransport : INetTransport, IManualNetTransport, ISte
 		if (!IsServer)
 			return RawSendResult.Failure(RawSendFailureReason.InvalidState, Error.Failed, "TryBroadcastRaw called while not server");
 
-		if (data.Length > 65536)
-			return RawSendResult.Failure(RawSendFailureReason.Oversized, Error.Failed, $"raw packet is {data.Length} bytes, max is {65536} bytes");
+		if (data.Length > NetworkTransportLimits.MaxPacketBytes)
+			return RawSendResult.Failure(RawSendFailureReason.Oversized, Error.Failed, $"raw packet is {data.Length} bytes, max is {NetworkTransportLimits.MaxPacketBytes} bytes");
 
 		var attempted = 0;
 		var delivered = 0;
@@ -235,8 +235,8 @@ public sealed class SteamNetTransport : INetTransport, IManualNetTransport, ISte
 		if (IsServer)
 			return RawSendResult.Failure(RawSendFailureReason.InvalidState, Error.Failed, "TrySendRawToServer called while server");
 
-		if (data.Length > 65536)
-			return RawSendResult.Failure(RawSendFailureReason.Oversized, Error.Failed, $"raw packet is {data.Length} bytes, max is {65536} bytes");
+		if (data.Length > NetworkTransportLimits.MaxPacketBytes)
+			return RawSendResult.Failure(RawSendFailureReason.Oversized, Error.Failed, $"raw packet is {data.Length} bytes, max is {NetworkTransportLimits.MaxPacketBytes} bytes");
 
 		if (_clientManager == null || !_clientConnected)
 			return RawSendResult.Failure(RawSendFailureReason.NoServerPeer, Error.Failed, "no server peer");
@@ -359,7 +359,7 @@ public sealed class SteamNetTransport : INetTransport, IManualNetTransport, ISte
 		var bytes = CopyPacket(data, size);
 		// Incoming bytes are counted even for packets then dropped as oversized.
 		_incomingBytesTotal += bytes.Length;
-		if (bytes.Length > 65536)
+		if (bytes.Length > NetworkTransportLimits.MaxPacketBytes)
 		{
 			Log.Warn("Network", $"Dropping oversized Steam relay packet ({bytes.Length} bytes)");
 			DisconnectPeer(peerId);
@@ -399,7 +399,7 @@ public sealed class SteamNetTransport : INetTransport, IManualNetTransport, ISte
 
 		var bytes = CopyPacket(data, size);
 		_incomingBytesTotal += bytes.Length;
-		if (bytes.Length > 65536)
+		if (bytes.Length > NetworkTransportLimits.MaxPacketBytes)
 		{
 			Log.Warn("Network", $"Dropping oversized Steam relay packet ({bytes.Length} bytes)");
 			Disconnect();

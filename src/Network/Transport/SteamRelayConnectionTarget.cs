@@ -5,5 +5,5 @@ namespace ButlersMansion.Network.Transport;
 /// </summary>
 public sealed record SteamRelayConnectionTarget(
     ulong SteamId,
-    int VirtualPort = 42069
+    int VirtualPort = NetworkTransportDefaults.SteamRelayVirtualPort
 ) : ConnectionTarget;

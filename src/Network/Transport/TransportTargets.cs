@@ -12,4 +12,4 @@ public sealed record IpListenTarget(string BindAddress, int Port) : TransportLis
 /// <summary>
 /// Host and client must use the same virtual port.
 /// </summary>
-public sealed record SteamRelayListenTarget(int VirtualPort = 42069) : TransportListenTarget;
+public sealed record SteamRelayListenTarget(int VirtualPort = NetworkTransportDefaults.SteamRelayVirtualPort) : TransportListenTarget;
