@@ -567,7 +567,7 @@ public partial class SettingsConsoleCommands : Node
             "Gets or sets master output volume from 0.0 to 1.0.",
             settings => settings.Audio.MasterVolume,
             (settings, value) => settings.SetMasterVolume(value),
-            1f,
+            AudioSettings.DefaultMasterVolume,
             0f,
             1f),
         new(
@@ -575,7 +575,7 @@ public partial class SettingsConsoleCommands : Node
             "Gets or sets music volume from 0.0 to 1.0.",
             settings => settings.Audio.MusicVolume,
             (settings, value) => settings.SetMusicVolume(value),
-            1f,
+            AudioSettings.DefaultMusicVolume,
             0f,
             1f),
         new(
@@ -583,7 +583,7 @@ public partial class SettingsConsoleCommands : Node
             "Gets or sets sound effect volume from 0.0 to 1.0.",
             settings => settings.Audio.SfxVolume,
             (settings, value) => settings.SetSfxVolume(value),
-            1f,
+            AudioSettings.DefaultSfxVolume,
             0f,
             1f),
         new(
@@ -591,9 +591,9 @@ public partial class SettingsConsoleCommands : Node
             "Gets or sets mouse look sensitivity.",
             settings => settings.Gameplay.MouseSensitivity,
             (settings, value) => settings.SetMouseSensitivity(value),
-            0.002f,
-            0.0001f,
-            0.02f)
+            GameplaySettings.DefaultMouseSensitivity,
+            GameplaySettings.MinMouseSensitivity,
+            GameplaySettings.MaxMouseSensitivity)
     ];
 
     /// <summary>
@@ -608,7 +608,7 @@ public partial class SettingsConsoleCommands : Node
             (settings, value) => settings.SetFrameRateLimit(value),
             GraphicsSettings.Default.FrameRateLimit,
             0,
-            500)
+            GraphicsSettings.MaxFrameRateLimit)
     ];
 
     private static readonly BoolSettingSpec[] BoolSettings =

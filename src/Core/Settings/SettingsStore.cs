@@ -126,9 +126,9 @@ public static class SettingsStore
     private static AudioSettings ReadAudio(ISettingsConfig config)
     {
         return new AudioSettings(
-            ReadFloat(config, AudioSection, MasterVolumeKey, 1f, AudioSettings.ClampVolume),
-            ReadFloat(config, AudioSection, MusicVolumeKey, 1f, AudioSettings.ClampVolume),
-            ReadFloat(config, AudioSection, SfxVolumeKey, 1f, AudioSettings.ClampVolume),
+            ReadFloat(config, AudioSection, MasterVolumeKey, AudioSettings.DefaultMasterVolume, AudioSettings.ClampVolume),
+            ReadFloat(config, AudioSection, MusicVolumeKey, AudioSettings.DefaultMusicVolume, AudioSettings.ClampVolume),
+            ReadFloat(config, AudioSection, SfxVolumeKey, AudioSettings.DefaultSfxVolume, AudioSettings.ClampVolume),
             ReadString(
                 config,
                 AudioSection,
@@ -146,7 +146,7 @@ public static class SettingsStore
                 config,
                 GameplaySection,
                 MouseSensitivityKey,
-                0.002f,
+                GameplaySettings.DefaultMouseSensitivity,
                 GameplaySettings.ClampMouseSensitivity
             ),
             ReadFloat(
@@ -179,14 +179,14 @@ public static class SettingsStore
                 config,
                 GraphicsSection,
                 ResolutionWidthKey,
-                1280,
+                GraphicsSettings.DefaultResolutionWidth,
                 GraphicsSettings.ClampResolutionWidth
             ),
             ReadInt(
                 config,
                 GraphicsSection,
                 ResolutionHeightKey,
-                720,
+                GraphicsSettings.DefaultResolutionHeight,
                 GraphicsSettings.ClampResolutionHeight
             )
         )

@@ -14,21 +14,21 @@ public static class ChatExtensions
     /// <summary>Server-authored system message to all connected peers.</summary>
     public static void BroadcastChatSystem(this INetTransport transport, string body)
     {
-        transport.BroadcastPacket(CreatePacket(0, 0, string.Empty, body, 0));
+        transport.BroadcastPacket(CreatePacket(ChatMessagePacket.KindSystem, 0, string.Empty, body, ChatMessagePacket.ChannelAll));
     }
 
     /// <summary>Server-authored broadcast announcement.</summary>
     public static void BroadcastChatAnnouncement(this INetTransport transport, string body)
     {
-        transport.BroadcastPacket(CreatePacket(2, 0, string.Empty, body, 0));
+        transport.BroadcastPacket(CreatePacket(ChatMessagePacket.KindAnnouncement, 0, string.Empty, body, ChatMessagePacket.ChannelAll));
     }
 
     /// <summary>Server-rebroadcast player chat to all connected peers (server path).</summary>
     public static void BroadcastChatPlayer(this INetTransport transport,
-        int senderPeerId, string senderName, string body, byte channel = 0)
+        int senderPeerId, string senderName, string body, byte channel = ChatMessagePacket.ChannelAll)
     {
         // The channel defaults to 0, while SendChatPlayer requires callers to pass it explicitly.
-        transport.BroadcastPacket(CreatePacket(1, senderPeerId, senderName, body, channel));
+        transport.BroadcastPacket(CreatePacket(ChatMessagePacket.KindPlayer, senderPeerId, senderName, body, channel));
     }
 
     /// <summary>Send a player chat message addressed to a specific peer.</summary>
@@ -36,7 +36,7 @@ public static class ChatExtensions
         int recipientPeerId, int senderPeerId, string senderName, string body, byte channel)
     {
         transport.SendPacket(recipientPeerId, CreatePacket(
-            1, senderPeerId, senderName, body, channel));
+            ChatMessagePacket.KindPlayer, senderPeerId, senderName, body, channel));
     }
 
     /// <summary>Client->server chat send request.</summary>
