@@ -120,7 +120,7 @@ public partial class AppBootstrap : Node {
 					if (TryParseVec2I(args[++i], out var wp)) WindowPos = wp;
 					break;
 				case "--win-screen" when i + 1 < args.Length:
-					if (int.TryParse(args[++i], out int ws2)) WindowScreen = ws2;
+					if (int.TryParse(args[++i], out int screen)) WindowScreen = screen;
 					break;
 			}
 		}

@@ -985,7 +985,7 @@ public partial class AppRoot : Node, ISessionAppCallbacks, ISessionRegistry, IMa
     {
         // The host password is passed as a lambda, so the factory reads _hostLobbyPassword when it
         // needs it rather than the value at creation time.
-        var services = new AutoloadMatchServicesFactory(
+        var matchServicesFactory = new AutoloadMatchServicesFactory(
             _bootstrap,
             () => _hostLobbyPassword,
             transport,
@@ -996,7 +996,7 @@ public partial class AppRoot : Node, ISessionAppCallbacks, ISessionRegistry, IMa
             _matchRuntime,
             _matchRuntime);
         snapshot.Configure(packetRouter, transport, sessionRegistry);
-        return new SessionServices(transport, packetRouter, services, _steamAuthService, this);
+        return new SessionServices(transport, packetRouter, matchServicesFactory, _steamAuthService, this);
     }
 
     private void StartListenServerSession(INetTransport serverTransport)

@@ -131,8 +131,8 @@ public sealed class InputBindingsSettings : IEquatable<InputBindingsSettings>
             return false;
         }
 
-        var enabledActions = GameInputActions.All.Where(static action => action.Rebindable);
-        foreach (var candidate in enabledActions)
+        var rebindableActions = GameInputActions.All.Where(static action => action.Rebindable);
+        foreach (var candidate in rebindableActions)
         {
             var candidateBindings = GetBindings(candidate.ActionName);
             // Primary is checked before secondary, so the first match in action order decides the

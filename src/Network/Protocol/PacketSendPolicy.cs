@@ -79,11 +79,11 @@ public static class PacketSendPolicy
             .ToArray();
 
         // The allowed range is 1 to 65536 inclusive. Values above it are reported here too.
-        var nonPositive = overrides
+        var invalidBudgets = overrides
             .Where(kv => kv.Value <= 0 || kv.Value > 65536)
             .Select(kv => $"{kv.Key}={kv.Value}")
             .ToArray();
 
-        return new PacketSendBudgetValidation(undefinedTypes, nonPositive);
+        return new PacketSendBudgetValidation(undefinedTypes, invalidBudgets);
     }
 }

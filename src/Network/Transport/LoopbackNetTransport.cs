@@ -98,14 +98,7 @@ public sealed class LoopbackNetTransport : INetTransport
             return Error.AlreadyExists;
         }
 
-        var connectError = loopbackTarget.Network.ConnectClient( loopbackTarget.ServerId, this );
-
-        if ( connectError != Error.Ok )
-        {
-            return connectError;
-        }
-
-        return Error.Ok;
+        return loopbackTarget.Network.ConnectClient( loopbackTarget.ServerId, this );
     }
 
     public void Disconnect()
