@@ -2,6 +2,7 @@ namespace ButlersMansion.Game.Audio;
 
 using ButlersMansion.Core;
 using Godot;
+using ButlersMansion.Game.Physics;
 
 /// <summary>
 /// Lightweight route graph from portal centerlines with junction auto-linking.
@@ -566,7 +567,7 @@ public sealed class AudioAcousticGraph
         {
             From = from,
             To = to,
-            CollisionMask = 128u,
+            CollisionMask = PhysicsLayers.VoiceObstruction,
             CollideWithAreas = false,
             CollideWithBodies = true,
         };
@@ -737,9 +738,9 @@ public sealed class AudioAcousticGraph
         }
 
         ushort result = (ushort)((hash ^ (hash >> 16)) & ushort.MaxValue);
-        return result >= 2
+        return result >= AudioAcousticRoute.MinGraphFingerprint
             ? result
-            : (ushort)2;
+            : AudioAcousticRoute.MinGraphFingerprint;
     }
 
     private float RuntimeEdgeCost(

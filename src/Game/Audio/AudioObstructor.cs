@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Godot;
+using ButlersMansion.Game.Physics;
 
 namespace ButlersMansion.Game.Audio;
 
@@ -40,8 +41,8 @@ public partial class AudioObstructor : StaticBody3D
 
         // Bit 128 is physics layer 8, because layer numbers are 1-based (layer N is bit 1 << (N -
         // 1)).
-        if ((CollisionLayer & 128u) == 0u)
-            warnings.Add($"AudioObstructor should be on physics layer {8} ({"voice_obstruction"}).");
+        if ((CollisionLayer & PhysicsLayers.VoiceObstruction) == 0u)
+            warnings.Add($"AudioObstructor should be on physics layer {PhysicsLayers.VoiceObstructionLayerNumber} ({PhysicsLayers.VoiceObstructionLayerName}).");
 
         // Preset materials take fixed values from AudioObstructionMaterials, so the custom fields
         // are only checked when they are actually used.

@@ -30,7 +30,7 @@ namespace ButlersMansion.Game.Audio
 
             // Seeding with the first ray means a single ray is returned unchanged apart from
             // sanitizing.
-            AudioOcclusionRayResult mostOpttedRay = Sanitize(rays[0]);
+            AudioOcclusionRayResult leastObstructedRay = Sanitize(rays[0]);
             float dbAttenuationSum = 0f;
             int totalHitCount = 0;
             int clearRayCount = 0;
@@ -43,8 +43,8 @@ namespace ButlersMansion.Game.Audio
                 if (ray.HitCount is 0)
                     clearRayCount += 1;
 
-                if (IsLessObstructed(ray, mostOpttedRay))
-                    mostOpttedRay = ray;
+                if (IsLessObstructed(ray, leastObstructedRay))
+                    leastObstructedRay = ray;
             }
 
             // Lerps from the least obstructed ray toward the mean. Example: best 3 dB, mean 9 dB,
@@ -52,9 +52,9 @@ namespace ButlersMansion.Game.Audio
             // averaged.
             float averageAttenuation = dbAttenuationSum / rays.Length;
             return new AudioOcclusionResult(
-                mostOpttedRay.DbAttenuation + (averageAttenuation - mostOpttedRay.DbAttenuation) * blend,
-                mostOpttedRay.LowPassCutoffHz,
-                mostOpttedRay.HighPassCutoffHz,
+                leastObstructedRay.DbAttenuation + (averageAttenuation - leastObstructedRay.DbAttenuation) * blend,
+                leastObstructedRay.LowPassCutoffHz,
+                leastObstructedRay.HighPassCutoffHz,
                 totalHitCount,
                 rays.Length,
                 clearRayCount);

@@ -1,6 +1,7 @@
 using System;
 using Godot;
 using Godot.Collections;
+using ButlersMansion.Game.Physics;
 
 namespace ButlersMansion.Game.Audio
 {
@@ -117,7 +118,7 @@ namespace ButlersMansion.Game.Audio
             excluded.Clear();
 
             // Layer 8 (value 128) — static world geometry.
-            const uint AudioOcclusionLayer = 128u;
+            const uint AudioOcclusionLayer = PhysicsLayers.VoiceObstruction;
 
             // The mask and collide flags are set only when the object is first created. From, To
             // and Exclude are rewritten on every call because the object is shared.

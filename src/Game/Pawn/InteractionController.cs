@@ -7,6 +7,7 @@ using ButlersMansion.Network.Protocol;
 using ButlersMansion.Network.Protocol.Packets;
 using ButlersMansion.Network.Transport;
 using Godot;
+using ButlersMansion.Game.Physics;
 
 namespace ButlersMansion.Game.Pawn;
 
@@ -176,7 +177,7 @@ public partial class InteractionController : Node
         query.CollisionMask = uint.MaxValue;
         // Every layer except this single bit is hit by the ray, so colliders only on that layer
         // never block or take focus.
-        query.CollisionMask &= ~0x8000u;
+        query.CollisionMask &= ~PhysicsLayers.MurderTargets;
         // The pawn's own body is excluded, or a ray starting inside it would hit the pawn first.
         query.Exclude = new Godot.Collections.Array<Rid> { _pawn!.GetRid() };
 

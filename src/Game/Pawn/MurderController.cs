@@ -134,7 +134,7 @@ public partial class MurderController : Node
     private PlayerPawn? GetFocusedPawn()
     {
         var world = _pawn!.GetWorld3D();
-        var ray = MurderRaycast.FromCamera(_pawn.Camera, 2.2f);
+        var ray = MurderRaycast.FromCamera(_pawn.Camera, KillPolicy.KillRange);
         // Excluding the local pawn's own body keeps the ray from stopping on the shooter before it
         // reaches anyone in front.
         Godot.Collections.Array<Rid> exclude = [_pawn.GetRid()];

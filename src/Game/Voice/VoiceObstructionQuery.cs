@@ -2,6 +2,7 @@ namespace ButlersMansion.Game.Voice;
 
 using Godot;
 using Godot.Collections;
+using ButlersMansion.Game.Physics;
 
 /// <summary>
 /// Pure-geometry obstruction query: walks a physics ray and sums the attenuation of every
@@ -35,7 +36,7 @@ public static class VoiceObstructionQuery
         {
             From = from,
             To = to,
-            CollisionMask = 128u,
+            CollisionMask = PhysicsLayers.VoiceObstruction,
             CollideWithAreas = false,
             CollideWithBodies = true,
             // Colliders already hit are appended here so the next cast goes past them.

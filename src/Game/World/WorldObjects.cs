@@ -14,6 +14,7 @@ using ButlersMansion.Sessions;
 using Godot;
 using MessagePack;
 using MessagePack.Resolvers;
+using ButlersMansion.Game.Physics;
 
 namespace ButlersMansion.Game.World;
 
@@ -328,7 +329,7 @@ public partial class WorldObjects : MatchSystem, ISnapshotContributor
         query.CollideWithBodies = true;
         // This mask is shared with the clearance query in ServerPawnPoseHasClearance; change both
         // together so reach checks and pose checks see the same layers.
-        query.CollisionMask = 4294934527u;
+        query.CollisionMask = PhysicsLayers.All3DExceptMurderTargets;
 
         var hit = space.IntersectRay(query);
         if (hit.Count == 0)
@@ -602,7 +603,7 @@ public partial class WorldObjects : MatchSystem, ISnapshotContributor
             Transform = new Transform3D(
                 new Basis(Vector3.Up, pose.Yaw),
                 pose.Position + new Vector3(0f, height * 0.5f, 0f)),
-            CollisionMask = 4294934527u,
+            CollisionMask = PhysicsLayers.All3DExceptMurderTargets,
             CollideWithAreas = false,
             CollideWithBodies = true,
         };

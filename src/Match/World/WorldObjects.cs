@@ -14,6 +14,7 @@ using ButlersMansion.Network.Protocol;
 using ButlersMansion.Network.Protocol.Packets;
 using ButlersMansion.Sessions;
 using ButlersMansion.Match.Players;
+using ButlersMansion.Game.Physics;
 
 namespace ButlersMansion.Match.World
 {
@@ -459,7 +460,7 @@ namespace ButlersMansion.Match.World
             query.CollideWithBodies = true;
             // Ray-hit test and pawn clearance test use the same collision mask, so both ignore the
             // same layers.
-            query.CollisionMask = 4294934527u;
+            query.CollisionMask = PhysicsLayers.All3DExceptMurderTargets;
             var hit = space.IntersectRay(query);
             if (hit.Count == 0)
                 return false;
@@ -683,7 +684,7 @@ namespace ButlersMansion.Match.World
             {
                 Shape = shape,
                 Transform = new Transform3D(new Basis(Vector3.Up, pose.Yaw), pose.Position + new Vector3(0.0f, height * 0.5f, 0.0f)),
-                CollisionMask = 4294934527u,
+                CollisionMask = PhysicsLayers.All3DExceptMurderTargets,
                 CollideWithAreas = false,
                 CollideWithBodies = true,
             };
