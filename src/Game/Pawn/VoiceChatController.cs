@@ -106,7 +106,7 @@ public partial class VoiceChatController : AudioStreamPlayer3D
         // A 16 kHz generator avoids Godot resampling decompressed Opus output every playback burst.
         Stream = new AudioStreamGenerator
         {
-            MixRate = 16000,
+            MixRate = VoiceConstants.SampleRate,
             BufferLength = PlaybackBufferSeconds
         };
         Play();

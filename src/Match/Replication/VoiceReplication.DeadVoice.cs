@@ -215,7 +215,7 @@ public partial class DeadVoiceChatController : Node
             Bus = ResolveAudioBus(VoiceBusName),
             Stream = new AudioStreamGenerator
             {
-                MixRate = 16000f,
+                MixRate = VoiceConstants.SampleRate,
                 BufferLength = PlaybackBufferSeconds,
             },
         };

@@ -26,7 +26,7 @@ public partial class VoiceReplication : MatchSystem
         Vector3 ListenerPos);
 
     [Export] public int MaxFramesPerSecondPerPeer { get; set; } = 65;
-    [Export] public int MaxPayloadBytes { get; set; } = 1_275;
+    [Export] public int MaxPayloadBytes { get; set; } = VoiceConstants.MaxOpusPacketBytes;
     [Export] public float MaxRelayDistance { get; set; } = 35f;
     [Export] public uint JitterDelayMs { get; set; } = 60;
 

@@ -17,9 +17,9 @@ public sealed class VoiceFrameEncoder
     /// <summary>
     /// Holds at most four frames (1280 samples) of unencoded input.
     /// </summary>
-    private readonly short[] _pendingPcm = new short[320 * 4];
-    private readonly short[] _framePcm = new short[320];
-    private readonly byte[] _encodedScratch = new byte[1275];
+    private readonly short[] _pendingPcm = new short[VoiceConstants.FrameSize * 4];
+    private readonly short[] _framePcm = new short[VoiceConstants.FrameSize];
+    private readonly byte[] _encodedScratch = new byte[VoiceConstants.MaxOpusPacketBytes];
     private readonly object _sync = new();
     private readonly ConcurrentQueue<EncodedVoiceFrame> _encodedFrames = new();
     private readonly Action<VoiceDropReason>? _dropSink;
@@ -34,8 +34,8 @@ public sealed class VoiceFrameEncoder
     {
         _dropSink = dropSink;
         _encoder = OpusCodecFactory.CreateEncoder(
-            16000,
-            1,
+            VoiceConstants.SampleRate,
+            VoiceConstants.Channels,
             OpusApplication.OPUS_APPLICATION_VOIP);
 
         _encoder.Bitrate = 24000;
@@ -110,17 +110,17 @@ public sealed class VoiceFrameEncoder
 
         _pendingPcm[_pendingSampleCount++] = sample;
 
-        if (_pendingSampleCount < 320)
+        if (_pendingSampleCount < VoiceConstants.FrameSize)
             return;
 
-        Array.Copy(_pendingPcm, 0, _framePcm, 0, 320);
+        Array.Copy(_pendingPcm, 0, _framePcm, 0, VoiceConstants.FrameSize);
         EncodeFrame();
 
         // Carries any samples past the first frame forward so the next frame starts where this one
         // ended.
-        var remaining = _pendingSampleCount - 320;
+        var remaining = _pendingSampleCount - VoiceConstants.FrameSize;
         if (remaining > 0)
-            Array.Copy(_pendingPcm, 320, _pendingPcm, 0, remaining);
+            Array.Copy(_pendingPcm, VoiceConstants.FrameSize, _pendingPcm, 0, remaining);
 
         _pendingSampleCount = remaining;
     }
@@ -132,8 +132,8 @@ public sealed class VoiceFrameEncoder
         try
         {
             encodedLength = _encoder.Encode(
-                _framePcm.AsSpan(0, 320),
-                320,
+                _framePcm.AsSpan(0, VoiceConstants.FrameSize),
+                VoiceConstants.FrameSize,
                 _encodedScratch.AsSpan(),
                 _encodedScratch.Length);
         }

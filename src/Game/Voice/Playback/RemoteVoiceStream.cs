@@ -23,7 +23,7 @@ public sealed class RemoteVoiceStream
     private float _lowPassPrev;
     private readonly SortedDictionary<uint, PendingPacket> _pendingPackets = new SortedDictionary<uint, PendingPacket>();
     private readonly Queue<float> _decodedSamples = new Queue<float>();
-    private readonly short[] _decodedPcm = new short[320];
+    private readonly short[] _decodedPcm = new short[VoiceConstants.FrameSize];
     private float _currentGainLinear = 1f;
     private readonly Action<VoiceDropReason>? _dropSink;
 
@@ -32,13 +32,13 @@ public sealed class RemoteVoiceStream
     /// </summary>
     public RemoteVoiceStream(Action<VoiceDropReason>? dropSink = null)
     {
-        _decoder = OpusCodecFactory.CreateDecoder(16000, 1);
+        _decoder = OpusCodecFactory.CreateDecoder(VoiceConstants.SampleRate, VoiceConstants.Channels);
         _dropSink = dropSink;
     }
 
     public void Enqueue(uint sequence, byte[] payload, sbyte gainDb, ushort lowPassCutoffHz, ulong arrivalMs)
     {
-        if (payload.Length == 0 || payload.Length > 1275)
+        if (payload.Length == 0 || payload.Length > VoiceConstants.MaxOpusPacketBytes)
         {
             _dropSink?.Invoke(VoiceDropReason.ListenerInvalidPayload);
             return;
@@ -144,7 +144,7 @@ public sealed class RemoteVoiceStream
         {
             // An empty payload makes Opus produce concealment, and 320 samples is 20 ms at 16 kHz.
             // A decode error drops the frame.
-            count = _decoder.Decode(payload, _decodedPcm.AsSpan(), 320, false);
+            count = _decoder.Decode(payload, _decodedPcm.AsSpan(), VoiceConstants.FrameSize, false);
         }
         catch
         {
@@ -152,7 +152,7 @@ public sealed class RemoteVoiceStream
             return;
         }
 
-        count = Math.Clamp(count, 0, 320);
+        count = Math.Clamp(count, 0, VoiceConstants.FrameSize);
         // Scales 16-bit PCM to about -1..1 with the packet gain, so -6 dB gives about 0.5.
         float scale = _currentGainLinear / 32768f;
         float alpha = _lowPassAlpha;
@@ -199,8 +199,8 @@ public sealed class RemoteVoiceStream
         if (cutoffHz <= 0)
             return 0f;
 
-        float rc = 1f / (6.2831855f * cutoffHz);
-        float dt = 1f / 16000f;
+        float rc = 1f / (MathF.Tau * cutoffHz);
+        float dt = 1f / VoiceConstants.SampleRate;
         return dt / (rc + dt);
     }
 

@@ -43,10 +43,10 @@ public sealed class GodotVoiceCapture : IVoiceCapture
 
         // Rates below 16 kHz are treated as 16 kHz, so the ratio never exceeds one output per
         // input frame.
-        _sourceRate = Math.Max(AudioServer.GetMixRate(), 16000f);
+        _sourceRate = Math.Max(AudioServer.GetMixRate(), VoiceConstants.SampleRate);
         // At a 48000 Hz mix rate this is one third, so every three input frames are averaged into
         // one output sample.
-        _outputPerInputFrame = 16000.0 / _sourceRate;
+        _outputPerInputFrame = VoiceConstants.SampleRate / _sourceRate;
 
         _captureEffect = EnsureCaptureBus(_captureBusName, captureBufferSeconds);
 

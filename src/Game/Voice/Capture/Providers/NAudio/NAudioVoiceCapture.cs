@@ -46,8 +46,8 @@ public sealed class NAudioVoiceCapture : IVoiceCapture
             {
                 DeviceNumber = _deviceNumber,
                 WaveFormat = new WaveFormat(
-                    16000,
-                    1),
+                    VoiceConstants.SampleRate,
+                    VoiceConstants.Channels),
                 BufferMilliseconds = 20,
                 NumberOfBuffers = 3,
             };
