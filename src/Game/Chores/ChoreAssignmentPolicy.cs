@@ -2,7 +2,7 @@ namespace ButlersMansion.Game.Chores;
 
 public enum ChoreAssignmentPolicy : byte
 {
-    // Reserved for later live-chore suggestions; only Exclusive is authored by Chunk 10.
+    // Reserved for later live-chore suggestions; only Exclusive is authored so far.
     Shared,
     /// <summary>
     /// Shared is declared but not yet authored; keep the byte order stable.

@@ -18,12 +18,12 @@ public interface IServerChore
     /// </summary>
     IPacket BuildStatePacket();
 
-    // Pure eligibility check; never mutates chore state. Called by World Objects Core's shared ingress.
+    // Pure eligibility check; never mutates chore state. Called by the world objects' shared ingress.
     bool ServerCanPerformAction(ChoreActionContext action);
 
     // Mutation path must re-check eligibility, update state, and emit a chore state packet on success.
     bool ServerTryPerformAction(ChoreActionContext action, WorldObjects worldObjects);
 
-    // Chunk 10 has no generator/runtime reset, but the server chore recipe needs this later.
+    // Returns the chore to its unstarted state.
     void ServerReset();
 }

@@ -86,15 +86,15 @@ public partial class WhisperRangeIndicator : Node3D
 
         // The relay distance is floored at 0.1 so the plane never collapses to zero or a negative
         // size.
-        float diameter = Mathf.Max(0.1f, _voice.WhisperMaxRelayDistance);
+        float radius = Mathf.Max(0.1f, _voice.WhisperMaxRelayDistance);
         // The mesh is resized only when the value changes, not on every frame.
-        if (!Mathf.IsEqualApprox(diameter, _lastRadius))
+        if (!Mathf.IsEqualApprox(radius, _lastRadius))
         {
             // The shader's ring outer edge lies at the plane's edge, so a side of twice the
             // distance puts the ring at that distance. For example, a distance of 3 gives a 6 x 6
             // plane and a ring of radius 3.
-            _plane.Size = new Vector2(diameter * 2f, diameter * 2f);
-            _lastRadius = diameter;
+            _plane.Size = new Vector2(radius * 2f, radius * 2f);
+            _lastRadius = radius;
         }
     }
 

@@ -161,11 +161,11 @@ public partial class WorldObjects : MatchSystem, ISnapshotContributor
         IReadOnlyList<PlayerWorldPose> candidates,
         out PlayerWorldPose pose)
     {
-        foreach (var pose2 in candidates)
+        foreach (var candidate in candidates)
         {
-            if (ServerPawnPoseHasClearance(pose2))
+            if (ServerPawnPoseHasClearance(candidate))
             {
-                pose = pose2;
+                pose = candidate;
                 return true;
             }
         }

@@ -56,7 +56,7 @@ public partial class LootSpawnLocation : Node3D
         // Duplicate detection is ordinal and case-sensitive, so "Book" and "book" count as
         // different items.
         var seenIds = new HashSet<string>();
-        var weightTotal = 0f;
+        var chanceTotal = 0f;
         foreach (var entry in table.Entries)
         {
             // Null entries are skipped silently, with no warning and no contribution to the chance
@@ -77,14 +77,14 @@ public partial class LootSpawnLocation : Node3D
             // Chances are only summed for independent rolls; other rules raise no total-chance
             // warning.
             if (Rule == LootSpawnRule.IndependentRolls)
-                weightTotal += entry.Chance;
+                chanceTotal += entry.Chance;
         }
 
         // A total above 1 is a sanity hint, not an error: with tables of 1 and 1 the total reads
         // 2.00.
-        if (Rule == LootSpawnRule.IndependentRolls && weightTotal > 1f)
+        if (Rule == LootSpawnRule.IndependentRolls && chanceTotal > 1f)
         {
-            warnings.Add($"Total Chance is {weightTotal:F2}; independent rolls can still spawn every item — this is allowed but worth a sanity check.");
+            warnings.Add($"Total Chance is {chanceTotal:F2}; independent rolls can still spawn every item — this is allowed but worth a sanity check.");
         }
 
         return warnings.ToArray();
