@@ -118,7 +118,7 @@ public partial class ConnectedSessionOverlay : CanvasLayer
 			return;
 		}
 
-		if ((Key)key.PhysicalKeycode != Key.Escape &&
+		if (key.PhysicalKeycode != Key.Escape &&
 			!@event.IsActionPressed("ui_cancel"))
 		{
 			return;

@@ -153,9 +153,9 @@ public static class UiControlMetrics
         {
             // Matching is ordinal and on the suffix, so "VolumeLabelInset" and "LabelInset" both
             // qualify, while "labelinset" does not.
-            if (control is MarginContainer insert && control.Name.ToString().EndsWith("LabelInset", StringComparison.Ordinal))
+            if (control is MarginContainer inset && control.Name.ToString().EndsWith("LabelInset", StringComparison.Ordinal))
             {
-                labelInsets.Add(insert);
+                labelInsets.Add(inset);
             }
         }
 

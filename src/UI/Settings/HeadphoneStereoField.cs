@@ -65,38 +65,38 @@ internal sealed partial class HeadphoneStereoField : Control
         // Angle 0 points straight up (screen y grows downward), increasing clockwise; angle π/2
         // puts the orb at the ring's right edge.
         var forwardDirection = new Vector2(Mathf.Sin(_angle), -Mathf.Cos(_angle));
-        var center_point = center + forwardDirection * ringRadius;
+        var orbPosition = center + forwardDirection * ringRadius;
 
         // Light ring around the head.
         DrawArc(center, ringRadius, 0f, Mathf.Tau, 96, RingColor, 1.5f, true);
 
         // Left-side strength, 0..1, only while active; e.g. angle -π/2 gives 1 and angle π/2 gives
         // 0.
-        var overlap = _active ? Mathf.Max(0f, -horizontal) : 0f;
+        var leftStrength = _active ? Mathf.Max(0f, -horizontal) : 0f;
         // Right-side strength, 0..1, mirroring the left-side value; both are 0 while inactive, so
         // neither side lights up.
-        var directional = _active ? Mathf.Max(0f, horizontal) : 0f;
+        var rightStrength = _active ? Mathf.Max(0f, horizontal) : 0f;
         // Direction hint across the listener's left / right sides.
         const float IndicatorHalfArc = 0.7f;
         const float CupHalfArc = 0.5f;
-        if (overlap > 0.01f)
+        if (leftStrength > 0.01f)
         {
             // Godot arc angles start at +x and run clockwise, so π is the left side; 0.7 rad each
             // way spans about 80°.
             DrawArc(center, ringRadius,
                 Mathf.Pi - IndicatorHalfArc,
                 Mathf.Pi + IndicatorHalfArc, 24,
-                new Color(OrbGlow, 0.50f * overlap), 4f, true);
+                new Color(OrbGlow, 0.50f * leftStrength), 4f, true);
         }
-        if (directional > 0.01f)
+        if (rightStrength > 0.01f)
         {
             DrawArc(center, ringRadius,
                 -IndicatorHalfArc, IndicatorHalfArc, 24,
-                new Color(OrbGlow, 0.50f * directional), 4f, true);
+                new Color(OrbGlow, 0.50f * rightStrength), 4f, true);
         }
 
         // Direction indicator toward the sound.
-        DrawLine(center, center_point, DirectionColor, 1.5f, true);
+        DrawLine(center, orbPosition, DirectionColor, 1.5f, true);
 
         // Top-down headphone: round band + an ear cup on each side.
         DrawCircle(center, headRadius, HeadFill, true, -1f, true);
@@ -118,24 +118,24 @@ internal sealed partial class HeadphoneStereoField : Control
             // Gentle pulse that scales with the pulse value.
             var glowR = orbR * (1.7f + _pulse * 1.6f);
             var midR = orbR * 0.95f + orbR * 0.35f * _pulse;
-            DrawCircle(center_point, glowR, new Color(OrbGlow, 0.16f + 0.12f * _pulse), true, -1f, true);
-            DrawCircle(center_point, glowR * 0.62f, new Color(OrbGlow, 0.22f + 0.18f * _pulse), true, -1f, true);
-            DrawCircle(center_point, midR, OrbCore, true, -1f, true);
+            DrawCircle(orbPosition, glowR, new Color(OrbGlow, 0.16f + 0.12f * _pulse), true, -1f, true);
+            DrawCircle(orbPosition, glowR * 0.62f, new Color(OrbGlow, 0.22f + 0.18f * _pulse), true, -1f, true);
+            DrawCircle(orbPosition, midR, OrbCore, true, -1f, true);
         }
         else
         {
-            DrawCircle(center_point, orbR * 0.85f, new Color(OrbCore, 0.4f), true, -1f, true);
+            DrawCircle(orbPosition, orbR * 0.85f, new Color(OrbCore, 0.4f), true, -1f, true);
         }
 
         var font = GetThemeDefaultFont();
         DrawString(font,
             center + new Vector2(-ringRadius - 16f, 5f),
             "L", HorizontalAlignment.Left, -1, 13,
-            overlap > 0.2f ? MarkerActiveColor : MarkerColor);
+            leftStrength > 0.2f ? MarkerActiveColor : MarkerColor);
         DrawString(font,
             center + new Vector2(ringRadius + 8f, 5f),
             "R", HorizontalAlignment.Left, -1, 13,
-            directional > 0.2f ? MarkerActiveColor : MarkerColor);
+            rightStrength > 0.2f ? MarkerActiveColor : MarkerColor);
     }
 
     private static StyleBoxFlat CreateBackdrop() => new()

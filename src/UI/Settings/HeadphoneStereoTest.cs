@@ -101,14 +101,14 @@ internal sealed partial class HeadphoneStereoTest : VBoxContainer
 
         // Sin of the orbit angle is the left/right component: 0 at front and back, +1 at the right
         // ear, −1 at the left.
-        var c = (float)Math.Sin(_orbitAngle);
+        var pan = (float)Math.Sin(_orbitAngle);
         // Cos is 1 in front and −1 behind, so level runs from 1.0 at the front down to 0.74
         // directly behind the head.
         var level = 0.74f + (0.26f * ((float)Math.Cos(_orbitAngle) * 0.5f + 0.5f));
         // Equal-power pan: t runs 0 to π/2, and cos²t + sin²t = 1, so total power stays level as
-        // the tone moves. At angle 0, c = 0 and t = π/4, so each ear gets 0.707 × level. At angle
+        // the tone moves. At angle 0, pan = 0 and t = π/4, so each ear gets 0.707 × level. At angle
         // π/2, t = π/2, so the tone is fully right.
-        var t = ((c * 0.5f) + 0.5f) * (Mathf.Pi * 0.5f);
+        var t = ((pan * 0.5f) + 0.5f) * (Mathf.Pi * 0.5f);
         var gainLeft = (float)Math.Cos(t) * level;
         var gainRight = (float)Math.Sin(t) * level;
 
