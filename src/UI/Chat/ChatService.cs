@@ -25,7 +25,7 @@ public partial class ChatService : CanvasLayer
     /// Bounded to 200 messages; it is filled even on headless displays and replayed into the view
     /// when BuildUi runs.
     /// </summary>
-    readonly ChatHistory _history = new(200);
+    readonly ChatHistory _history = new(ChatHistory.DefaultCapacity);
     Action<string> _sendCallback;
     /// <summary>
     /// Stays 0 until the handshake arrives, so until then player messages with sender id 0 are
@@ -179,14 +179,14 @@ public partial class ChatService : CanvasLayer
 
     void OnChatMessage(ChatMessagePacket packet)
     {
-        // Kinds other than 1 and 2, including 0 or unknown values, fall back to System.
+        // Kinds other than player and announcement, including system or unknown values, fall back to System.
         ChatMessageKind kind = packet.Kind switch
         {
-            1 => ChatMessageKind.Player,
-            2 => ChatMessageKind.Announcement,
+            ChatMessagePacket.KindPlayer => ChatMessageKind.Player,
+            ChatMessagePacket.KindAnnouncement => ChatMessageKind.Announcement,
             _ => ChatMessageKind.System,
         };
-        ChatChannel channel = packet.Channel == 1 ? ChatChannel.Dead : ChatChannel.All;
+        ChatChannel channel = packet.Channel == ChatMessagePacket.ChannelDead ? ChatChannel.Dead : ChatChannel.All;
         // Example: 0 ms becomes the Unix epoch, shown in the machine's local time zone.
         DateTimeOffset ts = DateTimeOffset.FromUnixTimeMilliseconds(packet.ServerTimestampUnixMs).ToLocalTime();
         if (kind == ChatMessageKind.Player)

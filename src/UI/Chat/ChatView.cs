@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using ButlersMansion.UI.Hud.Layout;
 using ButlersMansion.UI.Theme;
 using Godot;
+using ButlersMansion.Network.Protocol.Packets;
 
 namespace ButlersMansion.UI.Chat;
 
@@ -177,7 +178,7 @@ internal partial class ChatView : Control
         {
             Name = "Input",
             Visible = false,
-            MaxLength = 240,
+            MaxLength = ChatSendRequestPacket.MaxBodyLength,
             PlaceholderText = "Say something",
             CustomMinimumSize = new Vector2(0f, InputMinHeight),
         };

@@ -50,13 +50,13 @@ internal sealed class ControlsSettingsSection : SettingsSection
 
         // Sensitivity runs from 0.0001 to 0.02. FormatSensitivity shows 0.002 as 1.00x, so the
         // range on screen is 0.05x to 10.00x.
-        _mouseSensitivitySlider.MinValue = 0.0001f;
-        _mouseSensitivitySlider.MaxValue = 0.02f;
+        _mouseSensitivitySlider.MinValue = GameplaySettings.MinMouseSensitivity;
+        _mouseSensitivitySlider.MaxValue = GameplaySettings.MaxMouseSensitivity;
         _mouseSensitivitySlider.Step = 0.0001;
 
         // Field of view is set in whole degrees from 60 to 110.
-        _fieldOfViewSlider.MinValue = 60;
-        _fieldOfViewSlider.MaxValue = 110;
+        _fieldOfViewSlider.MinValue = GameplaySettings.MinFieldOfViewDegrees;
+        _fieldOfViewSlider.MaxValue = GameplaySettings.MaxFieldOfViewDegrees;
         _fieldOfViewSlider.Step = 1;
     }
 
@@ -239,7 +239,7 @@ internal sealed class ControlsSettingsSection : SettingsSection
     private static string FormatSensitivity(float value)
     {
         // Shown relative to 0.002. For example, 0.004 becomes "2.00x" and 0.0001 becomes "0.05x".
-        return $"{value / 0.002f:0.00}x";
+        return $"{value / GameplaySettings.DefaultMouseSensitivity:0.00}x";
     }
 
     private static string FormatFieldOfView(float value)

@@ -106,14 +106,14 @@ internal sealed class GraphicsSettingsSection : SettingsSection
         // FSR sharpness is limited to 0.0 through 2.0 in steps of 0.05.
         if (_fsrSharpnessSlider != null)
         {
-            _fsrSharpnessSlider.MinValue = 0.0;
-            _fsrSharpnessSlider.MaxValue = 2.0;
+            _fsrSharpnessSlider.MinValue = GraphicsSettings.MinFsrSharpness;
+            _fsrSharpnessSlider.MaxValue = GraphicsSettings.MaxFsrSharpness;
             _fsrSharpnessSlider.Step = 0.05;
         }
 
-        ConfigureScalarSlider(_brightnessSlider, 0.5f, 1.5f);
-        ConfigureScalarSlider(_contrastSlider, 0.5f, 1.5f);
-        ConfigureScalarSlider(_saturationSlider, 0.0f, 2.0f);
+        ConfigureScalarSlider(_brightnessSlider, GraphicsSettings.MinBrightness, GraphicsSettings.MaxBrightness);
+        ConfigureScalarSlider(_contrastSlider, GraphicsSettings.MinContrast, GraphicsSettings.MaxContrast);
+        ConfigureScalarSlider(_saturationSlider, GraphicsSettings.MinSaturation, GraphicsSettings.MaxSaturation);
     }
 
     /// <summary>

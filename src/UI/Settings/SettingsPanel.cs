@@ -694,8 +694,8 @@ public partial class SettingsPanel : Control
 
         // The range is 0.0001 to 0.02 in steps of 0.0001. Relative to the 0.002 baseline, that is
         // 0.05x to 10.00x.
-        _mouseSensitivitySlider.MinValue = 0.0001f;
-        _mouseSensitivitySlider.MaxValue = 0.02f;
+        _mouseSensitivitySlider.MinValue = GameplaySettings.MinMouseSensitivity;
+        _mouseSensitivitySlider.MaxValue = GameplaySettings.MaxMouseSensitivity;
         _mouseSensitivitySlider.Step = 0.0001;
     }
 
@@ -771,7 +771,7 @@ public partial class SettingsPanel : Control
     {
         // Sensitivity is shown relative to 0.002. For example, 0.002 reads "1.00x" and 0.0001
         // reads "0.05x".
-        return $"{value / 0.002f:0.00}x";
+        return $"{value / GameplaySettings.DefaultMouseSensitivity:0.00}x";
     }
 
     private static string FormatFrameRate(int fps)

@@ -55,7 +55,7 @@ public partial class ToastService : CanvasLayer
         }
     }
 
-    public void Show(string title, string message, float durationSeconds = 3.0f, ToastPosition position = ToastPosition.BottomLeft, string iconPath = "")
+    public void Show(string title, string message, float durationSeconds = ToastRequest.DefaultDurationSeconds, ToastPosition position = ToastPosition.BottomLeft, string iconPath = "")
     {
         Show(new ToastRequest
         {

@@ -6,6 +6,7 @@ using ButlersMansion.Match.Phases;
 using ButlersMansion.Match.Roles;
 using ButlersMansion.Match.Rules.State;
 using Godot;
+using ButlersMansion.Network.Protocol.Packets;
 
 namespace ButlersMansion.UI.Match.State;
 
@@ -78,12 +79,12 @@ internal static class EscMenuHudProjection
             ? MatchHudProjection.VoteTargetName(targetPeerId, PlayerName)
             : "not cast";
 
-        // The options are the other living players followed by Skip. Skip uses -1, which
+        // The options are the other living players followed by Skip. Skip uses VoteCastPacket.SkipVote, which
         // VoteTargetName turns back into "Skip".
         VoteOptionHudItem[] options = match.Players.Players
             .Where(player => player.IsAlive && player.PeerId != myPeerId)
             .Select(player => new VoteOptionHudItem(player.PeerId, player.DisplayName))
-            .Append(new VoteOptionHudItem(-1, "Skip"))
+            .Append(new VoteOptionHudItem(VoteCastPacket.SkipVote, "Skip"))
             .ToArray();
 
         return (

@@ -14,8 +14,8 @@ public sealed record HudLayoutState(
     /// Fallback margins of 22 on both axes, used when no settings are applied.
     /// </summary>
     public static HudLayoutState Default { get; } = new(
-        EdgeMarginX: 22.0f,
-        EdgeMarginY: 22.0f);
+        EdgeMarginX: HudSettings.DefaultEdgeMargin,
+        EdgeMarginY: HudSettings.DefaultEdgeMargin);
 
     /// <summary>
     /// Both values pass through the HudSettings clamps, so layout never receives margins outside

@@ -260,7 +260,7 @@ public static class MatchHudProjection
     }
 
     public static string VoteTargetName(int targetPeerId, Func<int, string> playerName)
-        => targetPeerId == -1
+        => targetPeerId == VoteCastPacket.SkipVote
             ? "Skip"
             : playerName(targetPeerId);
 

@@ -27,11 +27,10 @@ public sealed partial class VoiceTransmitHudView : Control
 
 	private static readonly Vector2 IndicatorSize = new Vector2(56f, 56f);
 	/// <summary>
-	/// Width 56*2+8 = 120 and height 56+2+14 = 72. The literals repeat IndicatorSpacing, LabelGap
-	/// and LabelHeight, so they must change together or the labels will overflow the footprint.
+	/// Width 56*2+8 = 120 and height 56+2+14 = 72.
 	/// </summary>
 	private static readonly Vector2 ContainerSize =
-		new Vector2((IndicatorSize.X * 2f) + 8f, IndicatorSize.Y + 2f + 14f);
+		new Vector2((IndicatorSize.X * 2f) + IndicatorSpacing, IndicatorSize.Y + LabelGap + LabelHeight);
 
 	private const float IndicatorSpacing = 8f;
 	private const float LabelHeight = 14f;
