@@ -5,7 +5,6 @@ using ButlersMansion.Game.Pawn;
 using ButlersMansion.Network.Transport;
 using ButlersMansion.UI.Scaling;
 using Godot;
-using GodotPanelContainer = Godot.PanelContainer;
 
 namespace ButlersMansion.UI.Hud;
 
@@ -15,7 +14,7 @@ public partial class GameInfoOverlay : CanvasLayer
     private const float PanelMargin = 8.0f;
     private const int DataFontSize = 10;
 
-    private GodotPanelContainer? _panel;
+    private PanelContainer? _panel;
     private GridContainer? _rows;
     private readonly Dictionary<string, InfoRowNodes> _rowNodes = new(System.StringComparer.Ordinal);
     private double _refreshRemaining;
@@ -46,7 +45,7 @@ public partial class GameInfoOverlay : CanvasLayer
     public override void _Ready()
     {
         Layer = 120;
-        _panel = GetNodeOrNull<GodotPanelContainer>("%Panel");
+        _panel = GetNodeOrNull<PanelContainer>("%Panel");
         _rows = GetNodeOrNull<GridContainer>("%Rows");
 
         // Without these nodes there is nothing to draw into, so per-frame processing is switched
