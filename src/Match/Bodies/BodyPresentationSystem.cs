@@ -110,7 +110,7 @@ public partial class BodyPresentationSystem : MatchSystem, IMatchSceneResettable
 		if (worldRoot == null || !GodotObject.IsInstanceValid(worldRoot))
 			return null;
 
-		if (worldRoot is not Node3D word3d)
+		if (worldRoot is not Node3D world3d)
 		{
 			Log.Warn("Bodies", "Cannot create body presentation root because the active world is not Node3D.");
 			return null;
@@ -118,14 +118,14 @@ public partial class BodyPresentationSystem : MatchSystem, IMatchSceneResettable
 
 		// An existing Gameplay/RuntimeBodies node in the scene takes priority; otherwise a direct
 		// child named RuntimeBodies is reused before a new one is created.
-		_bodyRoot = word3d.GetNodeOrNull<Node3D>("Gameplay/RuntimeBodies")
-			?? word3d.GetNodeOrNull<Node3D>(BodyRootName);
+		_bodyRoot = world3d.GetNodeOrNull<Node3D>("Gameplay/RuntimeBodies")
+			?? world3d.GetNodeOrNull<Node3D>(BodyRootName);
 
 		if (_bodyRoot != null)
 			return _bodyRoot;
 
 		_bodyRoot = new Node3D { Name = BodyRootName };
-		word3d.AddChild(_bodyRoot);
+		world3d.AddChild(_bodyRoot);
 		return _bodyRoot;
 	}
 

@@ -22,8 +22,8 @@ internal static class ChoreAssignmentStrategy
 
         // Ordering by id keeps the deal the same for the same Random seed, whatever order the
         // definitions arrive in.
-        var system = choreDefinitions.Where(c => c.IsAssignable).OrderBy(c => c.InstanceId).ToList();
-        if (system.Count == 0)
+        var assignable = choreDefinitions.Where(c => c.IsAssignable).OrderBy(c => c.InstanceId).ToList();
+        if (assignable.Count == 0)
             return assignments;
 
         var innocents = players.Where(p => getRole(p.PeerId) == Role.Innocent).ToList();
@@ -33,8 +33,8 @@ internal static class ChoreAssignmentStrategy
         foreach (var player in innocents)
             assignments[player.PeerId] = new List<string>();
 
-        var shared = system.Where(c => c.AssignmentPolicy != ChoreAssignmentPolicy.Exclusive).ToList();
-        var exclusive = system.Where(c => c.AssignmentPolicy == ChoreAssignmentPolicy.Exclusive).ToList();
+        var shared = assignable.Where(c => c.AssignmentPolicy != ChoreAssignmentPolicy.Exclusive).ToList();
+        var exclusive = assignable.Where(c => c.AssignmentPolicy == ChoreAssignmentPolicy.Exclusive).ToList();
 
         // Dealing goes round by round, one chore per innocent each pass, so chores spread evenly
         // across players.

@@ -863,18 +863,18 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
 
         // With no view ray, the item keeps its current node pose with no velocity, but the caller
         // still marks it as simulating.
-        var fallbackPos = _worldNodes.TryGetValue(item.WorldObjectId, out var node)
-            ? node.GlobalPosition
+        var fallbackPos = _worldNodes.TryGetValue(item.WorldObjectId, out var positionNode)
+            ? positionNode.GlobalPosition
             : new Vector3(item.X, item.Y, item.Z);
-        var fallbackRot = _worldNodes.TryGetValue(item.WorldObjectId, out var node2)
-            ? node2.GlobalRotation
+        var fallbackRot = _worldNodes.TryGetValue(item.WorldObjectId, out var rotationNode)
+            ? rotationNode.GlobalRotation
             : new Vector3(item.RotationX, item.RotationY, item.RotationZ);
         return (fallbackPos, fallbackRot, Vector3.Zero, Vector3.Zero);
     }
 
     private bool TryComputePlayerFeetPosition(int peerId, ItemDefinition definition, out Vector3 feet)
     {
-        if (!Match.Transforms.TryGetServerLatest(peerId, out var eye))
+        if (!Match.Transforms.TryGetServerLatest(peerId, out var playerPosition))
         {
             feet = Vector3.Zero;
             return false;
@@ -882,7 +882,7 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
 
         // Raises the returned position by the item's half height. A negative half height counts as
         // zero.
-        feet = new Vector3(eye.X, eye.Y + System.MathF.Max(0f, definition.DropHalfHeight), eye.Z);
+        feet = new Vector3(playerPosition.X, playerPosition.Y + System.MathF.Max(0f, definition.DropHalfHeight), playerPosition.Z);
         return true;
     }
 
@@ -902,13 +902,13 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
         // values.
         var position = _homePositions.TryGetValue(item.WorldObjectId, out var pos)
             ? pos
-            : _worldNodes.TryGetValue(item.WorldObjectId, out var node)
-                ? node.GlobalPosition
+            : _worldNodes.TryGetValue(item.WorldObjectId, out var positionNode)
+                ? positionNode.GlobalPosition
                 : new Vector3(item.X, item.Y, item.Z);
         var rotation = _homeRotations.TryGetValue(item.WorldObjectId, out var rot)
             ? rot
-            : _worldNodes.TryGetValue(item.WorldObjectId, out var node2)
-                ? node2.GlobalRotation
+            : _worldNodes.TryGetValue(item.WorldObjectId, out var rotationNode)
+                ? rotationNode.GlobalRotation
                 : new Vector3(item.RotationX, item.RotationY, item.RotationZ);
         return (position, rotation);
     }

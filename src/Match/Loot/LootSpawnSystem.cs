@@ -106,8 +106,8 @@ public partial class LootSpawnSystem : MatchSystem, IMatchSceneResettable
 			return;
 		}
 
-		Match m = Match;
-		InventorySystem inventory = m.Inventory;
+		Match match = Match;
+		InventorySystem inventory = match.Inventory;
 		ItemCatalog? catalog = inventory.Catalog;
 		if (catalog is null)
 		{
@@ -115,7 +115,7 @@ public partial class LootSpawnSystem : MatchSystem, IMatchSceneResettable
 			return;
 		}
 
-		int seed = m.RoundSeed;
+		int seed = match.RoundSeed;
 		int spawnedTotal = 0;
 		int locationsRolled = 0;
 

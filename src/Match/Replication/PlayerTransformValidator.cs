@@ -262,16 +262,14 @@ public static class PlayerTransformValidator
             return fallback;
         }
 
-        // This holds the squared distance, so it is compared with squared limits to avoid a square
-        // root.
-        float distance = viewOrigin.DistanceSquaredTo(pawnPosition);
+        float distanceSquared = viewOrigin.DistanceSquaredTo(pawnPosition);
 
-        if (distance < MinViewOriginDistanceFromPawn * MinViewOriginDistanceFromPawn)
+        if (distanceSquared < MinViewOriginDistanceFromPawn * MinViewOriginDistanceFromPawn)
         {
             return fallback;
         }
 
-        if (distance > MaxViewOriginDistanceFromPawn * MaxViewOriginDistanceFromPawn)
+        if (distanceSquared > MaxViewOriginDistanceFromPawn * MaxViewOriginDistanceFromPawn)
         {
             return fallback;
         }

@@ -265,10 +265,10 @@ public partial class VoiceReplication : MatchSystem
             return false;
         // Squared distances are compared against the squared threshold, so no square root is
         // needed. The default of 0.5 gives 0.25.
-        var move = RoutingCacheMoveThreshold * RoutingCacheMoveThreshold;
-        if (cached.SenderPos.DistanceSquaredTo(senderPos) > move)
+        var moveThresholdSquared = RoutingCacheMoveThreshold * RoutingCacheMoveThreshold;
+        if (cached.SenderPos.DistanceSquaredTo(senderPos) > moveThresholdSquared)
             return false;
-        if (cached.ListenerPos.DistanceSquaredTo(listenerPos) > move)
+        if (cached.ListenerPos.DistanceSquaredTo(listenerPos) > moveThresholdSquared)
             return false;
         return true;
     }

@@ -102,16 +102,16 @@ public partial class WardrobeSystem : MatchSystem, ISnapshotContributor
     public WardrobeGarmentEntry[] BuildPeerGarments(int peerId)
     {
         var slots = WardrobeSlots.All;
-        var romper = new WardrobeGarmentEntry[slots.Length];
+        var garments = new WardrobeGarmentEntry[slots.Length];
         for (var i = 0; i < slots.Length; i++)
         {
-            romper[i] = new WardrobeGarmentEntry
+            garments[i] = new WardrobeGarmentEntry
             {
                 Slot = slots[i],
                 GarmentId = GetGarmentId(peerId, slots[i]),
             };
         }
-        return romper;
+        return garments;
     }
 
     // ------------------------------------------------------------------
