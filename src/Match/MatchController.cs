@@ -271,10 +271,9 @@ public partial class MatchController : Node3D
             return;
         }
 
-        var localPeerId = _localPeerId;
         // Null when the local player has no living pawn (for example while spectating), which
         // clears the HUD target.
-        _match.Ui.SetTrackedPawn(FindLocalPawn(localPeerId));
+        _match.Ui.SetTrackedPawn(FindLocalPawn(_localPeerId));
     }
 
     /// <summary>

@@ -78,10 +78,10 @@ internal sealed class MatchPawnRuntime : IPawnRuntime, IPawnNetworkTicks, IPawnW
     event System.Action<ButlersMansion.Match.Items.InventoryPickupEvent> IPawnInventoryRuntime.WorldItemPickedUp { add => _match.Inventory.WorldItemPickedUp += value; remove { if (IsValid(_match.Inventory)) _match.Inventory.WorldItemPickedUp -= value; } }
 
     /// <summary>
-    /// Fixed reach in world units for the pawn's interaction ray. It is not read from any match
-    /// system.
+    /// Fixed reach in world units for the pawn's interaction ray, the client's ray length of the
+    /// world objects.
     /// </summary>
-    public float InteractionRayLength => 2.25f;
+    public float InteractionRayLength => ButlersMansion.Match.World.WorldObjects.InteractionRayLength;
 
     public float WhisperMaxRelayDistance => _match.Voice.WhisperMaxRelayDistance;
 

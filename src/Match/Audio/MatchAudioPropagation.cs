@@ -36,7 +36,7 @@ public partial class MatchAudioPropagation : MatchSystem, IMatchSceneResettable
         RebuildGraph(root);
     }
 
-    public int SceneResetOrder => 5;
+    public int SceneResetOrder => MatchLifecycleResetOrder.SceneAudioPropagation;
 
     /// <summary>Bakes the graph now and again after Godot has finished adding the new arena scene.</summary>
     public void RegisterFromScene(Node sceneRoot)

@@ -44,7 +44,7 @@ public partial class RoundOutcomeAudio : MatchSystem
         {
             Name = "RoundOutcomePlayer",
             VolumeDb = VolumeDb,
-            Bus = (StringName)SettingsService.ResolveBus("Sfx"),
+            Bus = SettingsService.ResolveBus("Sfx"),
         };
         AddChild(_player);
 

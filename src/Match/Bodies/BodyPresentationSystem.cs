@@ -29,7 +29,7 @@ public partial class BodyPresentationSystem : MatchSystem, IMatchSceneResettable
 	/// Reset order among IMatchSceneResettable systems; the value only matters relative to the
 	/// other systems.
 	/// </summary>
-	public int SceneResetOrder => 60;
+	public int SceneResetOrder => MatchLifecycleResetOrder.SceneBodyPresentation;
 
 	public override void _Ready()
 	{

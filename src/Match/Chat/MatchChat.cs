@@ -189,8 +189,8 @@ public partial class MatchChat : MatchSystem
 		string result = sb.ToString().Trim();
 		// The cap applies after collapsing, so runs of whitespace count as one character toward
 		// 240.
-		if (result.Length > 240)
-			result = result.Substring(0, 240);
+		if (result.Length > ChatSendRequestPacket.MaxBodyLength)
+			result = result.Substring(0, ChatSendRequestPacket.MaxBodyLength);
 		return result;
 	}
 

@@ -41,7 +41,7 @@ public partial class ChoreSystem : MatchSystem, ISnapshotContributor, IServerPre
 
     public string SnapshotKey => "chores";
     public int SnapshotOrder => 40;
-    public int PrepareResetOrder => 40;
+    public int PrepareResetOrder => MatchLifecycleResetOrder.PrepareChores;
     public IReadOnlyCollection<string> ServerChoreIds => _serverChores.Keys;
     /// <summary>
     /// A fresh array is built on every read, so callers get a copy that does not change.

@@ -16,7 +16,7 @@ public partial class EvidenceLedger : MatchSystem, IServerPrepareResettable
 	private readonly EvidenceLedgerState _state = new();
 	private readonly MovementTraceEvidenceSampler _movementTraceSampler = new();
 
-	public int PrepareResetOrder => 5;
+	public int PrepareResetOrder => MatchLifecycleResetOrder.PrepareEvidence;
 
 	public uint MovementTraceRetentionMs { get; set; } =
 		EvidenceLedgerState.DefaultMovementTraceRetentionMs;

@@ -49,7 +49,7 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
 
     public string SnapshotKey => "inventory";
     public int SnapshotOrder => 35;
-    public int PrepareResetOrder => 30;
+    public int PrepareResetOrder => MatchLifecycleResetOrder.PrepareInventory;
     /// <summary>
     /// Minimum gap between broadcasts while items are moving but none has frozen.
     /// </summary>

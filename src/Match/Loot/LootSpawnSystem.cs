@@ -30,7 +30,7 @@ public partial class LootSpawnSystem : MatchSystem, IMatchSceneResettable
 	private readonly Dictionary<string, LootSpawnLocation?> _locations = new();
 	private bool _isServer;
 
-	public int SceneResetOrder => 45;
+	public int SceneResetOrder => MatchLifecycleResetOrder.SceneLootSpawns;
 
 	public override void _Ready()
 	{

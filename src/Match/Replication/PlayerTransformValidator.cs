@@ -2,6 +2,7 @@ using System;
 using Godot;
 using ButlersMansion.Game.Pawn;
 using ButlersMansion.Network.Protocol.Packets;
+using ButlersMansion.Network.Tick;
 
 namespace ButlersMansion.Match.Replication;
 
@@ -325,7 +326,7 @@ public static class PlayerTransformValidator
         // Capping the elapsed ticks at 60 stops a long silence from allowing an unlimited jump.
         tickDelta = Math.Min(tickDelta, MaxMovementBudgetTicks);
 
-        float seconds = tickDelta / MaxVerticalSpeedMetersPerSecond;
+        float seconds = tickDelta / NetworkTickService.TickRate;
         Vector3 lastPosition = state.LastAcceptedPosition;
         Vector2 horizontalDelta = new Vector2(
             position.X - lastPosition.X,

@@ -47,7 +47,7 @@ public partial class MurderRoundRules : MatchSystem, ISnapshotContributor, IServ
 
 	public string SnapshotKey => "round_rules";
 	public int SnapshotOrder => 50;
-	public int PrepareResetOrder => 10;
+	public int PrepareResetOrder => MatchLifecycleResetOrder.PrepareRules;
 
 	// ------------------------------------------------------------
 	// Public read surface

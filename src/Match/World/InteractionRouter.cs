@@ -248,7 +248,7 @@ internal sealed class InteractionRouter
             : obj.Position;
         // Accepted when the view-ray origin is within a fixed 2.75 units plus the object's radius,
         // with a negative radius treated as zero. With a radius of 0.5, the limit is 3.25 units.
-        return rayOrigin.DistanceTo(targetPosition) <= 2.75f + MathF.Max(0f, looseInteraction.LooseInteractionRadius);
+        return rayOrigin.DistanceTo(targetPosition) <= WorldObjects.ServerInteractionRayLength + MathF.Max(0f, looseInteraction.LooseInteractionRadius);
     }
 
     private void RejectInteraction(

@@ -8,6 +8,7 @@ using ButlersMansion.Network.Protocol;
 using ButlersMansion.Network.Protocol.Packets;
 
 using Godot;
+using ButlersMansion.Network.Tick;
 
 namespace ButlersMansion.Match.World;
 
@@ -34,7 +35,7 @@ internal class InteractionTracker {
 
         // Converts seconds to ticks at 30 per second, with a floor of one tick, so a zero or
         // negative duration still completes on the next Tick instead of at once.
-        var durationTicks = (ulong)Mathf.Max(1, Mathf.RoundToInt(descriptor.HoldDuration * 30f));
+        var durationTicks = (ulong)Mathf.Max(1, Mathf.RoundToInt(descriptor.HoldDuration * NetworkTickService.TickRate));
         _holdsByPeer[peerId] = new ActiveHold(obj, hold, currentTick, durationTicks);
         hold.OnHoldBegin(peerId, _hub);
     }

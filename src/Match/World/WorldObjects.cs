@@ -45,7 +45,7 @@ namespace ButlersMansion.Match.World
 
         public string SnapshotKey => "world_objects";
         public int SnapshotOrder => 30;
-        public int PrepareResetOrder => 20;
+        public int PrepareResetOrder => MatchLifecycleResetOrder.PrepareWorldObjects;
 
         public event System.Action<string, IWorldObjectStatePacket> StateChanged;
         public event System.Action<string, string> ObjectEventReceived;
@@ -566,8 +566,7 @@ namespace ButlersMansion.Match.World
         {
             if (HoldTracker == null)
                 return;
-            var match = Match;
-            HoldTracker.Tick(Services.NetworkTick.CurrentTick, match);
+            HoldTracker.Tick(Services.NetworkTick.CurrentTick, Match);
         }
 
         /// <summary>

@@ -109,7 +109,7 @@ internal sealed class ServerBodyInspectionService
             VictimName = victimName,
             HasEstimatedDeathTime = true,
             EstimatedDeathTimeRoundMs = evidence.RoundMs,
-            DeathTimeUncertaintyMs = 15_000u,
+            DeathTimeUncertaintyMs = BodyInspectionPolicy.BasicDeathTimeUncertaintyMs,
             HasCause = true,
             Cause = (byte)evidence.Cause,
             Summary = BuildSummary(victimName, evidence.RoundMs),

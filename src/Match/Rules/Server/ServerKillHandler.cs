@@ -10,6 +10,7 @@ using ButlersMansion.Match.Rules.State;
 using ButlersMansion.Network.Protocol;
 using ButlersMansion.Network.Protocol.Packets;
 using Godot;
+using ButlersMansion.Game.Physics;
 
 namespace ButlersMansion.Match.Rules.Server;
 
@@ -144,9 +145,8 @@ internal sealed class ServerKillHandler
     /// </summary>
     private void StartCooldown(int peerId)
     {
-        const uint cooldownMs = 10000;
-        _nextKillReadyAt[peerId] = Time.GetTicksMsec() + cooldownMs;
-        SendCooldown(peerId, cooldownMs);
+        _nextKillReadyAt[peerId] = Time.GetTicksMsec() + KillPolicy.KillCooldownMs;
+        SendCooldown(peerId, KillPolicy.KillCooldownMs);
     }
 
     private void SendCooldown(int peerId, uint remainingMs)
@@ -267,7 +267,7 @@ internal sealed class ServerKillHandler
                 out bool crouching);
             // Only living players with a known transform collide on layer 32768; dead or untracked
             // players are made invisible to the ray.
-            targetBody.CollisionLayer = player.IsAlive && hasTransform ? 32768u : 0u;
+            targetBody.CollisionLayer = player.IsAlive && hasTransform ? PhysicsLayers.MurderTargets : 0u;
             if (!hasTransform)
             {
                 continue;

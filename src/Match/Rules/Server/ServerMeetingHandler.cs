@@ -74,7 +74,7 @@ internal sealed class ServerMeetingHandler
         RoundState state = _rules.State;
         state.Votes.Clear();
         state.StatusMessage = "Voting is open.";
-        SetMeetingState(MeetingState.Voting, 20000);
+        SetMeetingState(MeetingState.Voting, MurderRoundRules.VoteDurationMs);
         _rules.BroadcastState();
     }
 
@@ -94,8 +94,8 @@ internal sealed class ServerMeetingHandler
 
         // -1 is both the skip vote and the no-ejection result when the tally yields no single
         // choice.
-        int ejectedPeerId = VoteTally.Resolve(state.Votes, -1);
-        if (ejectedPeerId == -1)
+        int ejectedPeerId = VoteTally.Resolve(state.Votes, VoteCastPacket.SkipVote);
+        if (ejectedPeerId == VoteCastPacket.SkipVote)
         {
             state.StatusMessage = "No one was ejected.";
         }
@@ -111,7 +111,7 @@ internal sealed class ServerMeetingHandler
         // already cleared the meeting.
         if (!_rules.WinWatcher.CheckAndEndRound(state.StatusMessage))
         {
-            SetMeetingState(MeetingState.VoteResult, 5000);
+            SetMeetingState(MeetingState.VoteResult, MurderRoundRules.VoteResultDurationMs);
             _rules.BroadcastState();
         }
     }
@@ -183,7 +183,7 @@ internal sealed class ServerMeetingHandler
             return;
         }
 
-        if (vote.TargetPeerId != -1)
+        if (vote.TargetPeerId != VoteCastPacket.SkipVote)
         {
             MatchPlayer? target = match.Players.Find(vote.TargetPeerId);
             if (target?.IsAlive != true)
@@ -226,7 +226,7 @@ internal sealed class ServerMeetingHandler
 
         state.Votes.Clear();
         state.StatusMessage = message;
-        SetMeetingState(MeetingState.Notice, 10000);
+        SetMeetingState(MeetingState.Notice, MurderRoundRules.MeetingNoticeDurationMs);
         _rules.BroadcastState();
     }
 
