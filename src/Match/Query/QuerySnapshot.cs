@@ -76,7 +76,7 @@ namespace ButlersMansion.Match.Query;
 /// <param name="PlayerCount">
 /// Current connected-and-named player count, including the host.
 /// Includes any Joined-connected slots that have not yet reached
-/// Ready-the player list (Phase 6.3.1) is the broader per-row
+/// Ready-the player list is the broader per-row
 /// enumeration.
 /// </param>
 /// <param name="TickRateHz">
@@ -105,7 +105,7 @@ namespace ButlersMansion.Match.Query;
 /// </param>
 /// <param name="StartedAtUtc">
 /// Wall-clock instant the dedicated bootstrap captured at the
-/// top of <c>StartAsDedicated</c>. Used by Phase 6.5.6's
+/// top of <c>StartAsDedicated</c>. Used by the
 /// <c>/api/health</c> for the basic uptime axis. Defaults to
 /// <see cref="DateTimeOffset.UnixEpoch"/> on test fixtures or
 /// peer-build snapshots that don't need it.
@@ -114,7 +114,7 @@ namespace ButlersMansion.Match.Query;
 /// Phase id-<c>"lobby"</c> in the lobby, <c>"game"</c> after match
 /// start, or <c>"between_games"</c> during the post-match cool-
 /// down. Plumbed from <c>MatchRoot.PhaseId</c> via the instance
-/// converter (Phase 6.5.6); reserved on the bootstrap path where
+/// converter; reserved on the bootstrap path where
 /// the bootstrap doesn't carry a <c>MatchRoot</c> reference yet.
 /// </param>
 /// <param name="MapName">
@@ -123,15 +123,15 @@ namespace ButlersMansion.Match.Query;
 /// </param>
 /// <param name="Players">
 /// List of currently-connected players for the player-list
-/// provider tag (Phase 6.3.1). Defaults to an empty immutable
-/// array. The bootstrap snapshot path (Phase 6.3) leaves this
+/// provider tag. Defaults to an empty immutable
+/// array. The bootstrap snapshot path leaves this
 /// empty because the launch-request server-info shape only
 /// covers player count, not names; the instance snapshot path
-/// (Phase 6.6) populates it by walking
+/// populates it by walking
 /// <see cref="Lifecycle.LobbySnapshot.Players"/>.
 /// </param>
 /// <param name="PublicPlayerNames">
-/// Phase 6.3.1 privacy flag. <c>true</c>: name/alive/ready/id
+/// Privacy flag. <c>true</c>: name/alive/ready/id
 /// field flags may be set (when the player count is non-zero).
 /// <c>false</c>: the provider suppresses those flags regardless
 /// of <paramref name="Players"/>' contents-only the count flag
@@ -146,12 +146,12 @@ namespace ButlersMansion.Match.Query;
 /// <param name="IncomingBytesTotal">
 /// Process-wide diagnostic counter: total bytes received across
 /// all offset UDP transports (game + query) since process start.
-/// Phase 6.5.6's <c>/api/health</c> surface exports this.
+/// The <c>/api/health</c> surface exports this.
 /// </param>
 /// <param name="OutgoingBytesTotal">
 /// Process-wide diagnostic counter: total bytes sent across all
 /// offset UDP transports (game + query) since process start.
-/// Phase 6.5.6's <c>/api/health</c> surface exports this.
+/// The <c>/api/health</c> surface exports this.
 /// </param>
 /// <param name="PingMs">
 /// Optional advisory ping in milliseconds. <c>null</c> means
@@ -165,7 +165,7 @@ namespace ButlersMansion.Match.Query;
 /// <paramref name="PingMs"/>.
 /// </param>
 /// <param name="Pid">
-/// The dedicated process's own PID (Phase 6.5.6's <c>/api/health</c>
+/// The dedicated process's own PID (the <c>/api/health</c>
 /// surface exports this for diagnostics). Captured at bootstrap
 /// via <c>System.Diagnostics.Process.GetCurrentProcess().Id</c>;
 /// the Match layer works with a plain integer to stay Godot-free.

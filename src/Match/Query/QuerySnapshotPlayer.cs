@@ -4,7 +4,7 @@ namespace ButlersMansion.Match.Query;
 
 /// <summary>
 /// One row of the watcher's player list: the per-slot live state
-/// the Phase 6.3.1 provider exposes via the
+/// the provider exposes via the
 /// <c>system/provider_players</c> provider tag. Born from
 /// <see cref="Lifecycle.PlayerSnapshot"/> at the
 /// <see cref="MatchRootInstanceSnapshotConverter"/> boundary-the
@@ -13,17 +13,17 @@ namespace ButlersMansion.Match.Query;
 ///
 /// All the per-row fields are primitives so the record
 /// equality-friendly per-instance default-PlayerList assertions in
-/// the smoke script become trivial once Phase 6.6 populates the
+/// the smoke script become trivial once the instance path populates the
 /// field.
 /// </summary>
 /// <param name="PeerId">
 /// Game-protocol peer id. <c>1</c> (COOP_HOST_PEER_ID) for the
 /// host on the dedicated path. Stable for the slot's lifetime;
-/// reused after Ended transitions to Open per CoopLobby.cs:277.
+/// reused after Ended transitions to Open.
 /// </param>
 /// <param name="DisplayName">
-/// Player name from the full game name box (Phase 6.2 binding
-/// #3 switched from truncated display labels). May contain UTF-8 multi-byte
+/// Player name from the full game name box, not a truncated display
+/// label. May contain UTF-8 multi-byte
 /// characters; the encoder enforces the in-band byte budget.
 /// </param>
 /// <param name="IsAlive">
