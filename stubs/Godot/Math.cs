@@ -455,13 +455,13 @@ public struct Color : IEquatable<Color> {
 
 	public static Color FromHtml(string html) {
 		string s = html.TrimStart('#');
-		float P(int i) => Convert.ToInt32(s.Substring(i, 2), 16) / 255f;
-		float P1(int i) => Convert.ToInt32(new string(s[i], 2), 16) / 255f;
+		float HexPair(int i) => Convert.ToInt32(s.Substring(i, 2), 16) / 255f;
+		float HexDigitDoubled(int i) => Convert.ToInt32(new string(s[i], 2), 16) / 255f;
 		return s.Length switch {
-			3 => new(P1(0), P1(1), P1(2)),
-			4 => new(P1(0), P1(1), P1(2), P1(3)),
-			6 => new(P(0), P(2), P(4)),
-			8 => new(P(0), P(2), P(4), P(6)),
+			3 => new(HexDigitDoubled(0), HexDigitDoubled(1), HexDigitDoubled(2)),
+			4 => new(HexDigitDoubled(0), HexDigitDoubled(1), HexDigitDoubled(2), HexDigitDoubled(3)),
+			6 => new(HexPair(0), HexPair(2), HexPair(4)),
+			8 => new(HexPair(0), HexPair(2), HexPair(4), HexPair(6)),
 			_ => throw new ArgumentException($"Invalid color code: {html}"),
 		};
 	}

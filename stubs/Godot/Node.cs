@@ -253,7 +253,6 @@ public partial class Node : GodotObject {
 
 	internal void EnterTree(SceneTree tree) {
 		Tree = tree;
-		if (ProcessPriority == 0 && Parent is null) { }
 		_Notification(NotificationEnterTree);
 		_EnterTree();
 		EmitSignal("tree_entered");
@@ -340,8 +339,6 @@ public partial class Node : GodotObject {
 			return result;
 		}
 	}
-
-	internal bool IsInternalProcessing => this is Timer || this is IInternalProcess;
 
 	public void PropagateNotification(int what) {
 		_Notification(what);

@@ -111,8 +111,8 @@ public partial class CharacterBody3D : PhysicsBody3D {
 	public bool MoveAndSlide() {
 		var velocity = Velocity;
 		if (IsOnFloor()) {
-			float down = velocity.Dot(UpDirection);
-			if (down < 0) velocity -= UpDirection * down;
+			float upward = velocity.Dot(UpDirection);
+			if (upward < 0) velocity -= UpDirection * upward;
 			Velocity = velocity;
 		}
 		var motion = velocity * (float)PhysicsDelta;

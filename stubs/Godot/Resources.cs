@@ -67,8 +67,8 @@ public static partial class ResourceLoader {
 		}
 
 		bool placeholder = false;
-		if ((resource is null || !asked.IsInstanceOfType(resource)) && art && PlaceholderType(ext, asked) is { } type2) {
-			resource = (Resource)Activator.CreateInstance(type2, nonPublic: true)!;
+		if ((resource is null || !asked.IsInstanceOfType(resource)) && art && PlaceholderType(ext, asked) is { } placeholderType) {
+			resource = (Resource)Activator.CreateInstance(placeholderType, nonPublic: true)!;
 			placeholder = true;
 		}
 		if (resource is null) return null;

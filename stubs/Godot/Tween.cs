@@ -14,7 +14,6 @@ public partial class Tween : RefCounted {
 	private bool _nextParallel;
 	private int _current;
 	private bool _killed;
-	private bool _started;
 	private bool _paused;
 	private int _loops = 1;
 	private int _loopsDone;
@@ -50,7 +49,7 @@ public partial class Tween : RefCounted {
 	public Tween SetPauseMode(TweenPauseMode mode) { _pauseMode = mode; return this; }
 	public Tween BindNode(Node node) => this;
 	public void Kill() => _killed = true;
-	public void Stop() { _started = false; _current = 0; _paused = true; }
+	public void Stop() { _current = 0; _paused = true; }
 	public void Pause() => _paused = true;
 	public void Play() => _paused = false;
 	public bool IsValid() => !_killed;
@@ -64,7 +63,6 @@ public partial class Tween : RefCounted {
 		if (_paused) return true;
 		if (treePaused && _pauseMode != TweenPauseMode.Process) return true;
 		if (_bound is not null && (!_bound.IsInsideTree() || !_bound.CanProcess()) && _pauseMode == TweenPauseMode.Bound) return true;
-		_started = true;
 		double remaining = delta * _speed;
 		int emptyGuard = 0;
 		while (remaining >= 0 && _current < _steps.Count) {

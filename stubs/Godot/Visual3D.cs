@@ -563,8 +563,7 @@ public partial class AnimationPlayer : AnimationMixer, IInternalProcess {
 		if (position >= 0 && position < length) { CurrentAnimationPosition = position; return; }
 		CurrentAnimationPosition = Math.Clamp(position, 0, length);
 		_playing = false;
-		string finished = _current;
-		EmitSignal("animation_finished", new StringName(finished));
+		EmitSignal("animation_finished", new StringName(_current));
 		if (!_playing && _queue.Count > 0) Play(_queue.Dequeue());
 	}
 }

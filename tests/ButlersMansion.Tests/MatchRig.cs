@@ -104,7 +104,7 @@ internal sealed class MatchRig : IDisposable {
 
 	public void Dispose() {
 		var nodes = _ownsTree ? Tree.Root.GetChildren().ToList()
-			: Clients.Select(c => (Node)c.Viewport).Append(Server?.Viewport).OfType<Node>().ToList();
+			: Clients.Select(c => c.Viewport).Append(Server?.Viewport).OfType<Node>().ToList();
 		foreach (var node in nodes) if (GodotObject.IsInstanceValid(node)) node.Free();
 		SceneTree.FlushDeletes();
 	}

@@ -173,7 +173,7 @@ public class MatchTests {
 		var first = heard[2][0].SenderPeerId == alice.PeerId ? heard[2][0] : heard[2][1];
 		Assert.Equal((ChatMessagePacket.KindPlayer, ChatMessagePacket.ChannelAll, "Alice", "hello world"),
 			(first.Kind, first.Channel, first.SenderName, first.Body));
-		Assert.Equal(240, heard[2].Single(m => m.SenderPeerId == bob.PeerId).Body.Length);
+		Assert.Equal(ChatSendRequestPacket.MaxBodyLength, heard[2].Single(m => m.SenderPeerId == bob.PeerId).Body.Length);
 
 		// Three more sends 400 ms apart fill the window of four; the fifth is dropped.
 		for (int i = 2; i <= 5; i++) {
@@ -201,7 +201,7 @@ public class MatchTests {
 		rig.StartRound();
 
 		// Roles: one murderer, each told privately.
-		Peer m = Assert.Single(rig.Clients, c => c.Match.Players.MyRole == Role.Murderer);
+		Peer murderer = Assert.Single(rig.Clients, c => c.Match.Players.MyRole == Role.Murderer);
 		var innocents = rig.Innocents.ToArray();
 		Assert.Equal(3, innocents.Length);
 		Assert.All(rig.Clients, c => Assert.Equal(server.Players.ServerGetRole(c.PeerId), c.Match.Players.MyRole));
@@ -213,24 +213,24 @@ public class MatchTests {
 		Vector3 target = ServerPosition(rig, victim), outward = target.Normalized();
 		Pawn(victim).Rotation = new Vector3(0, 1.0f, 0);
 		WalkTo(rig, witness, target + outward * 1.5f, target);
-		var cooldowns = m.Record<KillCooldownPacket>();
+		var cooldowns = murderer.Record<KillCooldownPacket>();
 		void RefusedKill(Peer killer) {
 			killer.Send(new KillRequestPacket { TargetPeerId = victim.PeerId });
 			rig.Step(15);
 			Assert.True(server.Players.Find(victim.PeerId).IsAlive);
 		}
 		RefusedKill(witness);
-		WalkTo(rig, m, target - outward * 2.6f, target);
-		RefusedKill(m);
+		WalkTo(rig, murderer, target - outward * 2.6f, target);
+		RefusedKill(murderer);
 		var wall = new StaticBody3D { Name = "Wall", Position = target - outward * 0.9f + Vector3.Up * 1.5f };
 		wall.AddChild(new CollisionShape3D { Shape = new BoxShape3D { Size = new Vector3(0.4f, 3f, 0.4f) } });
 		server.SceneDirector.GetNode("World").AddChild(wall);
-		WalkTo(rig, m, target - outward * 1.8f, target);
-		RefusedKill(m);
+		WalkTo(rig, murderer, target - outward * 1.8f, target);
+		RefusedKill(murderer);
 		Assert.Empty(cooldowns);
 
 		wall.Free();
-		m.Send(new KillRequestPacket { TargetPeerId = victim.PeerId });
+		murderer.Send(new KillRequestPacket { TargetPeerId = victim.PeerId });
 		rig.Until(() => rig.Clients.All(c => !c.Match.Players.Find(victim.PeerId).IsAlive && c.Match.Rules.Bodies.Count == 1) && cooldowns.Count == 1);
 		Assert.Equal(KillPolicy.KillCooldownMs, cooldowns[0].RemainingMs);
 		var body = witness.Match.Rules.Bodies[0];
@@ -242,7 +242,7 @@ public class MatchTests {
 		Assert.NotEmpty(body.Garments);
 		Assert.Equal($"{victim.Name} was killed.", witness.Match.Rules.StatusMessage);
 		Assert.Equal(RoundWinner.None, server.Rules.Winner); // one murderer, two innocents
-		m.Send(new KillRequestPacket { TargetPeerId = witness.PeerId });
+		murderer.Send(new KillRequestPacket { TargetPeerId = witness.PeerId });
 		rig.Until(() => cooldowns.Count == 2);
 		Assert.InRange(cooldowns[1].RemainingMs, 1u, KillPolicy.KillCooldownMs - 1);
 		Assert.True(server.Players.Find(witness.PeerId).IsAlive);
@@ -251,7 +251,7 @@ public class MatchTests {
 		Assert.NotNull(Entity(victim, $"Spectator_{victim.PeerId}"));
 		Assert.Null(Entity(victim, $"Pawn_{victim.PeerId}"));
 		Assert.Null(Entity(witness, $"Pawn_{victim.PeerId}") ?? Entity(witness, $"Spectator_{victim.PeerId}"));
-		Assert.NotNull(Entity(witness, $"Pawn_{m.PeerId}"));
+		Assert.NotNull(Entity(witness, $"Pawn_{murderer.PeerId}"));
 		Assert.Null(Hud(victim).TrackedPawn);
 		Assert.Same(Pawn(witness), Hud(witness).TrackedPawn);
 
@@ -278,21 +278,21 @@ public class MatchTests {
 
 		rig.Until(() => rig.Clients.All(c => c.Match.Rules.MeetingState == MeetingState.Voting), 15);
 		Assert.InRange(server.Rules.StateRemainingMs, 18000u, MurderRoundRules.VoteDurationMs);
-		victim.Send(new VoteCastPacket { TargetPeerId = m.PeerId }); // dead: ignored
-		m.Send(new VoteCastPacket { TargetPeerId = -1 });            // skip: kept, not counted
-		m.Send(new VoteCastPacket { TargetPeerId = m.PeerId });      // self: ignored
-		witness.Send(new VoteCastPacket { TargetPeerId = m.PeerId });
-		caller.Send(new VoteCastPacket { TargetPeerId = m.PeerId });
+		victim.Send(new VoteCastPacket { TargetPeerId = murderer.PeerId }); // dead: ignored
+		murderer.Send(new VoteCastPacket { TargetPeerId = VoteCastPacket.SkipVote }); // skip: kept, not counted
+		murderer.Send(new VoteCastPacket { TargetPeerId = murderer.PeerId });      // self: ignored
+		witness.Send(new VoteCastPacket { TargetPeerId = murderer.PeerId });
+		caller.Send(new VoteCastPacket { TargetPeerId = murderer.PeerId });
 		rig.Until(() => server.Rules.VoteCount == 3 && caller.Match.Rules.VoteCount == 3);
-		Assert.Equal(-1, server.Rules.Votes[m.PeerId]);
+		Assert.Equal(VoteCastPacket.SkipVote, server.Rules.Votes[murderer.PeerId]);
 		Assert.False(server.Rules.Votes.ContainsKey(victim.PeerId));
 		server.Rules.ServerResolveVote(); // rather than wait out the 20 s
 
 		// Ejecting the murderer reveals the role and ends the round for the innocents.
 		rig.Until(() => rig.Clients.All(c => c.Match.PhaseMachine.Current.Id == MatchPhase.Result));
-		Assert.False(caller.Match.Players.Find(m.PeerId).IsAlive);
+		Assert.False(caller.Match.Players.Find(murderer.PeerId).IsAlive);
 		Assert.Equal(RoundWinner.Innocents, caller.Match.Rules.Winner);
-		Assert.Equal($"{m.Name} was ejected. Role: Murderer.\nInnocents win.", caller.Match.Rules.StatusMessage);
+		Assert.Equal($"{murderer.Name} was ejected. Role: Murderer.\nInnocents win.", caller.Match.Rules.StatusMessage);
 		rig.Until(() => chats.All(c => c.Any(msg => msg.Kind == ChatMessagePacket.KindAnnouncement && msg.Body == "Round ended")));
 
 		// Five seconds of result, then the lobby with everything cleared.
@@ -307,17 +307,17 @@ public class MatchTests {
 		using var rig = MatchRig.Start("Alice", "Bob");
 		var server = rig.Server.Match;
 		rig.StartRound();
-		Peer m = rig.Murderer, innocent = rig.Innocents.Single();
+		Peer murderer = rig.Murderer, innocent = rig.Innocents.Single();
 		Vector3 target = ServerPosition(rig, innocent);
-		WalkTo(rig, m, target * 0.5f, target);
+		WalkTo(rig, murderer, target * 0.5f, target);
 
 		innocent.Send(new BellMeetingRequestPacket());
 		rig.Until(() => server.Rules.MeetingState == MeetingState.Notice);
 		server.Rules.ServerBeginVote(); // rather than wait out the 10 s notice
 		rig.Until(() => rig.Clients.All(c => c.Match.Rules.MeetingState == MeetingState.Voting));
-		m.Send(new KillRequestPacket { TargetPeerId = innocent.PeerId });
-		m.Send(new VoteCastPacket { TargetPeerId = innocent.PeerId });
-		innocent.Send(new VoteCastPacket { TargetPeerId = m.PeerId });
+		murderer.Send(new KillRequestPacket { TargetPeerId = innocent.PeerId });
+		murderer.Send(new VoteCastPacket { TargetPeerId = innocent.PeerId });
+		innocent.Send(new VoteCastPacket { TargetPeerId = murderer.PeerId });
 		rig.Until(() => server.Rules.VoteCount == 2);
 		Assert.True(server.Players.Find(innocent.PeerId).IsAlive);
 		server.Rules.ServerResolveVote();
@@ -327,9 +327,9 @@ public class MatchTests {
 
 		// Five seconds of vote result, then play goes on.
 		rig.Until(() => rig.Clients.All(c => c.Match.Rules.MeetingState == MeetingState.None), 8);
-		Assert.Equal((MatchPhase.Action, ""), (m.Match.PhaseMachine.Current.Id, m.Match.Rules.StatusMessage));
+		Assert.Equal((MatchPhase.Action, ""), (murderer.Match.PhaseMachine.Current.Id, murderer.Match.Rules.StatusMessage));
 
-		m.Send(new KillRequestPacket { TargetPeerId = innocent.PeerId });
+		murderer.Send(new KillRequestPacket { TargetPeerId = innocent.PeerId });
 		rig.Until(() => rig.Clients.All(c => c.Match.PhaseMachine.Current.Id == MatchPhase.Result));
 		Assert.Equal(RoundWinner.Murderer, innocent.Match.Rules.Winner);
 		Assert.Equal($"{innocent.Name} was killed.\nMurderer wins.", innocent.Match.Rules.StatusMessage);

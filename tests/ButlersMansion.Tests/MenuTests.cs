@@ -190,7 +190,7 @@ public class MenuTests {
 	public void Key_rebinding_captures_cancels_unbinds_reassigns_and_resets() {
 		var host = StartClient("--no-steam");
 		try {
-			// Nothing hosts the section yet: the test builds the page's % nodes as a settings page would.
+			// No scene hosts the section: the test builds the page's % nodes as a settings page would.
 			var root = new Control { Name = "Keybindings" };
 			foreach (var node in new Control[] { new VBoxContainer { Name = "BindingsList" }, new Label { Name = "BindingStatusLabel" }, new Button { Name = "ResetAllBindingsButton" } }) {
 				root.AddChild(node);

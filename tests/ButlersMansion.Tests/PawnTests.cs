@@ -93,9 +93,9 @@ public class PawnTests {
 		rig.Server.Match.Transforms.ServerForceTransform(a.PeerId, new PlayerWorldPose(new Vector3(200, 0, 0), 0, 0, false));
 
 		rig.Until(() => corrections.Count > 0);
-		var server = rig.Server.Match.Transforms.GetDiagnosticsSnapshot();
-		Assert.Equal(PlayerTransformRejectionReason.MovementTooLarge, server.LastServerRejectionReason);
-		Assert.Equal(1ul, server.ServerCorrectionsSent);
+		var serverDiagnostics = rig.Server.Match.Transforms.GetDiagnosticsSnapshot();
+		Assert.Equal(PlayerTransformRejectionReason.MovementTooLarge, serverDiagnostics.LastServerRejectionReason);
+		Assert.Equal(1ul, serverDiagnostics.ServerCorrectionsSent);
 		Assert.Equal(1ul, a.Match.Transforms.GetDiagnosticsSnapshot().ClientCorrectionsReceived);
 		Assert.True(LocalPawn(a).GlobalPosition.DistanceTo(new Vector3(200, 0, 0)) < 1f);
 	}
@@ -234,7 +234,7 @@ public class PawnTests {
 	[Fact]
 	public void A_remote_voice_stream_waits_out_its_jitter_delay_reorders_conceals_short_gaps_skips_long_ones_and_applies_gain() {
 		var encoder = new VoiceFrameEncoder();
-		for (int i = 0; i < 320 * 12; i++) encoder.PushMonoFloat(0.5f * MathF.Sin(i * 0.2f));
+		for (int i = 0; i < VoiceConstants.FrameSize * 12; i++) encoder.PushMonoFloat(0.5f * MathF.Sin(i * 0.2f));
 		var payloads = new List<byte[]>();
 		while (encoder.TryDequeueFrame(out var frame)) payloads.Add(frame.Payload);
 		var drops = new List<VoiceDropReason>();
@@ -245,11 +245,11 @@ public class PawnTests {
 		stream.Process(1059, 60);
 		Assert.Equal(0, Drain());
 		stream.Process(1060, 60);
-		Assert.Equal(4 * 320, Drain()); // 0, 1, 2 concealed, 3
+		Assert.Equal(4 * VoiceConstants.FrameSize, Drain()); // 0, 1, 2 concealed, 3
 		stream.Enqueue(2, payloads[2], 0, 0, 1061);
 		stream.Enqueue(10, payloads[10], 0, 0, 1100);
 		stream.Process(1160, 60);
-		Assert.Equal(320, Drain()); // 4..9 skipped
+		Assert.Equal(VoiceConstants.FrameSize, Drain()); // 4..9 skipped
 		Assert.Equal(new[] { VoiceDropReason.ListenerLatePacket, VoiceDropReason.ListenerGapSkip }, drops);
 
 		float Loudness(sbyte gainDb) {

@@ -436,7 +436,7 @@ public class WorldTests {
 		return slot;
 	}
 
-	/// <summary>A level's lockable object: the server object owns the lock (no shipped class does yet).</summary>
+	/// <summary>A level's lockable object: the server object owns the lock.</summary>
 	private partial class TestLockable : WorldObjectNode, ILockableSceneRoot {
 		public bool IsLocked => false;
 		public override IServerWorldObject CreateServerObject() => new Server(EffectiveObjectId, GlobalPosition);

@@ -1,3 +1,0 @@
-// Stand-in for the Godot engine's C# API: temporary homes of types that other files will own.
-namespace Godot;
-
