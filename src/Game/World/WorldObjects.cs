@@ -29,7 +29,7 @@ public partial class WorldObjects : MatchSystem, ISnapshotContributor
     public const string InteractablesGroup = "interactables";
 
     private static readonly MessagePackSerializerOptions MsgPackOpts =
-        StandardResolver.Options;
+        StandardResolver.Options.WithSecurity(MessagePackSecurity.UntrustedData);
 
     private readonly Dictionary<string, IServerWorldObject> _serverObjects = new();
     private readonly Dictionary<string, Node3D> _sceneNodes = new();

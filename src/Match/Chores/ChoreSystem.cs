@@ -17,7 +17,7 @@ using Sessions;
 /// Clients only render chore state and mirror server assignments.
 /// </summary>
 public partial class ChoreSystem : MatchSystem, ISnapshotContributor, IServerPrepareResettable {
-    private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options;
+    private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options.WithSecurity(MessagePackSecurity.UntrustedData);
 
     /// <summary>
     /// One peer's chore ids (assigned or completed), as the client assignment mirror reads them.

@@ -28,7 +28,7 @@ public partial class InventorySystem : MatchSystem, ISnapshotContributor, IServe
     /// </summary>
     private const ulong SettleDelayMs = 350;
 
-    private static readonly MessagePackSerializerOptions MsgPackOpts = MessagePack.Resolvers.StandardResolver.Options;
+    private static readonly MessagePackSerializerOptions MsgPackOpts = MessagePack.Resolvers.StandardResolver.Options.WithSecurity(MessagePackSecurity.UntrustedData);
 
     /// <summary>
     /// The item catalog resource: every item the match can spawn at runtime, with its world scene.

@@ -13,7 +13,7 @@ namespace ButlersMansion.Match.Maps;
 
 public partial class MapSelectionSystem : MatchSystem, ISnapshotContributor
 {
-    private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options;
+    private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options.WithSecurity(MessagePackSecurity.UntrustedData);
 
     public string SnapshotKey => "map_selection";
 

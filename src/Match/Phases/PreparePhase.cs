@@ -11,7 +11,7 @@ public class PreparePhase : IMatchPhase
 {
     public const uint ReadyCountdownMs = 10_000;
 
-    private static readonly MessagePackSerializerOptions MsgPackOpts = MessagePack.Resolvers.StandardResolver.Options;
+    private static readonly MessagePackSerializerOptions MsgPackOpts = MessagePack.Resolvers.StandardResolver.Options.WithSecurity(MessagePackSecurity.UntrustedData);
 
     [MessagePackObject]
     public sealed class PreparePhaseState

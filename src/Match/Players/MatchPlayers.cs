@@ -47,7 +47,7 @@ public partial class MatchPlayers : MatchSystem, ISnapshotContributor
 	private bool _isServer;
 
 	private static readonly MessagePackSerializerOptions MsgPackOpts =
-		MessagePack.Resolvers.StandardResolver.Options;
+		MessagePack.Resolvers.StandardResolver.Options.WithSecurity(MessagePackSecurity.UntrustedData);
 
 	public string SnapshotKey => "match_players";
 	public int SnapshotOrder => 10;

@@ -13,7 +13,7 @@ namespace ButlersMansion.Match.Replication;
 
 public partial class TransformReplication : MatchSystem, ISnapshotContributor
 {
-    private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options;
+    private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options.WithSecurity(MessagePackSecurity.UntrustedData);
     public string SnapshotKey => "transforms";
     public int SnapshotOrder => 20;
 

@@ -32,7 +32,7 @@ public partial class MurderRoundRules : MatchSystem, ISnapshotContributor, IServ
 	/// </summary>
 	public static readonly GameplayActionId InspectBodyActionId = new("body.inspect");
 
-	static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options;
+	static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options.WithSecurity(MessagePackSecurity.UntrustedData);
 
 	readonly RoundState _state = new();
 

@@ -15,7 +15,7 @@ namespace ButlersMansion.Match.Scenes
 	public partial class MatchSceneDirector : MatchSystem, ISnapshotContributor
 	{
 		private const ulong SceneLoadTimeoutMs = 20_000;
-		private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options;
+		private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options.WithSecurity(MessagePackSecurity.UntrustedData);
 
 		public string SnapshotKey => "match_scene";
 		public int SnapshotOrder => 5;

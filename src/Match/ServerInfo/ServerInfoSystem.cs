@@ -30,7 +30,7 @@ public sealed class ServerInfoState
 /// </summary>
 public partial class ServerInfoSystem : MatchSystem, ISnapshotContributor
 {
-	private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options;
+	private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options.WithSecurity(MessagePackSecurity.UntrustedData);
 
 	public ServerInfoState Info { get; private set; } = ServerInfoState.Empty;
 

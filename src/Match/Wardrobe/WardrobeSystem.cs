@@ -20,7 +20,7 @@ namespace ButlersMansion.Match.Wardrobe;
 /// </summary>
 public partial class WardrobeSystem : MatchSystem, ISnapshotContributor
 {
-    private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options;
+    private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options.WithSecurity(MessagePackSecurity.UntrustedData);
 
     /// <summary>
     /// Holds only overrides. A missing peer or slot means the default garment, and so does an empty

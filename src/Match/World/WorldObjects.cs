@@ -34,7 +34,7 @@ namespace ButlersMansion.Match.World
         public static readonly GameplayActionId PickupItemActionId = new("item.pickup");
         public static readonly GameplayActionId DropItemActionId = new("item.drop");
 
-        private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options;
+        private static readonly MessagePackSerializerOptions MsgPackOpts = StandardResolver.Options.WithSecurity(MessagePackSecurity.UntrustedData);
 
         private readonly Dictionary<string, IServerWorldObject> _serverObjects = new();
         private readonly Dictionary<string, Node3D> _sceneNodes = new();
